@@ -1,0 +1,71 @@
+namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
+{
+    using Microsoft.Extensions.Logging;
+    using MeldaRix.Libraries.Logging;
+    using System;
+    using System.IO;
+    using System.Security.AccessControl;
+    using System.Security.Principal;
+
+    public class PermissionHelper : IPermissionHelper
+    {
+        private readonly ILogger<PermissionHelper> _logger = new SzcLogger<PermissionHelper>();
+
+        /// <summary>
+        /// Determine if the current user has the specific rights, subject
+        /// to group membership rules.
+        /// </summary>
+        /// <param name="dirInfo">Directory to check for permissions.</param>
+        /// <param name="fileSystemRights">
+        /// A bitwise combination of values to be checked. Note that FileSystemRights.Synchronize
+        /// is required.
+        /// </param>
+        /// <returns>
+        /// True if the user has the specified permissions on that directory.
+        /// </returns>
+        public bool CheckPermissionsOnDirectory(DirectoryInfo dirInfo, FileSystemRights fileSystemRights)
+        {
+            if (dirInfo == null)
+            {
+                _logger.LogWarning("DirectoryHasPermission - Null DirectoryInfo passed.");
+                return false;
+            }
+
+            try
+            {
+                AuthorizationRuleCollection acl = dirInfo.GetAccessControl()
+                    .GetAccessRules(true, true, typeof(SecurityIdentifier));
+                WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
+                WindowsPrincipal principal = new(currentUser);
+                // The first rule whose SID is one of the user's roles and whose rights cover every
+                // requested bit decides the result. A matching Deny gives false and a matching
+                // Allow gives true; later rules are not examined.
+                foreach (FileSystemAccessRule rule in acl)
+                {
+                    // Rules whose identity cannot be translated to a SID are skipped.
+                    if (rule?.IdentityReference?.Translate(typeof(SecurityIdentifier))
+                        is SecurityIdentifier sid)
+                    {
+                        if (principal.IsInRole(sid))
+                        {
+                            // Subset test: the rule must include all requested bits, so a request
+                            // containing Synchronize never matches a rule that lacks it.
+                            if ((fileSystemRights & rule.FileSystemRights) == fileSystemRights)
+                            {
+                                return rule.AccessControlType == AccessControlType.Allow;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                // Errors such as denied ACL reads or failed translations are logged and treated as
+                // having no permission.
+                _logger.LogWarning(e, $"DirectoryHasPermission - Could not verify directory has {fileSystemRights} permission.");
+            }
+
+            return false;
+        }
+    }
+}
