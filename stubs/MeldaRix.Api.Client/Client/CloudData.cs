@@ -147,6 +147,12 @@ namespace MeldaRix.Api.Client
             return new Uri(client.BaseUri.AbsoluteUri.TrimEnd('/') + "/" + entity + "(" + id + ")");
         }
 
+        /// <summary>A sent object as it is stored, without its empty members.</summary>
+        public static JObject ToStored(object value)
+        {
+            return JObject.FromObject(value, JsonSerializer.Create(Settings));
+        }
+
         /// <summary>Copies a stored object, so an answer never hands out the stored one.</summary>
         public static T Copy<T>(T value)
         {

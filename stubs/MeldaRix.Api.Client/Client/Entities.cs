@@ -246,7 +246,7 @@ namespace MeldaRix.Api.Client.Entities
                 var stored = CloudData.Copy(favorite);
                 stored.Id = stored.Id ?? Guid.NewGuid().ToString();
                 data.Favorites.RemoveAll(f => (string)f["UserId"] == userId && (string)f["Favorite"]?["Item"]?["Id"] == stored.Item?.Id);
-                data.Favorites.Add(new JObject { ["UserId"] = userId, ["Favorite"] = JObject.FromObject(stored) });
+                data.Favorites.Add(new JObject { ["UserId"] = userId, ["Favorite"] = CloudData.ToStored(stored) });
                 return stored;
             });
         }
@@ -291,7 +291,7 @@ namespace MeldaRix.Api.Client.Entities
                 {
                     throw new ODataException(HttpStatusCode.Forbidden, "Only a zone may publish connector events");
                 }
-                data.Events.Add(JObject.FromObject(connectorEvent));
+                data.Events.Add(CloudData.ToStored(connectorEvent));
                 return connectorEvent;
             });
         }
