@@ -49,6 +49,7 @@ namespace MeldaRix.StorageCenter.SzcCli
             cmd.Add(new ConfigurationMigrationCommandDescriptor());
             cmd.Add(new ConfigurationResetCommandDescriptor());
             cmd.Add(new ConfigurationRecoveryCommandDescriptor());
+            cmd.Add(new ConfigurationDiscoveryApprovalCommand());
             rootCommand.Add(cmd);
             #endregion
 

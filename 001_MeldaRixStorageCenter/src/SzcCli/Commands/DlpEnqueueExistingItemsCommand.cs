@@ -101,8 +101,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
         // unreachable or returns an error.
         QueueItemsCount();
 
-        // Converted to UTC before the query; the resume date read from the file is local time and
-        // is converted again in the log.
+        // Converted to UTC before the query; the resume date is kept in the file as UTC too.
         await PopulateUploadQueue(scanType, createdBefore.ToUniversalTime(), queueLimit, sfHost);
 
         return 0;
@@ -175,7 +174,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
         {
             if (DateTime.TryParse(await File.ReadAllTextAsync(dateFile), out DateTime result))
             {
-                endDate = DateTime.SpecifyKind(result, DateTimeKind.Local);
+                endDate = DateTime.SpecifyKind(result, DateTimeKind.Utc);
 
                 Program.Logger.LogInformation($"Date read: {endDate:yyyy-MM-dd HH:mm:ss.fff}");
             }

@@ -8,7 +8,7 @@ using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Extensions;
 using MeldaRix.StorageCenter.Common.Utilities;
-using MeldaRix.StorageCenter.SzcCli.Commands.CommandHelpers;
+using static MeldaRix.StorageCenter.SzcCli.Commands.CommandHelpers;
 using IConfigurationRoot = Microsoft.Extensions.Configuration.IConfigurationRoot;
 
 namespace MeldaRix.StorageCenter.SzcCli.ConfigurationRecovery
@@ -182,7 +182,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationRecovery
 
         /// <summary>
         /// Writes the provider type to StorageCenterOptions first, then only the credentials for
-        /// that provider. A provider that is neither AzureBlob nor S3 is stored with no keys.
+        /// that provider. A provider that is neither Azure nor S3 is stored with no keys.
         /// passphrase is not used here.
         /// </summary>
         public static bool UpdateCloudStorageConfig(CloudStorageUploaderConfig cloudStorageUploaderConfig, string passphrase, DPAPIWrapper dpapi)
@@ -205,7 +205,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationRecovery
                 }
 
                 // The provider is matched by exact, case-sensitive comparison with the enum name.
-                if (cloudStorageUploaderConfig.StorageProvider == StorageProviderType.AzureBlob.ToString())
+                if (cloudStorageUploaderConfig.StorageProvider == StorageProviderType.Azure.ToString())
                 {
                     if (cloudStorageUploaderConfig.AzureAccountName.HasValue())
                     {

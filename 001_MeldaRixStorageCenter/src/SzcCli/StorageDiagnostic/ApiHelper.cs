@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Extensions;
+using MeldaRix.Api.Client.Models;
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Security.ZoneAuthentication;

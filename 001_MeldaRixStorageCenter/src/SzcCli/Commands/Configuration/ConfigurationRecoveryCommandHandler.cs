@@ -199,7 +199,7 @@ public class ConfigurationRecoveryCommandHandler : AsynchronousCommandLineAction
     {
         var config = new CloudStorageUploaderConfig
         {
-            StorageProvider = StorageProviderType.Local.ToString(),
+            StorageProvider = StorageProviderType.LocalStorage.ToString(),
         };
 
         if (options.AzureAccountName.HasValue())
@@ -211,7 +211,7 @@ public class ConfigurationRecoveryCommandHandler : AsynchronousCommandLineAction
         }
         else if (options.S3AccessKey.HasValue())
         {
-            config.StorageProvider = StorageProviderType.AmazonS3.ToString();
+            config.StorageProvider = StorageProviderType.S3.ToString();
             config.S3AccessKey = options.S3AccessKey;
             config.S3SecretKey = options.S3SecretKey;
             config.S3ContainerName = options.S3ContainerName;
