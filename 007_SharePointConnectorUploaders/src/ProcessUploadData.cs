@@ -242,7 +242,7 @@ namespace SharePointConnector.Uploaders
                 fs.Read(_fileData, 0, (int)bytesToRead);
                 fs.Close();
 
-                File.Delete(fullfilename);
+                System.IO.File.Delete(fullfilename);
             }
             else
             {

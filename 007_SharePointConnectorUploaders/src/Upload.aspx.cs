@@ -260,17 +260,17 @@ namespace SharePointConnector.Uploaders
 					}
 					try
 					{
-						//start the PublishEvent asynchronously. ASPX has support for async tasks/awaits by inheriting from the IHttpAsyncHandler interface.
-						Func<Task> asyncTask = () => PublishEvent(itemsUploaded, results);
-
-						//Register the task and run it right away.
-						Page.RegisterAsyncTask(new PageAsyncTask(asyncTask));
-						Page.ExecuteRegisteredAsyncTasks();
+						//Mono has no PageAsyncTask(Func<Task>), and HttpContext.Current is gone after an await: run the
+						//PublishEvent task to its end here, then write the response on this request thread.
+						Func<Task> asyncTask = () => PublishEvent(itemsUploaded);
+						asyncTask().Wait();
 					}
 					catch(Exception ex)
 					{
 						_logger.LogError(ex, "Exception while Publishing");
 					}
+					ApiHelper.WriteSuccessCompoundArray("item", new[] { results });
+					Response.End();
 				}
 				else
 				{
@@ -302,9 +302,8 @@ namespace SharePointConnector.Uploaders
 		/// Publishes the connector upload event.
 		/// </summary>
 		/// <param name="itemsUploaded">Information on the uploaded items.</param>
-		/// <param name="item">APICommon response to write when done.</param>
 		/// <returns></returns>
-		public async Task PublishEvent(List<ItemUpload> itemsUploaded, CompoundResponse item)
+		public async Task PublishEvent(List<ItemUpload> itemsUploaded)
 		{
 			foreach (var itemUploaded in itemsUploaded)
 			{
@@ -342,8 +341,6 @@ namespace SharePointConnector.Uploaders
 					_logger.LogWarning(ex, "Failed to publish event.");
 				}
 			}
-			ApiHelper.WriteSuccessCompoundArray("item", new[] { item });
-			Response.End();
 		}
 
 		

@@ -336,14 +336,16 @@ namespace SharePointConnector.Uploaders
                     _logger.LogDebug("upload-streaming-2 returning the uploaded Item");
                     try
                     {
-                        PageAsyncTask asyncTask = new PageAsyncTask(() => PublishEvent(itemsUploaded, r));
-                        Page.RegisterAsyncTask(asyncTask);
-                        Page.ExecuteRegisteredAsyncTasks();
+                        // Mono has no PageAsyncTask(Func<Task>), and HttpContext.Current is gone after an await:
+                        // run PublishEvent to its end here, then write the response on this request thread.
+                        PublishEvent(itemsUploaded).Wait();
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "Exception while Publishing");
                     }
+                    ApiHelper.WriteSuccessCompoundArray("item", new CompoundResponse[] { r });
+                    Response.End();
                 }
             }
             catch (System.Threading.ThreadAbortException) { }
@@ -372,7 +374,7 @@ namespace SharePointConnector.Uploaders
 
         }
 
-        public async Task PublishEvent(List<ItemUpload> itemsUploaded, CompoundResponse item)
+        public async Task PublishEvent(List<ItemUpload> itemsUploaded)
         {
 
             foreach (var itemUploaded in itemsUploaded)
@@ -405,9 +407,6 @@ namespace SharePointConnector.Uploaders
                     _logger.LogWarning(ex, "Failed to publish event.");
                 }
             }
-
-            ApiHelper.WriteSuccessCompoundArray("item", new CompoundResponse[] { item });
-            Response.End();
         }
 
         /// <summary>
@@ -527,7 +526,7 @@ namespace SharePointConnector.Uploaders
             if (!hash.IsNullOrEmpty())
             {
                 byte[] buffer = StorageCenter.Libraries.Encryption.Wrapper.CreateMD5Object().GetBytes(fileData);
-                return Utils.BytesToHex(buffer);
+                return StorageCenter.EncryptionLibrary.Utils.BytesToHex(buffer);
             }
             return "";
         }

@@ -1,0 +1,17 @@
+using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
+
+namespace SharePointConnector.Uploaders
+{
+    public static class NeatUploadUtils
+    {
+        public static void DeleteDirectory(string path)
+        {
+            new FileManager().DeleteDirectory(path);
+        }
+
+        public static bool IsNullOrWhiteSpace(string value)
+        {
+            return string.IsNullOrWhiteSpace(value);
+        }
+    }
+}
