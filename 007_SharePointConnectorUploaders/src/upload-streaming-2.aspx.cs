@@ -480,7 +480,7 @@ namespace SharePointConnector.Uploaders
                 Match match = numberingRegex.Match(input);
                 if (match.Success)
                 {
-                    return match.Groups[0].Value;
+                    return match.Groups[1].Value;
                 }
             }
             return input;
@@ -539,7 +539,7 @@ namespace SharePointConnector.Uploaders
 
             string logstring = (!calculatedhash.IsNullOrEmpty()) ? "computed hash from upload info: '" + hash + "'; calculated hash from file: '" + calculatedhash + "'" : "computed hash from upload info: '" + hash + "'";
             _logger.LogDebug(logstring);
-            if (job.FileSize > 0 && job.FileHash.ToLower() != "none" && hash != job.FileHash && !calculatedhash.IsNullOrEmpty() && calculatedhash != job.FileHash)
+            if (job.FileSize > 0 && job.FileHash.ToLower() != "none" && (hash != job.FileHash || (!calculatedhash.IsNullOrEmpty() && calculatedhash != job.FileHash)))
             {
                 var error = "File hash does not match.";
                 if (hash != job.FileHash)
