@@ -9,7 +9,6 @@ using MeldaRix.Extensions.IO;
 using System;
 using MeldaRix.Api.Common;
 using MeldaRix.Libraries.Common.Extensions;
-using SharePointConnector.DataStorage.DataModel.DTOs;
 
 namespace SharePointConnector.Uploaders
 {

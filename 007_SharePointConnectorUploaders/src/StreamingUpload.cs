@@ -8,7 +8,6 @@ using MeldaRix.Extensions.IO;
 
 using System;
 using MeldaRix.Libraries.Common.Extensions;
-using SharePointConnector.Util;
 
 namespace SharePointConnector.Uploaders
 {

@@ -8,8 +8,6 @@ using MeldaRix.Extensions.IO;
 
 using System;
 using MeldaRix.Libraries.Common.Extensions;
-using SharePointConnector.DataStorage.DataAccess;
-using SharePointConnector.DataStorage.CacheProvider;
 
 namespace SharePointConnector.Uploaders
 {

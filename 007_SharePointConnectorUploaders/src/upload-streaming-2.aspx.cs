@@ -37,7 +37,6 @@ using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Web.Shared.ApiCommon;
 using Microsoft.Extensions.Logging;
 using MeldaRix.StorageCenter.Common;
-using Microsoft.SharePoint.Client.Taxonomy;
 using SharePointConnector.Util;
 using Item = MeldaRix.Api.Models.Item;
 
