@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.UI.HtmlControls;
 using SharePointConnector.Util;
-using MeldaRix.Extensions.IO;
 using StorageCenter.Libraries;
 using StorageCenter.Libraries.Encryption;
 using MeldaRix.Api.Common;

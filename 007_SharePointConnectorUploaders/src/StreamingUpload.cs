@@ -1,10 +1,6 @@
 using MeldaRix.StorageCenter.Web.Shared;
-using StorageCenter.EncryptionLibrary.Extensions;
 using StorageCenter.Libraries.Encryption;
 using MeldaRix.Libraries;
-using MeldaRix.Extensions.ConfigurationManagers;
-using MeldaRix.Extensions.Exceptions;
-using MeldaRix.Extensions.IO;
 
 using System;
 using MeldaRix.Libraries.Common.Extensions;

@@ -21,7 +21,6 @@ using StorageCenter.Libraries;
 
 using Microsoft.SharePoint.Client;
 
-using RemoteStorage;
 using SharePointConnector.Mappers;
 using MeldaRix.Api.Common;
 using MeldaRix.Api.Models;
@@ -31,12 +30,10 @@ using MeldaRix.Libraries.Filters;
 using MeldaRix.Libraries.Logging;
 using MeldaRix.Libraries.RemoteStorage;
 using MeldaRix.Libraries.StorageCenter;
-using MeldaRix.StorageCenter.Common.Encryption;
 using MeldaRix.StorageCenter.Connector.Web.Shared;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Web.Shared.ApiCommon;
 using Microsoft.Extensions.Logging;
-using MeldaRix.StorageCenter.Common;
 using SharePointConnector.Util;
 using Item = MeldaRix.Api.Models.Item;
 
