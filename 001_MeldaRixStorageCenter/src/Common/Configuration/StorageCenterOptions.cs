@@ -72,11 +72,11 @@ public class StorageCenterOptions : ComponentOptionsBase
     public HealthCheckOptions HealthCheck { get; set; } = new();
     public SharedEncryptionOptions SharedEncryption { get; set; } = new();
 
-    /// <summary>Connector registrations carried over from the previous version, by id.</summary>
-    public Dictionary<string, Dictionary<string, string>>? StorageCenterInfo { get; set; }
-    public Dictionary<string, Dictionary<string, string>>? SharePointInfo { get; set; }
-    public Dictionary<string, Dictionary<string, string>>? QueueServerInfo { get; set; }
-    public Dictionary<string, Dictionary<string, string>>? CIFSInfo { get; set; }
+    /// <summary>Connector registrations carried over from the previous version: the values of its registry key, by name.</summary>
+    public Dictionary<string, string>? StorageCenterInfo { get; set; }
+    public Dictionary<string, string>? SharePointInfo { get; set; }
+    public Dictionary<string, string>? QueueServerInfo { get; set; }
+    public Dictionary<string, string>? CIFSInfo { get; set; }
 
     public IEnumerable<string> GetTrustedTLDsList()
         => (TrustedTLDs ?? "").Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

@@ -234,9 +234,16 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
                 return x.Insert(1, "Reg:");
               }
 
+              // A DWORD value, "Name"=dword:0000001e, becomes Name=30.
+              var dword = Regex.Match(x, "^\"(.+)\"=dword:([0-9a-fA-F]{1,8})$");
+              if (dword.Success)
+              {
+                return dword.Groups[1].Value + "=" + Convert.ToUInt32(dword.Groups[2].Value, 16);
+              }
+
               // Strips the outer quotes and splits on the quote-equals-quote separator, so
               // "Name"="C:\\x" becomes Name=C:\x after unescaping; a line without that separator,
-              // such as a non-string value, keeps its raw text.
+              // such as another non-string value, keeps its raw text.
               var parts = x.Substring(1, x.Length - 2).Split("\"=\"");
               return parts.Length == 1 ? parts[0] : parts[0] + "=" + Regex.Unescape(string.Concat(parts.Skip(1)));
             })

@@ -216,7 +216,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
             // Period, which comes from "ProducerTimerInterval".
             Cfg.Map<FileDeleteQueueProducerTaskOptions, int>( x => x.RecycleBinRetentionDays, Xml.SCFileCleanSvc, "Period", ConfigurationMigrationUtils.EnsureInt );
             Cfg.Map<FileDeleteQueueProducerTaskOptions, bool>( x => x.PopulateQueueOnAllNodes, Xml.SCFileCleanSvc, "ProducerRunOnAllNodes" );
-            Cfg.Map<FileDeleteQueueProcessorTaskOptions, TimeSpan>( x => x.Period, Xml.SCFileCleanSvc, "DeleteTimerInterval", ConfigurationMigrationUtils.EnsureInt );
+            Cfg.Map<FileDeleteQueueProcessorTaskOptions, TimeSpan>( x => x.Period, Xml.SCFileCleanSvc, "DeleteTimerInterval", Converter.FromMillisecondsAsTimeSpan );
             Cfg.Map<FileDeleteQueueProcessorTaskOptions, int>( x => x.BatchSize, Xml.SCFileCleanSvc, "BatchSize", ConfigurationMigrationUtils.EnsureInt );
             Cfg.Map<FileDeleteQueueProcessorTaskOptions, bool>( x => x.DeleteEmptyFolders, Xml.SCFileCleanSvc, "DeleteEmptyFoldersAfterFileDeletion" );
             Cfg.Map<FileDeleteQueueProcessorTaskOptions, TimeSpan>( x => x.MinTempFilesDeletionAge, Xml.SCFileCleanSvc, "MinDeletionAge" );
@@ -520,7 +520,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
                     return;
                 }
                 // -- Boolean data contains values, like "false|true|0|1" --
-                if ( type == typeof( bool ) )
+                if ( type == typeof( bool ) || type == typeof( bool? ) )
                 {
                     var asBoolean = v?.ToLower() switch
                     {

@@ -107,7 +107,7 @@ public class ConfigurationMigrationCommandHandler : AsynchronousCommandLineActio
 			Directory.Delete(_previousFolder, true);
 		}
 
-		return Task.FromResult(1);
+		return Task.FromResult(0);
 	}
 
 	/// <summary>
