@@ -8,7 +8,10 @@ namespace Backend.Tests;
 /// </summary>
 public static class CliRunner
 {
-    public static (int ExitCode, string Output) Run(string root, params string[] args)
+    public static (int ExitCode, string Output) Run(string root, params string[] args) => Run(root, new Dictionary<string, string>(), args);
+
+    /// <summary>The same, with more environment variables (e.g. the cloud stand-in's data file).</summary>
+    public static (int ExitCode, string Output) Run(string root, IDictionary<string, string> environment, params string[] args)
     {
         var startInfo = new ProcessStartInfo("dotnet")
         {
@@ -16,10 +19,15 @@ public static class CliRunner
             RedirectStandardError = true,
             WorkingDirectory = AppContext.BaseDirectory,
         };
-        startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SzcCli.dll"));
+        // Runs with the test project's runtime settings and dependencies, which hold SzcCli's too.
+        foreach (var arg in new[] { "exec", "--runtimeconfig", Path.Combine(AppContext.BaseDirectory, "Backend.Tests.runtimeconfig.json"),
+                                    "--depsfile", Path.Combine(AppContext.BaseDirectory, "Backend.Tests.deps.json"), Path.Combine(AppContext.BaseDirectory, "SzcCli.dll") })
+            startInfo.ArgumentList.Add(arg);
         foreach (var arg in args)
             startInfo.ArgumentList.Add(arg);
         startInfo.Environment["MELDARIX_SZC_ROOT"] = root;
+        foreach (var (name, value) in environment)
+            startInfo.Environment[name] = value;
 
         using var process = Process.Start(startInfo)!;
         var error = process.StandardError.ReadToEndAsync();

@@ -302,6 +302,14 @@ public static class CommandHelpers
     [SupportedOSPlatform("windows")]
     public static DPAPIWrapper EnsureDPAPIAccessible(string psExecLocation, string psExecLocationOptionName)
     {
+        // Where DPAPI itself is not at hand, the platform's stand-in protects for this process.
+        if (!OperatingSystem.IsWindows())
+            return new DPAPIWrapper()
+            {
+                Protect = PlatformEncryption.ProtectBase64,
+                UnProtect = PlatformEncryption.UnprotectBase64
+            };
+
         Program.Logger.LogInformation("Validating user context:");
 
         // Impersonation is needed unless the current user is NetworkService; a null user SID

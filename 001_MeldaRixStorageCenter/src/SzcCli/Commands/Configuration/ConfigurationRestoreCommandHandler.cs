@@ -477,7 +477,7 @@ public class ConfigurationRestoreCommandHandler : AsynchronousCommandLineAction
             try
             {
                 // upload to configuration service
-                var initResponse = csClient.PostAsJsonAsync(signedPath, json).Result;
+                var initResponse = csClient.PostAsync(signedPath, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
                 if (!initResponse.IsSuccessStatusCode)
                 {
                     blnReturn = false;
