@@ -15,5 +15,12 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
                 return tempDir;
             }
         }
+
+        /// <summary>
+        /// The domain controllers to ask for user properties, from the zone's comma separated list.
+        /// </summary>
+        public static IEnumerable<string> DomainControllers
+            => MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util.FileUtility.ParseCsvList(
+                MeldaRix.Libraries.V6Compatibility.V6Config.Get<MeldaRix.StorageCenter.Common.Configuration.StorageCenterOptions>().DomainControllers);
     }
 }

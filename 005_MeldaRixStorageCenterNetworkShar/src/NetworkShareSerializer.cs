@@ -77,7 +77,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
             // is set even when the item is missing.
             _authService.RunImpersonated(() =>
             {
-                id = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64(fileItem.FullName, encryptionKey));
+                id = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64(_fileUtility.GetFullNameWithImpersonation(fileItem), encryptionKey));
                 if (fileItem.Exists == false)
                 {
                     throw new ODataException(HttpStatusCode.NotFound, "Item not found");
@@ -185,7 +185,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
                     var fileLastEditDateTime = fileInfo.LastWriteTimeUtc.ToString();
                     // File ids include the last write time, so the id changes whenever the file is
                     // modified.
-                    fileId = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64($"{fileItem.FullName}?{fileLastEditDateTime}", encryptionKey));
+                    fileId = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64($"{_fileUtility.GetFullNameWithImpersonation(fileItem)}?{fileLastEditDateTime}", encryptionKey));
 
                     item = new MeldaRix.Api.Models.File(fileId, context)
                     {
@@ -572,7 +572,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
                     // file with the name exists, nothing is tested and the result stays true.
                     var testFileName = rnd.Next(10000000, 99999999).ToString();
 
-                    var testFilePath = dirInfo.FullName + "\\" + testFileName + ".sf";
+                    var testFilePath = Path.Combine(dirInfo.FullName, testFileName + ".sf");
 
                     if (!(System.IO.File.Exists(testFilePath)))
                     {

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using MeldaRix.Api.Models;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.Middleware
@@ -26,7 +27,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Middleware
         {
             var requestUri = new Uri(context.Request.GetEncodedUrl());
 
-            var knownRoots = new Dictionary<string, RemoteReference>();
+            // Keys are item ids; ids of the same path are one key.
+            var knownRoots = new Dictionary<string, RemoteReference>(ItemIdComparer.Instance);
 
             var root = context.Request.Query["root"].FirstOrDefault();
             var iOSroot = context.Request.Query["iospath"].FirstOrDefault();

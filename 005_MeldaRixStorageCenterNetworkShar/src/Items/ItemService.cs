@@ -124,11 +124,6 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                 }
             }
 
-            if (!FileUtility.CheckIfPathAllowed(path))
-            {
-                throw new ODataException(HttpStatusCode.Forbidden, "Path not allowed.");
-            }
-
             if (_fileUtility.IsVariablePath(path))
             {
                 string key = _onPremise.GetEncryptionKey();
@@ -142,7 +137,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                 _authService.RunImpersonated(() =>
                 {
                     string parentPath = _fileUtility.GetDecryptedFolderPathById(parentId);
-                    string fullPath = !string.IsNullOrEmpty(path) ? Path.Combine(parentPath, path.Replace('/', '\\')) : parentPath;
+                    string fullPath = !string.IsNullOrEmpty(path) ? Path.Combine(parentPath, path.Replace('/', Path.DirectorySeparatorChar)) : parentPath;
+                    if (!FileUtility.CheckIfPathAllowed(fullPath))
+                    {
+                        throw new ODataException(HttpStatusCode.Forbidden, "Path not allowed.");
+                    }
 
                     if ((System.IO.File.GetAttributes(fullPath) & FileAttributes.Directory) == FileAttributes.Directory)
                     {
@@ -168,7 +167,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             DirectoryInfo newFolder = null;
             _authService.RunImpersonated(() =>
             {
-                newFolder = new DirectoryInfo(sfItem.FullName + "\\" + item.Name);
+                newFolder = new DirectoryInfo(Path.Combine(sfItem.FullName, item.Name));
                 if (newFolder.Exists && !overwrite)
                 {
                     throw new ODataException(HttpStatusCode.Conflict, "Folder already exists");

@@ -156,7 +156,16 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
             string key = OnPremise.GetEncryptionKey();
             // An empty decryption result is returned as is, without variable resolution or the
             // local path check.
-            string initialPath = EncryptionService.Instance.DecryptFromBase64(decodedIdString, key);
+            string initialPath;
+            try
+            {
+                initialPath = EncryptionService.Instance.DecryptFromBase64(decodedIdString, key);
+            }
+            catch (Exception ex) when (ex is EncryptionException || ex is FormatException || ex is ArgumentException)
+            {
+                // An id that this service did not make stands for no path.
+                return string.Empty;
+            }
             if (string.IsNullOrEmpty(initialPath))
             {
                 return initialPath;
@@ -533,7 +542,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
             //if file
             if ((source.Attributes & FileAttributes.Directory) != FileAttributes.Directory)
             {
-                string targetName = $"{target.FullName}\\{source.Name}";
+                string targetName = Path.Combine(target.FullName, source.Name);
                 return ((FileInfo)source).CopyTo(targetName, overwrite);
             }
 
@@ -698,15 +707,24 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
             {
                 return _authService.RunImpersonated(() =>
                 {
-                    return info.FullName;
+                    return ToSharePath(info.FullName);
                 });
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "GetFullNameWithImpersonation error");
                 // If impersonation fails, the name is read under the process identity instead.
-                return info.FullName;
+                return ToSharePath(info.FullName);
             }
+        }
+
+        /// <summary>
+        /// A share path such as //server/share/dir keeps its form. Where "/" separates paths the
+        /// file system shortens it to /server/share/dir, so the leading slash is put back.
+        /// </summary>
+        public static string ToSharePath(string fullName)
+        {
+            return Path.DirectorySeparatorChar == '/' && fullName.StartsWith("/") && !fullName.StartsWith("//") ? "/" + fullName : fullName;
         }
 
         public static void ThrowExceptionOnDirectoryExists(string path)

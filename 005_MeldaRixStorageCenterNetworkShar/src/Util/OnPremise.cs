@@ -103,12 +103,37 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
         }
 
         /// <summary>
+        /// Reads a property of a user account from the first domain controller that has it.
+        /// </summary>
+        public static string GetUserPropertyFromDomainController(IEnumerable<string> domainControllers, string userName, string propertyName)
+        {
+            foreach (var dc in domainControllers)
+            {
+                try
+                {
+                    using var searcher = new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry("LDAP://" + dc),
+                        $"(&(objectCategory=person)(sAMAccountName={userName}))", new[] { propertyName });
+                    var value = searcher.FindOne()?.Properties[propertyName];
+                    if (value != null && value.Count > 0)
+                    {
+                        return value[0]?.ToString();
+                    }
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, $"Reading {propertyName} of {userName} from {dc} failed.");
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Order: mark the upload finished, delete the local temp dir, then delete the folder in
         /// the target under impersonation. The two deletes' results are ignored.
         /// </summary>
         public static void CleanupUploadTempFolders(string uploadID, long fileSize, string finalStatus, ThreadedUpload job, string tempFolderInTarget)
         {
-            StorageCenter.UploadList.FinishedOneStepUpload(uploadID, fileSize, fileSize, finalStatus);
+            MeldaRix.Libraries.StorageCenter.UploadList.FinishedOneStepUpload(uploadID, fileSize, fileSize, finalStatus);
             DeleteDirectory(job.TempDir!);
             _authService.RunImpersonated(() =>
             {

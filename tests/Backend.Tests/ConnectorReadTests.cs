@@ -1,0 +1,101 @@
+using Xunit;
+using System.Net;
+using System.Text.Json;
+
+namespace Backend.Tests;
+
+/// <summary>
+/// The connector's start and item reads, through the running pipeline.
+/// </summary>
+[Collection(ConnectorCollection.Name)]
+public class ConnectorReadTests(ConnectorHost host)
+{
+    private static IEnumerable<string> Names(JsonElement feed) => feed.GetProperty("value").EnumerateArray().Select(x => x.GetProperty("Name").GetString()!);
+
+    [Fact]
+    public async Task Home_page_answers_without_sign_in_and_items_need_it()
+    {
+        var response = await host.Anonymous.GetAsync("/");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("CifsConnector", await response.Content.ReadAsStringAsync());
+        var item = await host.Anonymous.GetAsync("/v3/Items/ByPath?path=" + Uri.EscapeDataString(host.Share));
+        Assert.Equal(HttpStatusCode.Unauthorized, item.StatusCode);
+    }
+
+    [Fact]
+    public async Task Root_by_path_lists_its_children_and_each_child_finds_its_way_back()
+    {
+        string rootId = await host.IdOf();
+        var root = await host.GetJson($"/v3/Items({rootId})?setRoot=true");
+        Assert.Equal("MeldaRix.Api.Models.Folder", root.GetProperty("odata.type").GetString());
+        Assert.Equal("share", root.GetProperty("Name").GetString());
+
+        var children = await host.GetJson($"/v3/Items({rootId})/Children");
+        Assert.Equal(["docs", "notes.txt"], Names(children).Order());
+        var notes = children.GetProperty("value").EnumerateArray().Single(x => x.GetProperty("Name").GetString() == "notes.txt");
+        Assert.Equal("MeldaRix.Api.Models.File", notes.GetProperty("odata.type").GetString());
+        Assert.Equal(10, notes.GetProperty("FileSizeBytes").GetInt32());
+
+        string docsId = children.GetProperty("value").EnumerateArray().Single(x => x.GetProperty("Name").GetString() == "docs").GetProperty("Id").GetString()!;
+        var parent = await host.GetJson($"/v3/Items({docsId})/Parent");
+        Assert.Equal("share", parent.GetProperty("Name").GetString());
+
+        var report = await host.GetJson($"/v3/Items({docsId})/ByPath?path=report.txt");
+        Assert.Equal("report.txt", report.GetProperty("FileName").GetString());
+    }
+
+    [Fact]
+    public async Task Info_tells_what_the_user_may_do()
+    {
+        var info = await host.GetJson($"/v3/Items({await host.IdOf("docs")})/Info");
+        Assert.True(info.GetProperty("CanAddFolder").GetBoolean());
+        Assert.True(info.GetProperty("CanDownload").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Breadcrumbs_lead_from_the_root_to_the_item()
+    {
+        string rootId = await host.IdOf();
+        await host.GetJson($"/v3/Items({rootId})?setRoot=true");
+        var rootCookie = $"sfroot{rootId}={new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/", ChildItemId = rootId }.Encode(true)}";
+        var request = new HttpRequestMessage(HttpMethod.Get, $"/v3/Items({await host.IdOf("docs/report.txt")})/Breadcrumbs");
+        request.Headers.Add("Cookie", rootCookie);
+        var response = await host.Client.SendAsync(request);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        Assert.Equal(["share", "docs"], Names(JsonDocument.Parse(body).RootElement));
+    }
+
+    [Fact]
+    public async Task Search_finds_a_file_by_name_below_the_folder()
+    {
+        var found = await host.GetJson($"/v3/Items({await host.IdOf()})/Search?query=report");
+        Assert.Equal(["report.txt"], Names(found));
+    }
+
+    [Fact]
+    public async Task Children_honour_the_OData_query_options()
+    {
+        var files = await host.GetJson($"/v3/Items({await host.IdOf()})/Children?$filter=isof('MeldaRix.Api.Models.File')");
+        Assert.Equal(["notes.txt"], Names(files));
+        var page = await host.GetJson($"/v3/Items({await host.IdOf()})/Children?$orderby=Name desc&$top=1");
+        Assert.Equal(["notes.txt"], Names(page));
+    }
+
+    [Fact]
+    public async Task A_path_outside_the_allowed_list_is_refused()
+    {
+        Directory.CreateDirectory(Path.Combine(host.Root, "other"));
+        var response = await host.Client.GetAsync("/v3/Items/ByPath?path=" + Uri.EscapeDataString("/" + Path.Combine(host.Root, "other")));
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        var escape = await host.Client.GetAsync($"/v3/Items({await host.IdOf()})/ByPath?path=" + Uri.EscapeDataString("../other"));
+        Assert.Equal(HttpStatusCode.Forbidden, escape.StatusCode);
+    }
+
+    [Fact]
+    public async Task An_unknown_id_is_not_found()
+    {
+        var response = await host.Client.GetAsync("/v3/Items(bm90LWFuLWlk)");
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+    }
+}
