@@ -103,7 +103,8 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                         var filepath = queryDecrypter.Decrypt(zoneFile.FilePath, zoneSecretObj).Split('&')[0];
                         var itemid = queryDecrypter.Decrypt(zoneFile.ItemId, zoneSecretObj).Split('&')[0];
 
-                        var file = System.IO.Path.GetFileName(filepath);
+                        // Share paths are separated by '\\' on every platform.
+                        var file = System.IO.Path.GetFileName(filepath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
 
                         // For names starting "ch_", everything before the first "fi" is cut off.
                         // For example, "ch_3_fiabc" becomes "fiabc", so chunk files map to their

@@ -220,9 +220,9 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                             filePath = filePath.Replace(fileName, temp);
                         }
 
-                        //Remove the parent path portion to get the sharepath 
+                        //Remove the parent path portion to get the sharepath, whose separator is '\\' on every platform
                         filePath = filePath.Replace(accountPersistentStoragePath, string.Empty)
-                            .Replace('_', '-').TrimStart('\\'); //trimming is not required, just for sanity
+                            .Replace('_', '-').Replace(Path.DirectorySeparatorChar, '\\').TrimStart('\\'); //trimming is not required, just for sanity
                         // Length is in bytes; for example, 536870912 bytes / 1073741824 gives 0.5
                         // GB.
                         double size = file.Length / GB;
