@@ -30,9 +30,9 @@ services.AddHttpContextAccessor();
 // The OData models are written as they are named, each as its run-time type (Folder or File).
 services.AddControllers(o => o.Filters.Add<SaveConnectorRootsFilter>())
     .AddNewtonsoftJson(o => o.SerializerSettings.ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver());
-services.AddAuthentication(WindowsSignInHandler.Scheme).AddCookie().AddWindowsSignIn();
+services.AddAuthentication(WindowsSignInHandler.SchemeName).AddCookie().AddWindowsSignIn();
 services.AddAuthorization(o => o.AddPolicy(Policies.Cookie, p => p
-    .AddAuthenticationSchemes(CookieAuthenticationDefaults.AuthenticationScheme, WindowsSignInHandler.Scheme)
+    .AddAuthenticationSchemes(CookieAuthenticationDefaults.AuthenticationScheme, WindowsSignInHandler.SchemeName)
     .RequireAuthenticatedUser()));
 services.AddHttpClient(CifsConstants.CicoHttpClientName);
 

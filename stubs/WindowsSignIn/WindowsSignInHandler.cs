@@ -18,7 +18,7 @@ namespace MeldaRix.Stubs.WindowsSignIn;
 public class WindowsSignInHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder, IConfiguration configuration)
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "Windows";
+    public const string SchemeName = "Windows";
 
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()
     {
@@ -44,8 +44,8 @@ public class WindowsSignInHandler(IOptionsMonitor<AuthenticationSchemeOptions> o
             return Task.FromResult(AuthenticateResult.Fail("Unknown user name or bad password."));
         }
 
-        var identity = new ClaimsIdentity([new Claim(ClaimTypes.Name, account.Key)], Scheme);
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme)));
+        var identity = new ClaimsIdentity([new Claim(ClaimTypes.Name, account.Key)], SchemeName);
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName)));
     }
 
     protected override Task HandleChallengeAsync(AuthenticationProperties properties)
@@ -58,5 +58,5 @@ public class WindowsSignInHandler(IOptionsMonitor<AuthenticationSchemeOptions> o
 public static class WindowsSignInExtensions
 {
     public static AuthenticationBuilder AddWindowsSignIn(this AuthenticationBuilder builder) =>
-        builder.AddScheme<AuthenticationSchemeOptions, WindowsSignInHandler>(WindowsSignInHandler.Scheme, null);
+        builder.AddScheme<AuthenticationSchemeOptions, WindowsSignInHandler>(WindowsSignInHandler.SchemeName, null);
 }

@@ -19,6 +19,7 @@ public sealed class ConnectorHost : IDisposable
     public const string Secret = "zone-secret";
 
     private readonly WebApplicationFactory<Program> _factory;
+    private readonly ZoneServicesServer _zoneServices;
 
     public ConnectorHost()
     {
@@ -27,7 +28,12 @@ public sealed class ConnectorHost : IDisposable
         Directory.CreateDirectory(Path.Combine(LocalShare, "docs"));
         File.WriteAllText(Path.Combine(LocalShare, "docs", "report.txt"), "quarterly report");
         File.WriteAllText(Path.Combine(LocalShare, "notes.txt"), "0123456789");
+        _zoneServices = new ZoneServicesServer(Path.Combine(Root, "zone-services.json"));
         var configs = Directory.CreateDirectory(Path.Combine(Root, "Configs")).FullName;
+        File.WriteAllText(Path.Combine(configs, "storagecenter-state.json"), new JsonObject
+        {
+            ["CicoServiceState"] = new JsonObject { ["Endpoint"] = LockService },
+        }.ToJsonString());
         File.WriteAllText(Path.Combine(configs, "storagecenter-settings.json"), new JsonObject
         {
             ["StorageCenter"] = new JsonObject { ["ZoneId"] = "zone1", ["MeldaRixUrl"] = "https://acme.cloud.test", ["TempData2"] = PlatformEncryption.ProtectBase64(Secret) },
@@ -38,6 +44,7 @@ public sealed class ConnectorHost : IDisposable
             {
                 ["IsReadEnabled"] = true, ["IsWriteEnable"] = true, ["WhiteList"] = Share, ["TempData3"] = PlatformEncryption.ProtectBase64("item-id-key"),
             },
+            ["CicoService"] = new JsonObject { ["IsEnabled"] = true },
         }.ToJsonString());
         File.WriteAllText(CloudFile, new JsonObject
         {
@@ -54,6 +61,9 @@ public sealed class ConnectorHost : IDisposable
     public string Root { get; } = CliRunner.NewRoot();
 
     public string CloudFile => Path.Combine(Root, "cloud.json");
+
+    /// <summary>The lock service of the zone services stand-in.</summary>
+    public string LockService => _zoneServices.Url + "/cico/";
 
     /// <summary>The share folder on this machine.</summary>
     public string LocalShare => Path.Combine(Root, "share");
@@ -79,11 +89,26 @@ public sealed class ConnectorHost : IDisposable
     public async Task<string> IdOf(string relativePath = "") =>
         (await GetJson("/v3/Items/ByPath?path=" + Uri.EscapeDataString(Path.Combine(Share, relativePath).TrimEnd('/')))).GetProperty("Id").GetString()!;
 
+    /// <summary>Waits for the cloud stand-in to hold an event of the operation on the named file.</summary>
+    public async Task<JsonObject> CloudEvent(string operation, string fileName)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            var events = JsonNode.Parse(File.ReadAllText(CloudFile))!["Events"]?.AsArray() ?? [];
+            var found = events.OfType<JsonObject>().FirstOrDefault(e => (string?)e["OperationName"] == operation && (string?)e["FileName"] == fileName);
+            if (found != null)
+                return found;
+            await Task.Delay(100);
+        }
+        throw new Xunit.Sdk.XunitException($"No {operation} event for {fileName} in the cloud stand-in.");
+    }
+
     public void Dispose()
     {
         Client.Dispose();
         Anonymous.Dispose();
         _factory.Dispose();
+        _zoneServices.Dispose();
     }
 }
 

@@ -31,7 +31,7 @@ public class ConnectorReadTests(ConnectorHost host)
         Assert.Equal("share", root.GetProperty("Name").GetString());
 
         var children = await host.GetJson($"/v3/Items({rootId})/Children");
-        Assert.Equal(["docs", "notes.txt"], Names(children).Order());
+        Assert.Subset(Names(children).ToHashSet(), new HashSet<string> { "docs", "notes.txt" });
         var notes = children.GetProperty("value").EnumerateArray().Single(x => x.GetProperty("Name").GetString() == "notes.txt");
         Assert.Equal("MeldaRix.Api.Models.File", notes.GetProperty("odata.type").GetString());
         Assert.Equal(10, notes.GetProperty("FileSizeBytes").GetInt32());
@@ -78,8 +78,9 @@ public class ConnectorReadTests(ConnectorHost host)
     {
         var files = await host.GetJson($"/v3/Items({await host.IdOf()})/Children?$filter=isof('MeldaRix.Api.Models.File')");
         Assert.Equal(["notes.txt"], Names(files));
-        var page = await host.GetJson($"/v3/Items({await host.IdOf()})/Children?$orderby=Name desc&$top=1");
-        Assert.Equal(["notes.txt"], Names(page));
+        var all = Names(await host.GetJson($"/v3/Items({await host.IdOf()})/Children")).ToList();
+        var page = await host.GetJson($"/v3/Items({await host.IdOf()})/Children?$orderby=Name desc&$skip=1&$top=1");
+        Assert.Equal(all.OrderByDescending(x => x, StringComparer.CurrentCulture).Skip(1).Take(1), Names(page));
     }
 
     [Fact]

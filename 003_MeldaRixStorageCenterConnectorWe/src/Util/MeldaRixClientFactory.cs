@@ -11,6 +11,7 @@ using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
+using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 using Microsoft.Extensions.Logging;
 using MeldaRix.Libraries.Logging;
 using System.Net;
@@ -23,6 +24,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
         private static readonly object SpinLock = new object();
         private readonly ILogger<MeldaRixClientFactory> _logger = new SzcLogger<MeldaRixClientFactory>();
         private readonly IAuthService _authService = new AuthService();
+        private readonly IHttpContextWrapper _httpContext = new HttpContextWrapper();
 
         /// <summary>
         /// Redirects to a path under /ProxyService/ are refused with 403. Every other domain change
@@ -63,7 +65,10 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
                 // caller rather than the app pool identity.
                 _authService.RunImpersonated(() =>
                 {
-                    username2 = WindowsIdentity.GetCurrent().Name;
+                    // Without a Windows sign-in the work runs as the service account, so the
+                    // caller is the signed-in request user.
+                    var identity = _httpContext.User.Identity;
+                    username2 = identity is WindowsIdentity ? WindowsIdentity.GetCurrent().Name : identity.Name;
                     _logger.LogDebug("GetMeldaRixClientAsync: Username acquired - " + username2);
                 });
                 // Acquire User Email From AD
@@ -111,7 +116,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
             lock (SpinLock)
             {
                 var configuration = MeldaRix.Api.Client.Configuration.Default();
-                configuration.ProxyConfiguration = OnPremise.GetProxyObject();
+                configuration.ProxyConfiguration = OnPremise.IsProxyConfigured() ? OnPremise.GetProxyObject() : null;
 
                 sfclient = new InternalMeldaRixClient(url, configuration)
                 {

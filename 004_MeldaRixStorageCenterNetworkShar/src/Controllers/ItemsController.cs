@@ -342,7 +342,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
             {
                 DownloadSpecification spec = new DownloadSpecification()
                 {
-                    DownloadUrl = new Uri(requestUri.GetLeftPart(UriPartial.Authority).Replace("http://", "https://")),
+                    DownloadUrl = new Uri(requestUri.GetLeftPart(UriPartial.Path).Replace("http://", "https://")),
                 };
 
                 return ApiResult.Ok(SafeJsonConverter.Serialize(spec), "application/json");

@@ -245,7 +245,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             var newItemName = _inputParameterValidator.SanitizeFileName(itemNewName);
             if (fsItem is DirectoryInfo folder)
             {
-                newParentFolderPath = newParentFolderPath ?? folder.Parent.FullName;
+                newParentFolderPath = newParentFolderPath ?? _fileUtility.GetFullNameWithImpersonation(folder.Parent);
                 var newFolderPath = Path.Combine(newParentFolderPath, newItemName);
                 _authService.RunImpersonated(() =>
                 {
@@ -278,7 +278,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             {
                 var file = (FileInfo)fsItem;
 
-                newParentFolderPath = newParentFolderPath ?? file.Directory.FullName;
+                newParentFolderPath = newParentFolderPath ?? _fileUtility.GetFullNameWithImpersonation(file.Directory);
 
                 LockedFileInfo lockedFileInfo = await _cicoService.GetLockedFileInfo(originalFolderPath);
                 if (lockedFileInfo != null)
@@ -348,7 +348,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             {
                 if (_cicoUtility.IsCICOEnabled())
                 {
-                    await ReleaseLocksAndDeleteFolder(sfItem.FullName);
+                    await ReleaseLocksAndDeleteFolder(folderPath);
                 }
                 else
                 {
