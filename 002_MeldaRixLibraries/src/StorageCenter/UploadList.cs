@@ -4,15 +4,13 @@ namespace MeldaRix.Libraries.StorageCenter;
 
 /// <summary>
 /// The uploads that this process has under way or has finished, by upload id: the expected size,
-/// the bytes received so far and, once finished, the final status.
+/// the bytes received so far and, once finished, the name it was finished with.
 /// </summary>
 public static class UploadList
 {
-    public record UploadEntry(long FileSize, long BytesReceived, string? FinalStatus);
+    public record UploadEntry(long FileSize, long BytesReceived, string? ClientName);
 
     private static readonly ConcurrentDictionary<string, UploadEntry> Uploads = new();
-
-    public static IReadOnlyDictionary<string, UploadEntry> Current => Uploads;
 
     /// <summary>
     /// Registers a streamed upload; -1 stands for a size that is not known yet.
@@ -22,6 +20,6 @@ public static class UploadList
     public static void UpdateUpload(string uploadId, long bytesReceived) =>
         Uploads.AddOrUpdate(uploadId, _ => new UploadEntry(-1, bytesReceived, null), (_, entry) => entry with { BytesReceived = bytesReceived });
 
-    public static void FinishedOneStepUpload(string uploadId, long fileSize, long bytesReceived, string finalStatus) =>
-        Uploads[uploadId] = new UploadEntry(fileSize, bytesReceived, finalStatus);
+    public static void FinishedOneStepUpload(string uploadId, long fileSize, long bytesReceived, string clientName) =>
+        Uploads[uploadId] = new UploadEntry(fileSize, bytesReceived, clientName);
 }
