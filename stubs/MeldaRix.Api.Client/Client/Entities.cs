@@ -26,8 +26,8 @@ namespace MeldaRix.Api.Client.Entities
             return new Query<Account>(_client, false, (query, data, caller) => Answer(caller.Account, caller, query));
         }
 
-        /// <summary>An account the caller may see: its own, or one its zone serves.</summary>
-        public Query<Account> Get(string id, bool singleRequest = false)
+        /// <summary>An account the caller may see: its own, or one its zone serves (the flag changes nothing here).</summary>
+        public Query<Account> Get(string id, bool singleRequest)
         {
             return new Query<Account>(_client, false, (query, data, caller) =>
             {
@@ -96,7 +96,7 @@ namespace MeldaRix.Api.Client.Entities
                 var zone = OwnZone(url, caller);
                 var tenants = data.Accounts.Where(a => zone.Tenants.Contains(a.Id))
                     .Select(a => AccountsEntity.Answer(a, caller, null)).ToList();
-                return new ODataFeed<Account> { Feed = tenants, count = tenants.Count };
+                return new ODataFeed<Account> { Feed = tenants };
             });
         }
 
@@ -171,7 +171,7 @@ namespace MeldaRix.Api.Client.Entities
                     .Take(query.TopCount ?? int.MaxValue)
                     .Select(i => (Item)ToFile(i, data, query.Expands.Contains("Creator")))
                     .ToList();
-                return new ODataFeed<Item> { Feed = files, count = files.Count };
+                return new ODataFeed<Item> { Feed = files };
             });
         }
 
@@ -258,7 +258,7 @@ namespace MeldaRix.Api.Client.Entities
                 var userId = OwnUser(url, caller);
                 var favorites = data.Favorites.Where(f => (string)f["UserId"] == userId)
                     .Select(f => f["Favorite"].ToObject<Favorite>()).ToList();
-                return new ODataFeed<Favorite> { Feed = favorites, count = favorites.Count };
+                return new ODataFeed<Favorite> { Feed = favorites };
             });
         }
 

@@ -20,7 +20,6 @@ namespace MeldaRix.Api.Client.Models
     public class ODataFeed<T> : ODataObject
     {
         public IEnumerable<T> Feed { get; set; }
-        public int count { get; set; }
     }
 
     public class Item : ODataObject
