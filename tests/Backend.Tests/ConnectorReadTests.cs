@@ -26,7 +26,9 @@ public class ConnectorReadTests(ConnectorHost host)
     public async Task Root_by_path_lists_its_children_and_each_child_finds_its_way_back()
     {
         string rootId = await host.IdOf();
-        var root = await host.GetJson($"/v3/Items({rootId})?setRoot=true");
+        var setRoot = await host.Client.GetAsync($"/v3/Items({rootId})?setRoot=true");
+        Assert.Contains(setRoot.Headers.GetValues("Set-Cookie"), c => c.StartsWith($"sfroot{rootId}="));
+        var root = JsonDocument.Parse(await setRoot.Content.ReadAsStringAsync()).RootElement;
         Assert.Equal("MeldaRix.Api.Models.Folder", root.GetProperty("odata.type").GetString());
         Assert.Equal("share", root.GetProperty("Name").GetString());
 
