@@ -61,6 +61,32 @@ public class CliRecoveryTests
     }
 
     [Fact]
+    public void Recovery_stores_the_Azure_keys_under_the_provider_name_it_writes()
+    {
+        var (exitCode, output) = Recover("--sf-password", "right", "--passphrase", "pass1", "--storage-center-id", "sc1",
+            "--azure-account", "store1", "--azure-secret-key", "AZK", "--azure-container", "box");
+
+        Assert.True(exitCode == 0, output);
+        Assert.Equal("Azure", (string)Settings("storagecenter-settings.json", "StorageCenter")["StorageProvider"]!);
+        var uploader = Settings("storagecenterservice-settings.json", "CloudStorageUploaderService");
+        Assert.Equal("store1", Unprotect(uploader["AzureAccountName"]!));
+        Assert.Equal("AZK", Unprotect(uploader["AzureSecretKey"]!));
+        Assert.Equal("box", Unprotect(uploader["AzureContainerName"]!));
+    }
+
+    [Fact]
+    public void Recovery_refuses_a_zone_controller_that_is_not_installed()
+    {
+        File.WriteAllText(Path.Combine(Configs, "storagecenter-settings.json"), "{}");
+
+        var (exitCode, output) = Recover("--sf-password", "right", "--passphrase", "pass1", "--storage-center-id", "sc1");
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Storage Center not installed.", output);
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(Configs, "storagecenter-settings.json")));
+    }
+
+    [Fact]
     public void Recovery_refuses_a_missing_passphrase_before_writing()
     {
         var (exitCode, output) = Recover("--sf-password", "right", "--storage-center-id", "sc1");
