@@ -63,6 +63,9 @@ public class ConnectorWriteTests(ConnectorHost host)
         Assert.Equal(HttpStatusCode.OK, moved.StatusCode);
         Assert.True(Directory.Exists(Path.Combine(host.LocalShare, "patch-target", "sub")));
         Assert.False(Directory.Exists(Path.Combine(host.LocalShare, "patch", "sub")));
+
+        await Send(HttpMethod.Patch, $"/v3/Items({await host.IdOf("patch-target/sub")})", new { Name = "renamed" });
+        Assert.True(Directory.Exists(Path.Combine(host.LocalShare, "patch-target", "renamed")));
     }
 
     [Fact]
@@ -90,6 +93,11 @@ public class ConnectorWriteTests(ConnectorHost host)
         Assert.Equal("memo", File.ReadAllText(Path.Combine(host.LocalShare, "copy-target", "memo.txt")));
         Assert.True(File.Exists(Path.Combine(host.LocalShare, "copy", "memo.txt")));
         await host.CloudEvent("Copy", "memo.txt");
+
+        Directory.CreateDirectory(Path.Combine(host.LocalShare, "copy", "box"));
+        File.WriteAllText(Path.Combine(host.LocalShare, "copy", "box", "inside.txt"), "inside");
+        await Send(HttpMethod.Post, $"/v3/Items({await host.IdOf("copy/box")})/Copy?targetid={target}");
+        Assert.Equal("inside", File.ReadAllText(Path.Combine(host.LocalShare, "copy-target", "box", "inside.txt")));
     }
 
     [Fact]
