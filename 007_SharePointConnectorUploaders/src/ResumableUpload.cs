@@ -42,9 +42,9 @@ namespace SharePointConnector.Uploaders
                 ChunkFileSetId = Convert.ToUInt64(contentArray[12]);
                 LastChunkSize = Convert.ToInt64(contentArray[13]);
                 //Tool is not stored for ResumableUpload for historical reasons.
-                UnZip = Convert.ToBoolean(contentArray[18]);
-                UserId = contentArray[19] ?? "";
-                ParentId = contentArray[20] ?? "";
+                UnZip = Convert.ToBoolean(contentArray[14]);
+                UserId = contentArray[15] ?? "";
+                ParentId = contentArray[16] ?? "";
             }
             else
             {

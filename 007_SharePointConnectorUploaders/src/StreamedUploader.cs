@@ -24,7 +24,8 @@ namespace SharePointConnector.Uploaders
 				FileSize = fileSize,
 				BatchId = batchID == "" ? Guid.NewGuid().ToString("n").Substring(0, 10) : batchID,
 				BytesReceivedSoFar = 0,
-				Tool = tool
+				Tool = tool,
+				UnZip = Unzip
 			};
 
 			UploadLogic.SetFileNameAndStreamProperties(item);

@@ -471,6 +471,51 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
             return ApiResult.Ok(SafeJsonConverter.Serialize(uploader.GetSpecification(context)), "application/json");
         }
 
+        // POST /v3/ThreadedFile, /v3/ThreadedFileFinish and /upload-streaming-2.aspx - the chunk and
+        // finish URLs that the uploaders hand out in the upload specification
+
+        [CifsAuthorize(new[] { "Cookie" })]
+        [FeatureFilter(false, true, false)]
+        [Route("~/v3/ThreadedFile")]
+        [HttpPost]
+        public Task<IResult> ThreadedFile([FromServices] BusinessLogic.Uploaders.UploadHandlers.IThreadedUploadService threadedUploadService, [FromServices] IHttpContextWrapper httpContext)
+        {
+            return threadedUploadService.HandleUploadData(httpContext);
+        }
+
+        [CifsAuthorize(new[] { "Cookie" })]
+        [FeatureFilter(false, true, false)]
+        [Route("~/v3/ThreadedFileFinish")]
+        [HttpPost]
+        public Task<IResult> ThreadedFileFinish([FromServices] BusinessLogic.Uploaders.UploadHandlers.IThreadedUploadService threadedUploadService, [FromServices] IHttpContextWrapper httpContext)
+        {
+            return threadedUploadService.HandleUploadFinish(httpContext);
+        }
+
+        [CifsAuthorize(new[] { "Cookie" })]
+        [FeatureFilter(false, true, false)]
+        [Route("~/upload-streaming-2.aspx")]
+        [HttpPost]
+        public async Task<IResult> UploadStreamed([FromQuery] Models.StreamedFileUploadRequest request, [FromServices] Services.IStreamedUploadHandler streamedUploadHandler)
+        {
+            // The handler reads the chunk synchronously from the start of the stream, so a raw body
+            // is read in first.
+            List<InputFile> files = new List<InputFile>();
+            var body = new MemoryStream();
+            if (HttpContext.Request.HasFormContentType)
+            {
+                files = (await HttpContext.Request.ReadFormAsync()).Files.Select(f => new InputFile(f.OpenReadStream(), f.Length)).ToList();
+            }
+            else
+            {
+                await HttpContext.Request.Body.CopyToAsync(body);
+            }
+            var response = await streamedUploadHandler.HandleUploadData(new Uri(UriHelper.GetEncodedUrl(HttpContext.Request)), request.ToUploadParams(), files, (int)body.Length, body);
+            return response.IsSuccess
+                ? ApiResult.Ok(Web.Shared.ApiCommon.ApiHelper.ConvertSuccess(Web.Shared.ApiCommon.OutputFormat.Json, (object)response.Data ?? "OK"), "application/json")
+                : ApiResult.Error(StatusCodes.Status400BadRequest, response.Message);
+        }
+
         // POST /v3/Items({parentid})/CheckIn - Check In
 
         [CifsAuthorize(new[] { "Cookie" })]

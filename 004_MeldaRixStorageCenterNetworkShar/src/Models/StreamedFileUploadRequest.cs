@@ -1,3 +1,5 @@
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
+
 namespace MeldaRix.StorageCenter.NetworkShareConnector.Models
 {
     /// <summary>
@@ -15,5 +17,21 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Models
         public string overwrite { get; set; }
         public string filehash { get; set; } = string.Empty;
         public string fmt { get; set; }
+
+        /// <summary>The upload's parameters: finish and overwrite are on for "1" or "true", a missing size is -1.</summary>
+        public StreamingUploadParams ToUploadParams()
+        {
+            return new StreamingUploadParams
+            {
+                UploadId = uploadid,
+                ParentId = parentid,
+                Tool = tool,
+                Hash = hash ?? string.Empty,
+                FileHash = filehash ?? string.Empty,
+                Finish = finish == "1" || string.Equals(finish, "true", System.StringComparison.OrdinalIgnoreCase),
+                Overwrite = overwrite == "1" || string.Equals(overwrite, "true", System.StringComparison.OrdinalIgnoreCase),
+                FileSize = long.TryParse(filesize, out var size) ? size : -1,
+            };
+        }
     }
 }

@@ -20,6 +20,7 @@ using MeldaRix.StorageCenter.Web.Shared.Authentication;
 using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using Microsoft.Extensions.Logging;
+using OnPremise = MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util.OnPremise;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
 {
@@ -57,7 +58,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                 uploadResult = _uploadService.UploadFiles(new StreamingUploadRequest(uploadParams, files.Any() ? files[0] : null, totalBytes, inputStream));
                 var response = await WriteResponse(requestUri, uploadResult, uploadParams.UploadId).ConfigureAwait(false);
 
-                if (uploadResult.Status == StreamingUploadStatus.Success)
+                if (uploadResult.Status == StreamingUploadStatus.Finish)
                     finalStatus = !uploadResult.Job.UnZip ? "(success)" : $"({uploadResult.FileCount} file{(uploadResult.FileCount == 1 ? "" : "s")})";
 
                 return response;
@@ -113,10 +114,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
         {
             // A valid intermediate action, with no final result yet, answers plain success without
             // publishing anything.
-            if (uploadResult.Status == StreamingUploadStatus.ValidAction)
+            if (uploadResult.Status is StreamingUploadStatus.Ok or StreamingUploadStatus.ChunkReceived)
                 return SuccessResponse();
 
-            if (uploadResult.Status == StreamingUploadStatus.Success)
+            if (uploadResult.Status == StreamingUploadStatus.Finish)
             {
                 // The upload-finished event is published only on success, and its data becomes the
                 // response payload.
@@ -124,32 +125,32 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                 return SuccessResponse(null, data);
             }
 
-            if (uploadResult.Status == StreamingUploadStatus.Error)
+            if (uploadResult.Status == StreamingUploadStatus.Failed)
             {
                 // Error codes not listed fall out of the switch to the generic error below.
                 switch (uploadResult.Exception.ErrorCode)
                 {
-                    case StreamingUploadErrorCode.FileNameNotSpecified:
+                    case StreamingUploadErrorCode.FileNameMissing:
                         return ErrorResponse(null, new ApiError($"upload-streaming-2.aspx: ID='{uploadId}' FileName is not specified"));
-                    case StreamingUploadErrorCode.FileHashNotSpecified:
+                    case StreamingUploadErrorCode.FileHashMissing:
                         return ErrorResponse(null, new ApiError($"upload-streaming-2.aspx: ID='{uploadId}' Cannot call upload-streaming-2 with finish=1 without having specified the fileHash!"));
-                    case StreamingUploadErrorCode.FileSizeNotSpecified:
+                    case StreamingUploadErrorCode.FileSizeMissing:
                         return ErrorResponse(null, new ApiError($"upload-streaming-2.aspx: ID='{uploadId}' Cannot call upload-streaming-2 with finish=1 without having specified the fileSize!"));
-                    case StreamingUploadErrorCode.TargetIdNotSpecified:
+                    case StreamingUploadErrorCode.TargetPathMissing:
                         return ErrorResponse(null, new ApiError("File uploaded with no target id"));
-                    case StreamingUploadErrorCode.BadRequest:
+                    case StreamingUploadErrorCode.UnexpectedException:
                         return ErrorResponse(null, new ApiError($"upload-streaming-2.aspx: ID='{uploadId}' {uploadResult.Exception.ErrorDetails}"));
-                    case StreamingUploadErrorCode.StorageServerError:
+                    case StreamingUploadErrorCode.NullChunkReceived:
                         return ErrorResponse(null, new ApiError($"upload-streaming-2.aspx: ID='{uploadId}' StorageCenter Error - Null chunk received in upload-streaming-2.aspx."));
                     case StreamingUploadErrorCode.ChunkHashMismatch:
                         return ErrorResponse(null, new ApiError("Chunk hash mismatch."));
-                    case StreamingUploadErrorCode.FilesNotProcessed:
+                    case StreamingUploadErrorCode.NoFilesProcessed:
                         return ErrorResponse(null, new ApiError($"upload-streaming-2.aspx: ID='{uploadId}' No files processed successfully!"));
                     case StreamingUploadErrorCode.FileAlreadyExists:
                         // Numeric casts produce API codes 450 and 420 that the clients receive;
                         // changing them changes the wire contract.
                         return ErrorResponse(null, new ApiError((ApiErrorCode)450, "upload-streaming-2 :: FileData not saved, File already exists in target path"));
-                    case StreamingUploadErrorCode.AccessDenied:
+                    case StreamingUploadErrorCode.UnauthorizedAccess:
                         return ErrorResponse(null, new ApiError((ApiErrorCode)420, uploadResult.Exception.ErrorDetails));
                 }
             }

@@ -13,6 +13,8 @@ using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Mappers;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadHandlers;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.Web.Shared;
 using MeldaRix.StorageCenter.Web.Shared.ApiCommon;

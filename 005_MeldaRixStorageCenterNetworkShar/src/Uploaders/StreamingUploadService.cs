@@ -14,6 +14,7 @@ using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
 using StorageCenter.EncryptionLibrary;
 using StorageCenter.Libraries;
+using OnPremise = MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util.OnPremise;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 
@@ -84,7 +85,7 @@ public class StreamingUploadService : IStreamingUploadService
 
         targetPath = GetTargetPath(uploadParams.ParentId);
         finalFilePath = targetPath + job.Filename;
-        job.TempDir = $"{targetPath}{uploadParams.UploadId}\\";
+        job.TempDir = $"{targetPath}{uploadParams.UploadId}{Path.DirectorySeparatorChar}";
 
 
         return job;
@@ -166,9 +167,9 @@ public class StreamingUploadService : IStreamingUploadService
             throw new StreamingUploadException(StreamingUploadErrorCode.TargetPathMissing);
         }
 
-        if (!targetPath.EndsWith("\\"))
+        if (!targetPath.EndsWith(Path.DirectorySeparatorChar))
         {
-            targetPath += "\\";
+            targetPath += Path.DirectorySeparatorChar;
         }
 
         return targetPath;
@@ -285,12 +286,14 @@ public class StreamingUploadService : IStreamingUploadService
         var resultUploads = new List<ItemUpload>();
         foreach (string? localFile in files.Keys)
         {
-            var filename = job.Filename;
+            var filename = (string)files[localFile];
+            finalFilePath = targetPath + filename;
             try
             {
                 var finalFileExists = _authService.RunImpersonated(() => File.Exists( finalFilePath));
                 if (!finalFileExists)
                 {
+                    _authService.RunImpersonated(() => Directory.CreateDirectory(Path.GetDirectoryName(finalFilePath)));
                     _authService.RunImpersonated(() => File.Move(localFile, finalFilePath));
                 }
                 else if (uploadParams.Overwrite)
@@ -351,7 +354,7 @@ public class StreamingUploadService : IStreamingUploadService
     private static string CheckHashForInvalidUpload(byte[] fileData, string hash)
     {
         return hash.IsNullOrEmpty()? string.Empty 
-            : Utils.BytesToHex(Encryption.Wrapper.CreateMD5Object().GetBytes(fileData));
+            : global::StorageCenter.EncryptionLibrary.Utils.BytesToHex(global::StorageCenter.Libraries.Encryption.Wrapper.CreateMD5Object().GetBytes(fileData));
     }
 
     private string GetUploadedFileHash(ResumableUploadBase job)
@@ -404,7 +407,7 @@ public class StreamingUploadService : IStreamingUploadService
     {
         var fileData = new byte[contentLength];
         fileContentStream.Seek(0, SeekOrigin.Begin);
-        fileContentStream.Read(fileData, 0, contentLength);
+        fileContentStream.ReadExactly(fileData, 0, contentLength);
         return fileData;
     }
 

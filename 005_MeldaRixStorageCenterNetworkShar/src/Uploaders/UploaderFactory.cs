@@ -4,7 +4,7 @@ using MeldaRix.Api.Models;
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 
 /// <summary>
-/// Creates the uploader of an upload method. A method whose uploader is not built in is refused.
+/// Creates the uploader of an upload method.
 /// </summary>
 public class UploaderFactory : IUploaderFactory
 {
@@ -19,6 +19,12 @@ public class UploaderFactory : IUploaderFactory
 
     public IUploader Create(UploadMethod method)
     {
-        throw new ODataException(HttpStatusCode.NotImplemented, $"Upload method '{method}' is not available.");
+        return method switch
+        {
+            UploadMethod.Standard => new SharePointConnector.Uploaders.StandardUploader(),
+            UploadMethod.Streamed => new SharePointConnector.Uploaders.StreamedUploader(),
+            UploadMethod.Threaded => new ThreadedUploader(),
+            _ => throw new ODataException(HttpStatusCode.NotImplemented, $"Upload method '{method}' is not available."),
+        };
     }
 }

@@ -1,5 +1,5 @@
-using System.Net.Http;
-using System.Threading.Tasks;
+using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
+using Microsoft.AspNetCore.Http;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadHandlers;
 
@@ -8,6 +8,6 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.U
 /// </summary>
 public interface IThreadedUploadService
 {
-    HttpResponseMessage HandleUploadData(HttpRequestMessage request);
-    Task<HttpResponseMessage> HandleUploadFinish(HttpRequestMessage request);
+    Task<IResult> HandleUploadData(IHttpContextWrapper httpContext);
+    Task<IResult> HandleUploadFinish(IHttpContextWrapper httpContext);
 }
