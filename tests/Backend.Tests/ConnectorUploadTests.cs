@@ -65,7 +65,7 @@ public class ConnectorUploadTests(ConnectorHost host)
     }
 
     [Fact]
-    public async Task A_streamed_upload_leaves_the_exact_file_and_an_upload_event()
+    public async Task A_streamed_upload_of_a_form_chunk_and_a_raw_chunk_leaves_the_exact_file_and_an_upload_event()
     {
         string folder = await NewFolder("streamed");
         byte[] data = RandomNumberGenerator.GetBytes(150_000);
@@ -73,7 +73,9 @@ public class ConnectorUploadTests(ConnectorHost host)
         Assert.StartsWith("/upload-streaming-2.aspx?", chunk);
 
         byte[] first = data[..100_000], last = data[100_000..];
-        await PostOk($"{chunk}&hash={Md5(first)}", first);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(first), "Filedata", "stream.bin" } };
+        var response = await host.Client.PostAsync($"{chunk}&hash={Md5(first)}", form);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var done = await PostOk($"{chunk}&hash={Md5(last)}&finish=1&filehash={Md5(data)}&filesize={data.Length}", last);
 
         Assert.Equal("stream.bin", done.GetProperty("value").GetProperty("item")[0].GetProperty("filename").GetString());
@@ -94,7 +96,10 @@ public class ConnectorUploadTests(ConnectorHost host)
         byte[] data = zipped.ToArray();
         var (chunk, _) = await Specification(folder, $"method=streamed&fileName=pack.zip&fileSize={data.Length}&unzip=true");
 
-        await PostOk($"{chunk}&hash={Md5(data)}&finish=1&filehash={Md5(data)}&filesize={data.Length}", data);
+        var done = await PostOk($"{chunk}&hash={Md5(data)}&finish=1&filehash={Md5(data)}&filesize={data.Length}", data);
+
+        var sizes = done.GetProperty("value").GetProperty("item").EnumerateArray().ToDictionary(x => x.GetProperty("filename").GetString()!, x => x.GetProperty("size").GetInt64());
+        Assert.Equal(5, sizes["a.txt"]);
 
         Assert.Equal("first", File.ReadAllText(Path.Combine(host.LocalShare, "unzip", "a.txt")));
         Assert.Equal("second", File.ReadAllText(Path.Combine(host.LocalShare, "unzip", "sub", "b.txt")));

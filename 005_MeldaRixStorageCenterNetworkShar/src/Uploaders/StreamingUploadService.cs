@@ -324,11 +324,14 @@ public class StreamingUploadService : IStreamingUploadService
 
                 finalFilePath = targetPath + filename;
                 var fileId = FileUtility.GetFileId(finalFilePath);
+                // A file taken from an unpacked zip has its own size and hash.
+                var (fileSize, fileHash) = localFile == localFilename ? (job.FileSize, calculatedHash)
+                    : _authService.RunImpersonated(() => (new FileInfo(finalFilePath).Length, Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(File.ReadAllBytes(finalFilePath)))));
 
                 var itemUpload = new ItemUpload(filename: filename,
-                    filesize: job.FileSize,
+                    filesize: fileSize,
                     local: finalFilePath,
-                    hash: calculatedHash,
+                    hash: fileHash,
                     id: fileId,
                     path: string.Empty);
 
@@ -407,7 +410,7 @@ public class StreamingUploadService : IStreamingUploadService
     {
         var fileData = new byte[contentLength];
         fileContentStream.Seek(0, SeekOrigin.Begin);
-        fileContentStream.ReadExactly(fileData, 0, contentLength);
+        fileContentStream.Read(fileData, 0, contentLength);
         return fileData;
     }
 
