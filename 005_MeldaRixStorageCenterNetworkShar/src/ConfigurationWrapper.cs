@@ -3,12 +3,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
     public static class ConfigurationWrapper
     {
         /// <summary>
-        /// Appends a backslash, so the result is only a valid directory path on Windows; the token
-        /// becomes a subfolder of the temp directory.
+        /// The token becomes a subfolder of the temp directory, ending with the directory separator.
         /// </summary>
         public static string GetTempDir(string downloadToken)
         {
-            return MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Configuration.TempDir + downloadToken + "\\";
+            return MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Configuration.TempDir + downloadToken + Path.DirectorySeparatorChar;
         }
     }
 }
