@@ -55,6 +55,7 @@ services.AddScoped<IFileLockEnumeration, FileLockEnumeration>();
 services.AddScoped<ICicoApiClient, CicoApiClient>();
 services.AddScoped<ICicoService, CicoService>();
 services.AddScoped<ICicoEventHandler, CicoEventHandler>();
+services.AddScoped(sp => new Lazy<ICicoEventHandler>(sp.GetRequiredService<ICicoEventHandler>));
 services.AddScoped<IUserUtil, UserUtil>();
 services.AddScoped<IItemService, ItemService>();
 services.AddScoped<ICapabilitiesService, CapabilitiesService>();

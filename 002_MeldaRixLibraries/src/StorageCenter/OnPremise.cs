@@ -25,10 +25,12 @@ public static partial class OnPremise
     }
 
     /// <summary>
-    /// The configured proxy, with its credentials when it asks for them.
+    /// The configured proxy, with its credentials when it asks for them; null when none is configured.
     /// </summary>
-    public static IWebProxy GetProxyObject()
+    public static IWebProxy? GetProxyObject()
     {
+        if (!IsProxyConfigured())
+            return null;
         var options = V6Config.Get<StorageCenterOptions>().Proxy;
         var address = options.Address!.Contains("://") ? new Uri(options.Address) : new Uri($"http://{options.Address}");
         if (options.Port > 0)

@@ -119,4 +119,15 @@ public class CicoEventHandler : ICicoEventHandler
             _logger.LogWarning(ex, "Failed to publish Filelock discard event.");
         }
     }
+
+    public async Task<CheckedOutFileHash> RetrieveHashForCheckedOutFile(string traceId, string path)
+    {
+        _logger.LogDebug($"{traceId}: computing the checksum of {path}");
+        using var stream = System.IO.File.OpenRead(path);
+        return new CheckedOutFileHash
+        {
+            Md5Checksum = Convert.ToHexStringLower(await System.Security.Cryptography.MD5.HashDataAsync(stream)),
+            FileSize = stream.Length,
+        };
+    }
 }

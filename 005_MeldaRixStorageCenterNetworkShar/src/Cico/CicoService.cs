@@ -1,7 +1,17 @@
 using Microsoft.Extensions.Logging;
 
+using MeldaRix.Api.Models;
+using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Resources;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
+using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
+
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
@@ -15,12 +25,25 @@ public class CicoService : ICicoService
     private readonly ICicoApiClient _cicoClient;
     private readonly ILogger<CicoService> _logger;
     private readonly ICicoUtility _cicoUtility;
+    private readonly IUserUtil _userUtil;
+    private readonly IMeldaRixClientFactory _meldaRixClientFactory;
+    private readonly IHttpContextWrapper _httpContext;
+    /// <summary>
+    /// Lazy, because the event handler fills lock info through a lock enumeration that uses this
+    /// service.
+    /// </summary>
+    private readonly Lazy<ICicoEventHandler> _cicoEventHandler;
 
-    public CicoService(ICicoApiClient cicoClient, ICicoUtility cicoUtility, ILogger<CicoService> logger)
+    public CicoService(ICicoApiClient cicoClient, ICicoUtility cicoUtility, ILogger<CicoService> logger,
+        IUserUtil userUtil, IMeldaRixClientFactory meldaRixClientFactory, IHttpContextWrapper httpContext, Lazy<ICicoEventHandler> cicoEventHandler)
     {
         _cicoClient = cicoClient ?? throw new ArgumentNullException(nameof(cicoClient));
         _cicoUtility = cicoUtility ?? throw new ArgumentNullException(nameof(cicoUtility));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        _userUtil = userUtil ?? throw new ArgumentNullException(nameof(userUtil));
+        _meldaRixClientFactory = meldaRixClientFactory ?? throw new ArgumentNullException(nameof(meldaRixClientFactory));
+        _httpContext = httpContext ?? throw new ArgumentNullException(nameof(httpContext));
+        _cicoEventHandler = cicoEventHandler ?? throw new ArgumentNullException(nameof(cicoEventHandler));
     }
 
     public async Task<bool> RecordHeartbeatAsync()
@@ -68,6 +91,75 @@ public class CicoService : ICicoService
     public async Task<bool> UnlockFile(string filePath, bool temporaryOperation = false)
     {
         return await _cicoClient.UnlockFile(filePath, temporaryOperation);
+    }
+
+    /// <summary>
+    /// Named after the hash of the file's path, so that the later calls of the lock find it from
+    /// the path alone.
+    /// </summary>
+    public Task<FileInfo> GetTempFileInfo(string filePath)
+    {
+        string name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(filePath)));
+        return Task.FromResult(new FileInfo(Path.Combine(Configuration.TempDir, "FileLocks", name)));
+    }
+
+    /// <summary>
+    /// A second check-out by the lock's holder keeps the original of the first.
+    /// </summary>
+    public async Task<LockedFileInfo> CheckOut(string filePath, FileInfo tempFileInfo)
+    {
+        var (_, user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync();
+        LockedFileInfo lockedFileInfo = await RefusedIfLockedByOther(() => LockFile(filePath, user.Id));
+        if (!tempFileInfo.Exists)
+        {
+            tempFileInfo.Directory.Create();
+            System.IO.File.Copy(filePath, tempFileInfo.FullName);
+        }
+
+        await _cicoEventHandler.Value.FileLockCreateEvent(filePath, lockedFileInfo, _httpContext.Request.Url);
+        return lockedFileInfo;
+    }
+
+    public async Task CancelCheckOut(string filePath)
+    {
+        LockedFileInfo lockedFileInfo = await GetLockedFileInfo(filePath);
+        FileInfo tempFileInfo = await GetTempFileInfo(filePath);
+        if (lockedFileInfo == null || !tempFileInfo.Exists)
+        {
+            throw new ODataException(HttpStatusCode.NotFound, "The file is not checked out.");
+        }
+
+        if (!string.Equals(lockedFileInfo.UserName, _userUtil.GetCurrentUserName(), StringComparison.OrdinalIgnoreCase))
+        {
+            throw new ODataException(HttpStatusCode.Conflict, AppResources.LockedByDifferentUser);
+        }
+
+        tempFileInfo.CopyTo(filePath, true);
+        await _cicoEventHandler.Value.FileLockDiscardEvent(filePath, _httpContext.Request.Url);
+    }
+
+    public async Task<bool> DeleteFileLock(string filePath)
+    {
+        if (!await RefusedIfLockedByOther(() => UnlockFile(filePath)))
+        {
+            return false;
+        }
+
+        (await GetTempFileInfo(filePath)).Delete();
+        await _cicoEventHandler.Value.FileLockDeleteEvent(filePath, _httpContext.Request.Url);
+        return true;
+    }
+
+    private static async Task<T> RefusedIfLockedByOther<T>(Func<Task<T>> lockCall)
+    {
+        try
+        {
+            return await lockCall();
+        }
+        catch (Exception ex) when (ex.Message.Equals(AppResources.LockedByDifferentUser))
+        {
+            throw new ODataException(HttpStatusCode.Conflict, ex.Message);
+        }
     }
 
     /// <summary>

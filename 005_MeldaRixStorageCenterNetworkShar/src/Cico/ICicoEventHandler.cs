@@ -13,4 +13,8 @@ public interface ICicoEventHandler
     Task FileLockCreateEvent(string path, LockedFileInfo lockedFileInfo, Uri requestUri);
     Task FileLockDeleteEvent(string path, Uri requestUri);
     Task FileLockDiscardEvent(string path, Uri requestUri);
+    /// <summary>
+    /// The checksum and size of the file at path, logged under traceId.
+    /// </summary>
+    Task<CheckedOutFileHash> RetrieveHashForCheckedOutFile(string traceId, string path);
 }

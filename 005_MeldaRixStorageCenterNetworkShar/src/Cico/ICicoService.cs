@@ -1,6 +1,7 @@
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
@@ -21,5 +22,21 @@ public interface ICicoService
     Task<bool> UnlockFile(string filePath, bool temporaryOperation = false);
     Task<Dictionary<string, LockedFileInfo>> ReleaseLocksForFolderOps(string folderPath);
     Task<Dictionary<string, LockedFileInfo>> GetCheckedOutFiles(string parentFolderPath);
+    /// <summary>
+    /// The temporary file that keeps the original of the file while it is checked out.
+    /// </summary>
+    Task<FileInfo> GetTempFileInfo(string filePath);
+    /// <summary>
+    /// Locks the file for the caller and keeps its original at tempFileInfo.
+    /// </summary>
+    Task<LockedFileInfo> CheckOut(string filePath, FileInfo tempFileInfo);
+    /// <summary>
+    /// Puts the original of the caller's checked-out file back; the file stays locked.
+    /// </summary>
+    Task CancelCheckOut(string filePath);
+    /// <summary>
+    /// Releases the lock and drops the original's copy; false when the file was not locked.
+    /// </summary>
+    Task<bool> DeleteFileLock(string filePath);
     Task<int> ReacquireLocksAfterFolderOps(Dictionary<string, LockedFileInfo> unlockedFiles, string folderPath, string destPath = null, bool filePathsChanged = false);
 }

@@ -5,6 +5,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
     using System.Collections.Generic;
     using System.IO;
     using System.Net.Http;
+    using System.Threading.Tasks;
 
     /// <summary>
     /// Instance wrapper over the static FileUtility so callers can depend on IFileUtility and
@@ -15,6 +16,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
         public string GetDecryptedFolderPathById(string id)
         {
             return FileUtility.GetDecryptedFolderPathById(id);
+        }
+
+        public Task<string> GetDecryptedFolderPathByIdAsync(string id)
+        {
+            return Task.FromResult(FileUtility.GetDecryptedFolderPathById(id));
         }
 
         public FileSystemInfo Get(string path)

@@ -3,6 +3,7 @@ using MeldaRix.Api.Models;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
 {
@@ -15,6 +16,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
         /// Ids are encrypted; this returns the folder path they stand for.
         /// </summary>
         string GetDecryptedFolderPathById(string id);
+        Task<string> GetDecryptedFolderPathByIdAsync(string id);
         FileSystemInfo Get(string path);
         Dictionary<string, RemoteReference> SetCookiesForV1Call(string parentid, FileSystemInfo fsi, Dictionary<string, RemoteReference> knownRoots);
         Dictionary<string, RemoteReference> SetCookiesForV1Call(string parentid, FileSystemInfo fsi, HttpRequestMessage request);
