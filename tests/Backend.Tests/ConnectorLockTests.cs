@@ -46,6 +46,8 @@ public class ConnectorLockTests(ConnectorHost host)
         Assert.Equal("u1", (string?)stored["UserId"]);
         Assert.Equal("docs", (string?)stored["Favorite"]!["Item"]!["FileName"]);
         Assert.Equal("sl1", (string?)stored["Favorite"]!["Item"]!["Parent"]!["Id"]);
+        var item = await host.GetJson($"/v3/Items({await host.IdOf("docs")})?$expand=Favorite");
+        Assert.Equal((string?)stored["Favorite"]!["Id"], item.GetProperty("Favorite").GetProperty("Id").GetString());
 
         await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.BadRequest, new { Item = new { StreamID = await host.IdOf("notes.txt") } }, cookie);
     }

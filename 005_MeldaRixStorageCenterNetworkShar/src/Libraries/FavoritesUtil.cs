@@ -5,6 +5,7 @@ using MeldaRix.Api.Client.Models;
 using RemoteReference = MeldaRix.Api.Models.RemoteReference;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common.Configuration;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using Favorite = MeldaRix.Api.Client.Models.Favorite;
 using Folder = MeldaRix.Api.Client.Models.Folder;
 using Item = MeldaRix.Api.Client.Models.Item;
@@ -27,7 +28,8 @@ namespace MeldaRix.Libraries.StorageCenter.Connectors
         }
 
         /// <summary>
-        /// The user's favorite of the item at the cloud address apiUrl, or null.
+        /// The user's favorite of the item at the cloud address apiUrl, or null. Ids of one path
+        /// differ from call to call, so a favorite's StreamID is matched by the path it stands for.
         /// </summary>
         public static Favorite GetFavoriteForItem(string apiUrl, string email, Item item)
         {
@@ -38,7 +40,7 @@ namespace MeldaRix.Libraries.StorageCenter.Connectors
             User user = client.Users.Get(null, email).ExecuteAsync().GetAwaiter().GetResult();
             ((MeldaRix.Api.Client.Security.ZoneAuthentication)client.CustomAuthentication).UserId = user.Id;
             var favorites = client.Users.GetFavorites(user.url).ExecuteAsync().GetAwaiter().GetResult();
-            return favorites.Feed.FirstOrDefault(f => f.Item != null && (f.Item.Id == item.Id || f.Item.StreamID == item.StreamID));
+            return favorites.Feed.FirstOrDefault(f => f.Item != null && (f.Item.Id == item.Id || ItemIdComparer.Instance.Equals(f.Item.StreamID, item.StreamID ?? item.Id)));
         }
     }
 }
