@@ -12,6 +12,7 @@ port="${1:-8007}"
 run="$(mktemp -d)"
 cat > "$run/nginx.conf" <<EOF
 daemon off;
+user $(id -un);
 worker_processes 1;
 pid $run/nginx.pid;
 error_log stderr;

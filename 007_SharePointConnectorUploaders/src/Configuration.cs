@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using SharePointConnector.Util;
 
@@ -7,16 +6,13 @@ namespace SharePointConnector
     /// <summary>The connector's settings (see OnPremise.ReadFromConfigFile).</summary>
     public static class Configuration
     {
-        /// <summary>The folder of uploads in progress, ending with a separator: the setting TempDir, else the system temp folder.</summary>
+        /// <summary>
+        /// The folder of uploads in progress, ending with a separator: the system temp folder, where
+        /// BusinessLogic.GetTempDir keeps each upload's folder with its status file.
+        /// </summary>
         public static string TempDir
         {
-            get
-            {
-                var dir = OnPremise.ReadFromConfigFile("TempDir");
-                if (string.IsNullOrEmpty(dir))
-                    dir = Path.Combine(Path.GetTempPath(), "SharePointConnector");
-                return dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            }
+            get { return Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
         }
 
         public static bool DisableFlashUploadImprovements

@@ -45,6 +45,7 @@ namespace SharePointConnector.Uploaders
         private byte[] _fileData;
         private string _finalFilePath;
         private string _hash = "";
+        private string _fileHash = "";
         private string _localPath = "";
         private string _parentId = "";
         private string _targetPath = "";
@@ -137,6 +138,7 @@ namespace SharePointConnector.Uploaders
             _parentId = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("parentid") ?? "";
             _uploadId = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("uploadid");
             _hash = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("hash") ?? "";
+            _fileHash = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("filehash") ?? "";
             _tool = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("tool") ?? "";
             _fileSize = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("filesize") == null ? -1 : long.Parse(HttpUtility.ParseQueryString(request.RequestUri.Query).Get("filesize"));
             // The prefix is always added, so a missing tool gives "StorageZoneConnector-".
@@ -266,6 +268,9 @@ namespace SharePointConnector.Uploaders
         /// </summary>
         public void GetUploadedFileHash()
         {
+            // The client sends the file's hash with the finish call.
+            if (_job.FileHash.IsNullOrEmpty())
+                _job.FileHash = _fileHash;
             UploadFileWrapper _finalFile = new UploadFileWrapper(_job);
             var real_computed_hash = _finalFile.ComputeFinalHash();
             // Stays empty, so only the computed-hash branch can fire.

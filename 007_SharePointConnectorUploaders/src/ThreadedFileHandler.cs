@@ -8,7 +8,8 @@ namespace SharePointConnector.Uploaders
 {
     /// <summary>
     /// Serves the chunk and finish URLs that ThreadedUploader hands out, v3/ThreadedFile and
-    /// v3/ThreadedFileFinish (registered in web.config), through ThreadedUploadService. An error
+    /// v3/ThreadedFileFinish (registered in web.config), through ThreadedUploadService, for a
+    /// signed-in caller (401 otherwise). An error
     /// answers with the exception's status code (500 when it has none) and its message.
     /// </summary>
     public class ThreadedFileHandler : IHttpHandler
@@ -20,6 +21,16 @@ namespace SharePointConnector.Uploaders
 
         public void ProcessRequest(HttpContext context)
         {
+            SharePointConnector.Util.Auth.SetCurrentPrincipalFromSessionCookie();
+            var impersonation = SharePointConnector.Util.Auth.Impersonate();
+            if (impersonation == null)
+            {
+                context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
+                context.Response.Write("Invalid Auth");
+                return;
+            }
+            SharePointConnector.Util.Auth.UnImpersonate(impersonation);
+
             var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url)
             {
                 Content = new StreamContent(context.Request.InputStream)
@@ -31,7 +42,7 @@ namespace SharePointConnector.Uploaders
             try
             {
                 var response = context.Request.Path.EndsWith("Finish", StringComparison.OrdinalIgnoreCase)
-                    ? service.HandleUploadFinish(request).GetAwaiter().GetResult()
+                    ? RequestThread.Run(() => service.HandleUploadFinish(request))
                     : service.HandleUploadData(request);
                 context.Response.StatusCode = (int)response.StatusCode;
                 context.Response.ContentType = response.Content.Headers.ContentType.MediaType;

@@ -166,6 +166,7 @@ namespace SharePointConnector.Uploaders
 					var errmsg = "Upload.aspx: Could not resolve the target path from parent id";
 					_logger.LogError(errmsg);
 					ApiHelper.WriteError(errmsg);
+					Response.End();
 				}
 
 				targetPath = decryptedPath;
@@ -212,6 +213,7 @@ namespace SharePointConnector.Uploaders
 					var errmsg = "upload.aspx: ID='" + uploadParams.UploadId + "' No files were received!";
 					_logger.LogError(errmsg);
 					ApiHelper.WriteError(errmsg);
+					Response.End();
 				}
 
 				#region --count bytes uploaded
@@ -260,10 +262,10 @@ namespace SharePointConnector.Uploaders
 					}
 					try
 					{
-						//Mono has no PageAsyncTask(Func<Task>), and HttpContext.Current is gone after an await: run the
-						//PublishEvent task to its end here, then write the response on this request thread.
+						//Mono has no PageAsyncTask(Func<Task>): run the PublishEvent task to its end on this request
+						//thread, then write the response.
 						Func<Task> asyncTask = () => PublishEvent(itemsUploaded);
-						asyncTask().Wait();
+						RequestThread.Run(asyncTask);
 					}
 					catch(Exception ex)
 					{

@@ -264,18 +264,14 @@ namespace SharePointConnector.Uploaders
                         try
                         {
                             string fileName = string.Empty;
-                            fileName = job.Filename;
+                            fileName = (string)files[localFile];
 
                             string libraryName, fileLeafRef;
                             bool uploaded = SharePointUtility.Upload(fileName, parentId, localFile, out libraryName, out fileLeafRef);
                             if (!uploaded && SharePointConnector.Util.OnPremise.ReadFromConfigFile("RenameFileOnUploadConflict") == "1")
                             {
-                                do
-                                {
-                                    fileName = GetUnusedFileName(fileName, parentId);
-                                    uploaded = SharePointUtility.Upload(fileName, parentId, localFile, out libraryName, out fileLeafRef);
-                                }
-                                while (!uploaded);
+                                fileName = GetUnusedFileName(fileName, parentId);
+                                uploaded = SharePointUtility.Upload(fileName, parentId, localFile, out libraryName, out fileLeafRef);
                             }
                             if (!uploaded)
                             {
@@ -298,7 +294,10 @@ namespace SharePointConnector.Uploaders
                             decodedFilePath = decodedFilePath.TrimEnd('/') + $"/{fileName}";
                             outputString = path.TrimEnd('/') + decodedFilePath;
                            
-                            ItemUpload fileUploaded = new ItemUpload(fileName, job.FileSize, outputString, hash, mFileId: fileLeafRef);
+                            // A file taken from an unpacked zip has its own size and hash.
+                            var unzipped = localFile != localFilename;
+                            ItemUpload fileUploaded = new ItemUpload(fileName, unzipped ? new FileInfo(localFile).Length : job.FileSize, outputString,
+                                unzipped ? StorageCenter.EncryptionLibrary.Utils.BytesToHex(StorageCenter.Libraries.Encryption.Wrapper.CreateMD5Object().GetBytes(System.IO.File.ReadAllBytes(localFile))) : hash, mFileId: fileLeafRef);
                             itemsUploaded.Add(fileUploaded);
                         }
                         catch (Exception ex) { _logger.LogError(ex, "upload-streaming-2 :: Exception thrown"); }
@@ -332,9 +331,9 @@ namespace SharePointConnector.Uploaders
                     _logger.LogDebug("upload-streaming-2 returning the uploaded Item");
                     try
                     {
-                        // Mono has no PageAsyncTask(Func<Task>), and HttpContext.Current is gone after an await:
-                        // run PublishEvent to its end here, then write the response on this request thread.
-                        PublishEvent(itemsUploaded).Wait();
+                        // Mono has no PageAsyncTask(Func<Task>): run PublishEvent to its end on this request
+                        // thread, then write the response.
+                        RequestThread.Run(() => PublishEvent(itemsUploaded));
                     }
                     catch (Exception ex)
                     {

@@ -26,6 +26,10 @@ public partial class InputParameterValidator : IInputParameterValidator
         return MeldaRix.Libraries.StorageCenter.Utils.SanitizeFilename((fileName ?? "").Split('/', '\\')[^1]);
     }
 
+#if NETFRAMEWORK
+    private static Regex UploadIdPattern() => new Regex("^[A-Za-z0-9_-]+$");
+#else
     [GeneratedRegex("^[A-Za-z0-9_-]+$")]
     private static partial Regex UploadIdPattern();
+#endif
 }

@@ -1,3 +1,5 @@
+using System.Collections.Specialized;
+
 namespace MeldaRix.Libraries.StorageCenter;
 
 public static class Utils
@@ -21,6 +23,20 @@ public static class Utils
     public static string SanitizeFolderPath(string folderPath)
     {
         var parts = (folderPath ?? "").Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries).Select(SanitizeFilename).Where(p => p.Length > 0);
-        return string.Join(Path.DirectorySeparatorChar, parts);
+        return string.Join(Path.DirectorySeparatorChar.ToString(), parts);
+    }
+
+    /// <summary>
+    /// The parameters of an upload request in one collection: the form's values, then the query
+    /// string's and the client's own query parameters over them; the signature (zsigz) is left out.
+    /// </summary>
+    public static NameValueCollection GetUploadParams(NameValueCollection queryString, NameValueCollection clientParameters, NameValueCollection form, object options)
+    {
+        var uploadParams = new NameValueCollection();
+        foreach (var values in new[] { form, queryString, clientParameters })
+            foreach (string? key in values ?? new NameValueCollection())
+                if (key != null && key != "zsigz")
+                    uploadParams.Set(key, values![key]);
+        return uploadParams;
     }
 }

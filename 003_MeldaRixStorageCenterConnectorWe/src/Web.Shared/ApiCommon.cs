@@ -48,5 +48,36 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
         {
             return ConvertSuccess(format, new Dictionary<string, CompoundResponse[]> { { structureName, items } });
         }
+#if NETFRAMEWORK
+
+        /// <summary>{"error":true,"errorMessage":...,"errorCode":...}, written to the current response.</summary>
+        public static void WriteError(string message)
+        {
+            WriteError(ApiErrorCode.GeneralError, message);
+        }
+
+        public static void WriteError(ApiErrorCode code, string message)
+        {
+            var error = new ApiError(code, message);
+            Write(JsonConvert.SerializeObject(new { error = true, errorMessage = error.Message, errorCode = error.Code.ToString() }));
+        }
+
+        public static void WriteSuccess(object value)
+        {
+            Write(ConvertSuccess(OutputFormat.Json, value));
+        }
+
+        public static void WriteSuccessCompoundArray(string structureName, CompoundResponse[] items)
+        {
+            Write(ConvertSuccessCompoundArray(OutputFormat.Json, structureName, items));
+        }
+
+        private static void Write(string json)
+        {
+            var response = System.Web.HttpContext.Current.Response;
+            response.ContentType = "application/json";
+            response.Write(json);
+        }
+#endif
     }
 }
