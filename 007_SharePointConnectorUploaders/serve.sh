@@ -3,7 +3,7 @@
 # src/bin/ (dotnet build src/SharePointConnector.Uploaders.csproj). Mono's FastCGI server
 # (Debian's mono-fastcgi-server4) runs the site and nginx (nginx-light) passes HTTP to it: Debian's
 # xsp4 (mono-xsp4 4.2) does not start on Debian's Mono 6.8, whose Mono.Security lacks the TLS
-# types it loads. Settings (SharePointSiteUrl, TempDir, ...) come from the environment, else from
+# types it loads. Settings (SharePointSiteUrl, MeldaRixUrl, ...) come from the environment, else from
 # src/web.config.
 # Usage: serve.sh [PORT]   HTTP on 127.0.0.1:PORT (default 8007), FastCGI on PORT+1.
 set -euo pipefail

@@ -196,7 +196,7 @@ namespace SharePointConnector.Uploaders
 				{
 					//We should come here for flash uploads as zero byte file - only with file name and some other parameters.
 					_logger.LogDebug("upload.aspx.cs calling ProcessZeroByteFile()");
-					numFiles += ProcessZeroByteFile(uploadParams.FileName ?? "", uploadParams.UploadId, fileNames, uploadParams.ParentId);
+					numFiles += ProcessZeroByteFile(uploadParams.FileName ?? "", uploadParams.UploadId, fileNames, uploadParams.ParentId, itemsUploaded);
 				}
 
 				if (uploadParams.Raw)
@@ -394,7 +394,7 @@ namespace SharePointConnector.Uploaders
 				return 0;
 
 			if (fileControl.ContentLength == 0)
-				return ProcessZeroByteFile(fileControl.FileName, uploadId, files, parentid);
+				return ProcessZeroByteFile(fileControl.FileName, uploadId, files, parentid, itemsUploaded);
 
 			var filename = Utils.SanitizeFilename(fileControl.FileName);
 			var filepath = targetPath + filename;
@@ -428,14 +428,15 @@ namespace SharePointConnector.Uploaders
 		/// <summary>
 		/// In several web browsers it is possible to send an empty file but there would still
 		/// be several parameters included with the upload.  This method extracts parameters from the
-		/// HttpContext and creates a blank file of size 0 and a filename obtained from a parameter.
+		/// HttpContext and creates a blank file of size 0 and a filename obtained from a parameter, which
+		/// is then uploaded to SharePoint.
 		/// </summary>
 		/// <param name="filename">Name to use for this new file.</param>
 		/// <param name="uploadId"></param>
 		/// <param name="parentid">Folder where we'll create this file.</param>
 		/// <returns></returns>
 		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.MSInternal", "CA903:InternalNamespaceShouldNotContainPublicTypes")]
-		private static int ProcessZeroByteFile(string filename, string uploadId, Hashtable files, string parentid)
+		private static int ProcessZeroByteFile(string filename, string uploadId, Hashtable files, string parentid, List<ItemUpload> itemsUploaded)
 		{
 			filename = Utils.SanitizeFilename(filename);
 
@@ -450,6 +451,19 @@ namespace SharePointConnector.Uploaders
 
 			new FileStream(tempdir + tempfile, FileMode.Create).Close();
 			files.Add(tempdir + tempfile, filename);
+
+			string sfid;
+			string fileId;
+			if (!SharePointUtility.Upload(filename, parentid, tempdir + tempfile, out sfid, out fileId))
+			{
+				_logger.LogError("upload.aspx.cs ProcessZeroByteFile(): Upload failed for File:(" + filename + ") Error:(" + sfid + ")");
+				ApiHelper.WriteError(ApiErrorCode.GeneralError, sfid ?? String.Format("Upload failed for File:({0})", filename));
+				NeatUploadUtils.DeleteDirectory(tempdir);
+				HttpContext.Current.Response.End();
+			}
+			NeatUploadUtils.DeleteDirectory(tempdir);
+
+			itemsUploaded.Add(new ItemUpload(filename, 0, targetPath + filename, string.Empty, fileId, string.Empty));
 			return 1;
 		}
 

@@ -35,13 +35,14 @@ public class SharePointUploadTests : IClassFixture<SharePointSite>
     }
 
     [Fact]
-    public void OneStepUploadOfTwoFilesLandsInTheLibraryWithTheirEvents()
+    public void OneStepUploadOfSeveralFilesLandsInTheLibraryWithTheirEvents()
     {
         byte[] first = "first file"u8.ToArray(), second = RandomNumberGenerator.GetBytes(300_000);
         var form = new MultipartFormDataContent
         {
             { new ByteArrayContent(first), "File1", "one.txt" },
             { new ByteArrayContent(second), "File2", "two.bin" },
+            { new ByteArrayContent([]), "File3", "empty.txt" },
         };
 
         var answer = _site.Post($"upload.aspx?uploadid=rsu-{Guid.NewGuid():N}&parentid={SharePointSite.LibraryId}&fmt=json", form);
@@ -49,6 +50,7 @@ public class SharePointUploadTests : IClassFixture<SharePointSite>
         Assert.Contains("\"error\":false", answer);
         Assert.Equal(first, File.ReadAllBytes(Path.Combine(_site.Library, "one.txt")));
         Assert.Equal(second, File.ReadAllBytes(Path.Combine(_site.Library, "two.bin")));
+        Assert.Empty(File.ReadAllBytes(Path.Combine(_site.Library, "empty.txt")));
         Assert.True(_site.HasUploadEvent("one.txt"));
         Assert.True(_site.HasUploadEvent("two.bin"));
     }
