@@ -17,6 +17,7 @@ namespace Brettle.Web.NeatUpload
     public class InputFile : WebControl
     {
         private FileInfo _tmpFile;
+        private bool _moved;
 
         private HttpPostedFile PostedFile
         {
@@ -67,6 +68,14 @@ namespace Brettle.Web.NeatUpload
             }
         }
 
+        /// <summary>The temporary file, unless it was moved, goes with the request.</summary>
+        protected override void OnUnload(EventArgs e)
+        {
+            if (_tmpFile != null && !_moved)
+                File.Delete(_tmpFile.FullName);
+            base.OnUnload(e);
+        }
+
         public void MoveTo(string path, MoveToOptions options)
         {
             if (File.Exists(path))
@@ -77,6 +86,7 @@ namespace Brettle.Web.NeatUpload
             }
             File.Move(TmpFile.FullName, path);
             _tmpFile = new FileInfo(path);
+            _moved = true;
         }
     }
 }
