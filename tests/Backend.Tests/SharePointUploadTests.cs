@@ -56,6 +56,19 @@ public class SharePointUploadTests : IClassFixture<SharePointSite>
     }
 
     [Fact]
+    public void CallerWhoIsNotSignedInIsRefused()
+    {
+        using var anonymous = new HttpClient { BaseAddress = _site.Client.BaseAddress };
+        var form = new MultipartFormDataContent { { new ByteArrayContent("x"u8.ToArray()), "File1", "anonymous.txt" } };
+
+        var answer = anonymous.PostAsync($"upload.aspx?uploadid=rsu-{Guid.NewGuid():N}&parentid={SharePointSite.LibraryId}", form).Result;
+
+        Assert.Contains("Invalid Auth", answer.Content.ReadAsStringAsync().Result);
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, anonymous.PostAsync($"v3/ThreadedFile?uploadid=rsu-0&parentid={SharePointSite.LibraryId}", Raw([1])).Result.StatusCode);
+        Assert.False(File.Exists(Path.Combine(_site.Library, "anonymous.txt")));
+    }
+
+    [Fact]
     public void StreamedUploadWritesTheChunksInOrderAndChecksTheFileHash()
     {
         var data = RandomNumberGenerator.GetBytes(700_000);
