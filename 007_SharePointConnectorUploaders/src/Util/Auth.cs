@@ -19,7 +19,15 @@ namespace SharePointConnector.Util
             var name = "";
             if (header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
             {
-                var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim()));
+                string credentials;
+                try
+                {
+                    credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim()));
+                }
+                catch (FormatException)
+                {
+                    credentials = "";
+                }
                 foreach (var account in (OnPremise.ReadFromConfigFile("SignInUsers") ?? "").Split(';'))
                     if (account.Length > 0 && account == credentials)
                         name = credentials.Substring(0, credentials.IndexOf(':'));
