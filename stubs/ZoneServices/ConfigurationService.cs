@@ -3,8 +3,7 @@
 // POST api/StroageZoneConfig/?&h=<hash> with a StorageZoneConfig JSON object. The hash is the
 // lower-case hex HMAC-SHA256 of the request's path (and query before `h`) under the zone's
 // passphrase (002's ConfigServiceUrlSignerFactory), checked against the "passphrase" of the data
-// file's "zoneConfig" section; the last configuration received is kept there too, and
-// GET api/StroageZoneConfig/ answers with it.
+// file's "zoneConfig" section; the last configuration received is kept there too.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -46,12 +45,8 @@ public class ConfigurationService : IZoneService
                 }
 
                 section["config"] = config;
-                section["received"] = DateTime.UtcNow;
                 return Results.Ok();
             }, save: true);
         });
-
-        app.MapGet("/api/StroageZoneConfig", () => store.Use("zoneConfig",
-            section => section["config"] == null ? Results.NotFound() : Results.Json(new JsonObject { ["config"] = section["config"]!.DeepClone(), ["received"] = section["received"]?.DeepClone() })));
     }
 }

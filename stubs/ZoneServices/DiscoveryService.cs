@@ -21,18 +21,13 @@ public class DiscoveryService : IZoneService
                 section["proofKey"] = Convert.ToBase64String(created.ExportSubjectPublicKeyInfo());
             }
 
-            using var key = RSA.Create();
-            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String((string)section["proofKey"]!), out _);
-            var parameters = key.ExportParameters(false);
             var apps = (section["apps"] as JsonObject ?? []).Select(app => new XElement("app", new XAttribute("name", app.Key),
                 (app.Value as JsonArray ?? []).OfType<JsonObject>().Select(action => new XElement("action",
                     action.Select(field => new XAttribute(field.Key, (string?)field.Value ?? "")),
                     new XAttribute("urlsrc", $"{request.Scheme}://{request.Host}/hosting/{app.Key}/{action["name"]}?")))));
             var document = new XElement("wopi-discovery",
                 new XElement("net-zone", new XAttribute("name", "external-https"), apps),
-                new XElement("proof-key", new XAttribute("value", section["proofKey"]!.ToString()),
-                    new XAttribute("modulus", Convert.ToBase64String(parameters.Modulus!)),
-                    new XAttribute("exponent", Convert.ToBase64String(parameters.Exponent!))));
+                new XElement("proof-key", new XAttribute("value", section["proofKey"]!.ToString())));
             return Results.Text(document.ToString(), "text/xml");
         }, save: true));
 }

@@ -88,6 +88,7 @@ public class QueueService : IZoneService
 
     private static long Ticks(JsonObject item, string name) => long.TryParse((string?)item[name], out var ticks) ? ticks : 0;
 
-    private static JsonObject Reply(JsonNode? value, string? errorMessage = null) =>
+    /// <summary>The queue protocol's answer, which the cloud host's queue requests get too.</summary>
+    internal static JsonObject Reply(JsonNode? value, string? errorMessage = null) =>
         new() { ["error"] = errorMessage != null, ["value"] = value, ["errorMessage"] = errorMessage };
 }

@@ -28,7 +28,7 @@ public class RetentionListService : IZoneService
             var query = context.Request.Query;
             if (query["op"] != "list" || query["id"] != "filecleanup" || zones[query["zoneid"].ToString()] is not JsonObject zone)
             {
-                return Reply(null, "unknown operation, queue or zone");
+                return QueueService.Reply(null, "unknown operation, queue or zone");
             }
 
             string target = context.Features.Get<IHttpRequestFeature>()!.RawTarget;
@@ -37,7 +37,7 @@ public class RetentionListService : IZoneService
             using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes((string?)zone["secret"] ?? ""));
             if (signature < 0 || query["h"] != Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(target[..signature]))))
             {
-                return Reply(null, "bad signature");
+                return QueueService.Reply(null, "bad signature");
             }
 
             long start = long.Parse(query["start"]!), end = long.Parse(query["end"]!);
@@ -47,10 +47,7 @@ public class RetentionListService : IZoneService
                 .Select(item => (item, deleted: DateTime.Parse((string)item["deleted"]!).ToLocalTime()))
                 .Where(f => f.deleted.Ticks >= start && f.deleted.Ticks < end && f.deleted >= since && (recycleBin || (bool?)f.item["recycleBin"] != true))
                 .Select(f => (JsonNode)new JsonObject { ["deleted"] = f.deleted.ToUniversalTime(), ["data"] = new JsonObject { ["FilePath"] = (string?)f.item["FilePath"] } });
-            return Reply(new JsonArray(files.ToArray()));
+            return QueueService.Reply(new JsonArray(files.ToArray()));
         })));
     }
-
-    private static JsonObject Reply(JsonNode? value, string? errorMessage = null) =>
-        new() { ["error"] = errorMessage != null, ["value"] = value, ["errorMessage"] = errorMessage };
 }
