@@ -1,13 +1,10 @@
+using MeldaRix.Libraries.ScanService;
+
 namespace MeldaRix.Libraries.StorageCenter;
 
 /// <summary>
-/// The queue service's answer.
+/// The queue service's answer, as <see cref="ScanService.QueueApiClient"/> reads it.
 /// </summary>
-public class QueueSvcResponse
+public class QueueSvcResponse : MeldaRixResponse<string>
 {
-    public bool error { get; set; }
-
-    public string value { get; set; }
-
-    public string? errorMessage { get; set; }
 }
