@@ -11,7 +11,7 @@ public class ProxyServiceHelpers
     {
         try
         {
-            return OnPremise.IsProxyConfigured() ? OnPremise.GetProxyObject() : null;
+            return OnPremise.GetProxyObject();
         }
         catch (Exception ex) when (ex is UriFormatException or FormatException or System.Security.Cryptography.CryptographicException)
         {
