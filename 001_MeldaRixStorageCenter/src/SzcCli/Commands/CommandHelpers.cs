@@ -302,19 +302,12 @@ public static class CommandHelpers
     [SupportedOSPlatform("windows")]
     public static DPAPIWrapper EnsureDPAPIAccessible(string psExecLocation, string psExecLocationOptionName)
     {
-        // Where DPAPI itself is not at hand, the platform's stand-in protects for this process.
-        if (!OperatingSystem.IsWindows())
-            return new DPAPIWrapper()
-            {
-                Protect = PlatformEncryption.ProtectBase64,
-                UnProtect = PlatformEncryption.UnprotectBase64
-            };
-
         Program.Logger.LogInformation("Validating user context:");
 
         // Impersonation is needed unless the current user is NetworkService; a null user SID
-        // counts as needing it.
-        var isImpersonationNeeded = !(WindowsIdentity.GetCurrent().User?.IsWellKnown(WellKnownSidType.NetworkServiceSid) ?? false);
+        // counts as needing it. Where DPAPI itself is not at hand, the platform's stand-in
+        // protects for this process.
+        var isImpersonationNeeded = OperatingSystem.IsWindows() && !(WindowsIdentity.GetCurrent().User?.IsWellKnown(WellKnownSidType.NetworkServiceSid) ?? false);
 
         Program.Logger.LogInformation(Shift($"Impersonation needed: {isImpersonationNeeded}"));
 
