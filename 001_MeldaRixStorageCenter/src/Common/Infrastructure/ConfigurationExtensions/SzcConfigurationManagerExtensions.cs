@@ -71,11 +71,10 @@ public static class SzcConfigurationManagerExtensions
         {
             var writableType = typeof(WritableOptions<>).MakeGenericType(item.Type);
             var loggerType = typeof(ILogger<>).MakeGenericType(writableType);
-            var stateItem = item;
             services.AddSingleton(typeof(IWritableOptions<>).MakeGenericType(item.Type), sp =>
             {
                 var manager = item.Type.Name.EndsWith("State") ? sp.GetService<IStateManager>() ?? sp.GetRequiredService<IOptionsManager>() : sp.GetRequiredService<IOptionsManager>();
-                return Activator.CreateInstance(writableType, manager, stateItem, sp.GetRequiredService(loggerType))!;
+                return Activator.CreateInstance(writableType, manager, item, sp.GetRequiredService(loggerType))!;
             });
             var optionsType = typeof(IOptions<>).MakeGenericType(item.Type);
             var factory = typeof(SzcConfigurationManagerExtensions).GetMethod(nameof(CreateOptions), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.MakeGenericMethod(item.Type);
