@@ -116,7 +116,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
             lock (SpinLock)
             {
                 var configuration = MeldaRix.Api.Client.Configuration.Default();
-                configuration.ProxyConfiguration = OnPremise.IsProxyConfigured() ? OnPremise.GetProxyObject() : null;
+                configuration.ProxyConfiguration = OnPremise.GetProxyObject();
 
                 sfclient = new InternalMeldaRixClient(url, configuration)
                 {
