@@ -11,7 +11,6 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
         Task PublishConnectorUploadEvent(IInternalMeldaRixClient client, Item item, long fileSize, string hash, string connectorType, User sfUser = null);
         Task PublishConnectorCopyEvent(IInternalMeldaRixClient client, Item item, string connectorType);
         Task PublishConnectorUpdateEvent(IInternalMeldaRixClient client, Item item, string connectorType, string oldStreamId, User sfUser = null);
-        Task PublishConnectorDirectShareEvent(IInternalMeldaRixClient client, Item item, string connectorType);
         Task PublishConnectorDeleteEvent(IInternalMeldaRixClient client, Item item, string connectorType, User sfUser = null);
         Task PublishConnectorDownloadEvent(IInternalMeldaRixClient client, Item item, DateTime startTime, DateTime endTime, string connectorType, User sfUser = null);
         Task PublishConnectorFileLockCreateEvent(IInternalMeldaRixClient client, Item item, string connectorType, string lockedBy);
@@ -26,7 +25,6 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
     {
         Task<IInternalMeldaRixClient> GetMeldaRixClientAsync(bool useZoneUser = false, string sfUserId = null);
         Task<(IInternalMeldaRixClient, User)> GetMeldaRixClientDetailsAsync(bool useZoneUser = false, string sfUserId = null);
-        IInternalMeldaRixClient CreateSFClient();
     }
 
     public interface IFileManager

@@ -8,10 +8,5 @@ namespace SharePointConnector.Uploaders
         {
             new FileManager().DeleteDirectory(path);
         }
-
-        public static bool IsNullOrWhiteSpace(string value)
-        {
-            return string.IsNullOrWhiteSpace(value);
-        }
     }
 }

@@ -72,7 +72,6 @@ namespace Microsoft.SharePoint.Client
         public string ServerRelativeUrl { get; private set; }
         public string Name { get { return Path.GetFileName(ServerRelativeUrl); } }
         public DateTime TimeCreated { get; protected set; }
-        public DateTime TimeLastModified { get; protected set; }
 
         internal abstract void Refresh();
     }
@@ -109,7 +108,6 @@ namespace Microsoft.SharePoint.Client
             if (!info.Exists)
                 throw new ServerException("File Not Found.");
             TimeCreated = info.CreationTimeUtc;
-            TimeLastModified = info.LastWriteTimeUtc;
         }
     }
 
@@ -126,7 +124,6 @@ namespace Microsoft.SharePoint.Client
                 throw new ServerException("File Not Found.");
             Length = info.Length;
             TimeCreated = info.CreationTimeUtc;
-            TimeLastModified = info.LastWriteTimeUtc;
         }
     }
 
