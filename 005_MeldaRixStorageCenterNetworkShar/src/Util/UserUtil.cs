@@ -16,13 +16,14 @@ public class UserUtil : IUserUtil
     }
 
     /// <summary>
-    /// The DOMAIN\user that the work runs as. Without Windows the work runs as the service
-    /// account, so the name is the signed-in request user's.
+    /// The DOMAIN\user that the work runs as. Without a Windows sign-in the work runs as the
+    /// service account, so the name is the signed-in request user's.
     /// </summary>
     public string GetCurrentUserName()
     {
-        return OperatingSystem.IsWindows()
+        var identity = _httpContext.User.Identity;
+        return identity is WindowsIdentity
             ? _authService.RunImpersonated(() => WindowsIdentity.GetCurrent().Name)
-            : _httpContext.User.Identity?.Name;
+            : identity?.Name;
     }
 }
