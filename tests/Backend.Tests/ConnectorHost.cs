@@ -89,6 +89,13 @@ public sealed class ConnectorHost : IDisposable
     public async Task<string> IdOf(string relativePath = "") =>
         (await GetJson("/v3/Items/ByPath?path=" + Uri.EscapeDataString(Path.Combine(Share, relativePath).TrimEnd('/')))).GetProperty("Id").GetString()!;
 
+    /// <summary>Makes the folder below the share and gives its id.</summary>
+    public async Task<string> NewFolder(string name)
+    {
+        Directory.CreateDirectory(Path.Combine(LocalShare, name));
+        return await IdOf(name);
+    }
+
     /// <summary>Waits for the cloud stand-in to hold an event of the operation on the named file.</summary>
     public async Task<JsonObject> CloudEvent(string operation, string fileName)
     {

@@ -15,12 +15,6 @@ public class ConnectorUploadTests(ConnectorHost host)
 {
     private static string Md5(byte[] data) => Convert.ToHexStringLower(MD5.HashData(data));
 
-    private async Task<string> NewFolder(string name)
-    {
-        Directory.CreateDirectory(Path.Combine(host.LocalShare, name));
-        return await host.IdOf(name);
-    }
-
     /// <summary>The specification's chunk and finish URLs, as paths on the test host.</summary>
     private async Task<(string Chunk, string? Finish)> Specification(string parentId, string query)
     {
@@ -45,7 +39,7 @@ public class ConnectorUploadTests(ConnectorHost host)
     [Fact]
     public async Task A_threaded_upload_in_chunks_sent_out_of_order_leaves_the_exact_file_and_an_upload_event()
     {
-        string folder = await NewFolder("threaded");
+        string folder = await host.NewFolder("threaded");
         byte[] data = RandomNumberGenerator.GetBytes(250_000);
         var (chunk, finish) = await Specification(folder, $"method=threaded&fileName=data.bin&fileSize={data.Length}");
         Assert.StartsWith("/v3/ThreadedFile?", chunk);
@@ -67,7 +61,7 @@ public class ConnectorUploadTests(ConnectorHost host)
     [Fact]
     public async Task A_streamed_upload_of_a_form_chunk_and_a_raw_chunk_leaves_the_exact_file_and_an_upload_event()
     {
-        string folder = await NewFolder("streamed");
+        string folder = await host.NewFolder("streamed");
         byte[] data = RandomNumberGenerator.GetBytes(150_000);
         var (chunk, _) = await Specification(folder, $"method=streamed&fileName=stream.bin&fileSize={data.Length}");
         Assert.StartsWith("/upload-streaming-2.aspx?", chunk);
@@ -86,7 +80,7 @@ public class ConnectorUploadTests(ConnectorHost host)
     [Fact]
     public async Task A_streamed_zip_with_unzip_is_unpacked_into_the_folder()
     {
-        string folder = await NewFolder("unzip");
+        string folder = await host.NewFolder("unzip");
         using var zipped = new MemoryStream();
         using (var zip = new ZipArchive(zipped, ZipArchiveMode.Create, true))
         {
@@ -109,7 +103,7 @@ public class ConnectorUploadTests(ConnectorHost host)
     [Fact]
     public async Task A_chunk_whose_hash_does_not_match_and_an_unknown_upload_id_are_refused()
     {
-        string folder = await NewFolder("refused");
+        string folder = await host.NewFolder("refused");
         var (chunk, _) = await Specification(folder, "method=threaded&fileName=bad.bin&fileSize=3");
 
         var (status, _) = await Post($"{chunk}&hash={Md5([9, 9, 9])}", [1, 2, 3]);

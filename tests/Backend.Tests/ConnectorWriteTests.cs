@@ -13,12 +13,6 @@ namespace Backend.Tests;
 [Collection(ConnectorCollection.Name)]
 public class ConnectorWriteTests(ConnectorHost host)
 {
-    private async Task<string> NewFolder(string name)
-    {
-        Directory.CreateDirectory(Path.Combine(host.LocalShare, name));
-        return await host.IdOf(name);
-    }
-
     private async Task<JsonElement> Send(HttpMethod method, string url, object? body = null, HttpStatusCode expected = HttpStatusCode.OK)
     {
         var response = await host.Client.SendAsync(new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) });
@@ -30,7 +24,7 @@ public class ConnectorWriteTests(ConnectorHost host)
     [Fact]
     public async Task A_folder_is_created_once_unless_overwritten()
     {
-        string parent = await NewFolder("create");
+        string parent = await host.NewFolder("create");
         var created = await Send(HttpMethod.Post, $"/v3/Items({parent})/Folder", new { Name = "plans" });
         Assert.Equal("plans", created.GetProperty("Name").GetString());
         Assert.True(Directory.Exists(Path.Combine(host.LocalShare, "create", "plans")));
@@ -41,7 +35,7 @@ public class ConnectorWriteTests(ConnectorHost host)
     [Fact]
     public async Task Patch_renames_and_moves_and_reports_the_file_update_to_the_cloud()
     {
-        string folder = await NewFolder("patch");
+        string folder = await host.NewFolder("patch");
         Directory.CreateDirectory(Path.Combine(host.LocalShare, "patch", "sub"));
         File.WriteAllText(Path.Combine(host.LocalShare, "patch", "draft.txt"), "draft");
 
@@ -53,7 +47,7 @@ public class ConnectorWriteTests(ConnectorHost host)
         Assert.Equal("alice@example.com", (string?)update["EventUserEmail"]);
 
         // The folder's move goes through the X-HTTP-Method-Override of a POST.
-        string target = await NewFolder("patch-target");
+        string target = await host.NewFolder("patch-target");
         var request = new HttpRequestMessage(HttpMethod.Post, $"/v3/Items({await host.IdOf("patch/sub")})")
         {
             Content = JsonContent.Create(new { Parent = new { Id = target } }),
@@ -71,7 +65,7 @@ public class ConnectorWriteTests(ConnectorHost host)
     [Fact]
     public async Task Delete_removes_the_item_and_reports_a_file_delete_to_the_cloud()
     {
-        await NewFolder("delete");
+        await host.NewFolder("delete");
         File.WriteAllText(Path.Combine(host.LocalShare, "delete", "old.txt"), "old");
         Directory.CreateDirectory(Path.Combine(host.LocalShare, "delete", "empty"));
 
@@ -84,9 +78,9 @@ public class ConnectorWriteTests(ConnectorHost host)
     [Fact]
     public async Task Copy_puts_a_copy_in_the_target_folder_and_reports_it_to_the_cloud()
     {
-        await NewFolder("copy");
+        await host.NewFolder("copy");
         File.WriteAllText(Path.Combine(host.LocalShare, "copy", "memo.txt"), "memo");
-        string target = await NewFolder("copy-target");
+        string target = await host.NewFolder("copy-target");
 
         var copy = await Send(HttpMethod.Post, $"/v3/Items({await host.IdOf("copy/memo.txt")})/Copy?targetid={target}");
         Assert.Equal("memo.txt", copy.GetProperty("Name").GetString());
@@ -103,7 +97,7 @@ public class ConnectorWriteTests(ConnectorHost host)
     [Fact]
     public async Task A_file_checked_out_by_another_user_is_neither_moved_nor_deleted()
     {
-        await NewFolder("locked");
+        await host.NewFolder("locked");
         File.WriteAllText(Path.Combine(host.LocalShare, "locked", "contract.txt"), "contract");
         string file = host.Share + "/locked/contract.txt";
         using (var lockService = new HttpClient())
