@@ -42,8 +42,6 @@ namespace MeldaRix.Api.Client
 
     public class MeldaRixClient : IMeldaRixClient
     {
-        private readonly List<ChangeDomainCallback> _changeDomainHandlers = new List<ChangeDomainCallback>();
-
         public MeldaRixClient(string baseUri, Configuration configuration)
         {
             BaseUri = new Uri(baseUri);
@@ -68,10 +66,9 @@ namespace MeldaRix.Api.Client
             AccessToken = accessToken;
         }
 
-        /// <summary>Kept for a redirect to another domain, which the stand-in service never sends.</summary>
+        /// <summary>Called on a redirect to another domain, which the stand-in service never sends.</summary>
         public void AddChangeDomainHandler(ChangeDomainCallback callback)
         {
-            _changeDomainHandlers.Add(callback);
         }
     }
 
