@@ -34,7 +34,7 @@ public class ConnectorLockTests(ConnectorHost host)
     }
 
     [Fact]
-    public async Task A_folder_becomes_a_favorite_in_the_cloud_below_its_root_link_and_a_file_is_refused()
+    public async Task Folders_become_favorites_in_the_cloud_below_their_root_link_and_a_file_is_refused()
     {
         string rootId = await host.IdOf();
         var root = new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/sl1", ChildItemId = rootId, SymbolicLinkId = "sl1", SymbolicLinkParent = new Uri("https://acme.cloud.test/sf/v3/Items(fo1)") };
@@ -42,7 +42,10 @@ public class ConnectorLockTests(ConnectorHost host)
         string folderId = await host.IdOf("docs");
 
         await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = folderId } }, cookie);
-        var stored = JsonNode.Parse(File.ReadAllText(host.CloudFile))!["Favorites"]!.AsArray().Single()!;
+        await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = await host.NewFolder("second-favorite") } }, cookie);
+        var favorites = JsonNode.Parse(File.ReadAllText(host.CloudFile))!["Favorites"]!.AsArray();
+        Assert.Equal(["docs", "second-favorite"], favorites.Select(f => (string?)f!["Favorite"]!["Item"]!["FileName"]));
+        var stored = favorites[0]!;
         Assert.Equal("u1", (string?)stored["UserId"]);
         Assert.Equal("docs", (string?)stored["Favorite"]!["Item"]!["FileName"]);
         Assert.Equal("sl1", (string?)stored["Favorite"]!["Item"]!["Parent"]!["Id"]);

@@ -237,7 +237,7 @@ namespace MeldaRix.Api.Client.Entities
             });
         }
 
-        /// <summary>Stores a favorite of the user at url; a favorite of the same item is replaced.</summary>
+        /// <summary>Stores a favorite of the user at url; a favorite of the same item (by Id, else StreamID) is replaced.</summary>
         public Query<Favorite> CreateFavorite(Uri url, Favorite favorite)
         {
             return new Query<Favorite>(_client, true, (query, data, caller) =>
@@ -245,7 +245,8 @@ namespace MeldaRix.Api.Client.Entities
                 var userId = OwnUser(url, caller);
                 var stored = CloudData.Copy(favorite);
                 stored.Id = stored.Id ?? Guid.NewGuid().ToString();
-                data.Favorites.RemoveAll(f => (string)f["UserId"] == userId && (string)f["Favorite"]?["Item"]?["Id"] == stored.Item?.Id);
+                var itemKey = stored.Item?.Id ?? stored.Item?.StreamID;
+                data.Favorites.RemoveAll(f => (string)f["UserId"] == userId && (string)(f["Favorite"]?["Item"]?["Id"] ?? f["Favorite"]?["Item"]?["StreamID"]) == itemKey);
                 data.Favorites.Add(new JObject { ["UserId"] = userId, ["Favorite"] = CloudData.ToStored(stored) });
                 return stored;
             });
