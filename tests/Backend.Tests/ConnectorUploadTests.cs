@@ -1,6 +1,7 @@
 using Xunit;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -98,6 +99,34 @@ public class ConnectorUploadTests(ConnectorHost host)
         Assert.Equal("first", File.ReadAllText(Path.Combine(host.LocalShare, "unzip", "a.txt")));
         Assert.Equal("second", File.ReadAllText(Path.Combine(host.LocalShare, "unzip", "sub", "b.txt")));
         Assert.False(File.Exists(Path.Combine(host.LocalShare, "unzip", "pack.zip")));
+    }
+
+    [Fact]
+    public async Task The_holder_of_a_lock_uploads_over_the_checked_out_file_and_another_users_lock_refuses_it()
+    {
+        string folder = await host.NewFolder("overwrite-locked");
+        File.WriteAllText(Path.Combine(host.LocalShare, "overwrite-locked", "mine.txt"), "v1");
+        File.WriteAllText(Path.Combine(host.LocalShare, "overwrite-locked", "bobs.txt"), "v1");
+        Assert.True((await host.Client.PostAsync($"/v3/Items({await host.IdOf("overwrite-locked/mine.txt")})/FileLock", null)).IsSuccessStatusCode);
+        using (var lockService = new HttpClient())
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, host.LockService + "locks") { Content = JsonContent.Create(new { FilePath = host.Share + "/overwrite-locked/bobs.txt" }) };
+            request.Headers.Add("X-Cico-User", "bob@example.com");
+            Assert.True((await lockService.SendAsync(request)).IsSuccessStatusCode);
+        }
+
+        byte[] v2 = "v2"u8.ToArray(), v3 = "v3"u8.ToArray();
+        var (chunk, finish) = await Specification(folder, "method=threaded&fileName=mine.txt&fileSize=2&overwrite=true");
+        await PostOk($"{chunk}&byteOffset=0&hash={Md5(v2)}", v2);
+        await PostOk($"{finish}&filehash={Md5(v2)}", []);
+        Assert.Equal("v2", File.ReadAllText(Path.Combine(host.LocalShare, "overwrite-locked", "mine.txt")));
+        (chunk, _) = await Specification(folder, "method=streamed&fileName=mine.txt&fileSize=2&overwrite=true");
+        await PostOk($"{chunk}&hash={Md5(v3)}&finish=1&filehash={Md5(v3)}&filesize=2", v3);
+        Assert.Equal("v3", File.ReadAllText(Path.Combine(host.LocalShare, "overwrite-locked", "mine.txt")));
+
+        (chunk, _) = await Specification(folder, "method=streamed&fileName=bobs.txt&fileSize=2&overwrite=true");
+        Assert.NotEqual(HttpStatusCode.OK, (await Post($"{chunk}&hash={Md5(v3)}&finish=1&filehash={Md5(v3)}&filesize=2", v3)).Status);
+        Assert.Equal("v1", File.ReadAllText(Path.Combine(host.LocalShare, "overwrite-locked", "bobs.txt")));
     }
 
     [Fact]

@@ -1,5 +1,8 @@
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Resources;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
+using MeldaRix.StorageCenter.Web.Shared.Authentication;
+using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 
@@ -34,11 +37,12 @@ public class UploadResult
 
 /// <summary>
 /// Moves received files into the share; a file that is there already is replaced only when
-/// overwrite is asked and the file is not checked out.
+/// overwrite is asked and the file is not checked out by another user.
 /// </summary>
 public class UploadService : IUploadService
 {
     private readonly ICicoService _cicoService;
+    private readonly IUserUtil _userUtil = new UserUtil(new AuthService(), new HttpContextWrapper());
 
     public UploadService(ICicoService cicoService)
     {
@@ -64,7 +68,8 @@ public class UploadService : IUploadService
 
     public async Task<string> OverwriteWithUploadedFile(string fileName, ResumableUploadBase job, string localFile, string targetPath, string finalFilePath)
     {
-        if (await _cicoService.GetLockedFileInfo(finalFilePath) != null)
+        LockedFileInfo lockedFileInfo = await _cicoService.GetLockedFileInfo(finalFilePath);
+        if (lockedFileInfo != null && !string.Equals(lockedFileInfo.UserName, _userUtil.GetCurrentUserName(), StringComparison.OrdinalIgnoreCase))
         {
             throw new ApplicationException(AppResources.ErrFileEditNotAllowedDuringLock);
         }
