@@ -43,6 +43,30 @@ public class CliDlpTests
     }
 
     [Fact]
+    public void Enqueue_on_a_multi_tenant_zone_needs_the_host_and_queues_the_files_of_its_tenant()
+    {
+        var zone = NewZone();
+        var cloud = JsonNode.Parse(File.ReadAllText(zone.CloudFile))!;
+        cloud["Accounts"]!.AsArray().Add(JsonNode.Parse("""{"Id":"accT","Subdomain":"initech","Preferences":{"PrimaryStorageBasePath":"\\s3\\bucketT\\"}}"""));
+        cloud["Zones"]![0]!["Tenants"] = new JsonArray("accT");
+        cloud["Items"]!.AsArray().Add(JsonNode.Parse("""{"Id":"fiT1","Type":"File","AccountId":"accT","ZoneId":"zone1","CreationDate":"2026-12-01T09:00:00Z","DlpStatus":"Pending"}"""));
+        File.WriteAllText(zone.CloudFile, cloud.ToJsonString());
+        using var server = new ZoneServicesServer(zone.ZoneServicesFile);
+        zone.WriteSettings(new JsonObject { ["QueueServiceUrl"] = server.Url + "/queue", ["IsMultiTenant"] = true });
+
+        var noHost = zone.Run(new Dictionary<string, string>(), "dlp", "enqueue", "Pending");
+        var (exitCode, output) = zone.Run(new Dictionary<string, string>(), "dlp", "enqueue", "Pending", "--meldarix-host", "initech.cloud.test");
+
+        Assert.True(noHost.ExitCode == 1, noHost.Output);
+        Assert.Contains("'--meldarix-host' is required for multi-tenant", noHost.Output);
+        Assert.True(exitCode == 0, output);
+        Assert.Contains("fiT1", QueuedFileIds(zone));
+        var blob = JsonNode.Parse((string)JsonNode.Parse(File.ReadAllText(zone.ZoneServicesFile))!["queues"]![UploadQueue]!["items"]![0]!["DataBlob"]!)!;
+        Assert.Equal("initech.cloud.test", (string?)blob["meldarixhost"]);
+        Assert.Equal("bucketT", (string?)blob["bucket"]);
+    }
+
+    [Fact]
     public void Enqueue_refuses_when_DLP_is_off_or_the_queue_service_does_not_answer()
     {
         var zone = NewZone();

@@ -55,6 +55,7 @@ public class DlpEnqueueExistingItemsCommandDescriptor : Command
         MeldaRixHost = new Option<Uri>("--meldarix-host")
         {
             Description = "Required for multi-tenant StorageZone. [example: customer1.files.example]",
+            CustomParser = result => new Uri(result.Tokens.Single().Value, UriKind.RelativeOrAbsolute)
         };
 
         Add(Status);
