@@ -85,6 +85,23 @@ public class ConnectorLockTests(ConnectorHost host)
     }
 
     [Fact]
+    public async Task A_check_out_after_the_lock_was_released_elsewhere_keeps_the_file_as_it_is_now()
+    {
+        string id = await NewFile("lock-again", "plan.txt", "v1");
+        string path = Path.Combine(host.LocalShare, "lock-again", "plan.txt");
+        await Send(HttpMethod.Post, $"/v3/Items({id})/FileLock", HttpStatusCode.OK);
+        using (var lockService = new HttpClient())
+            Assert.True((await lockService.DeleteAsync(host.LockService + "locks?force=true&path=" + Uri.EscapeDataString(host.Share + "/lock-again/plan.txt"))).IsSuccessStatusCode);
+        File.WriteAllText(path, "v2");
+
+        await Send(HttpMethod.Post, $"/v3/Items({id})/FileLock", HttpStatusCode.OK);
+        File.WriteAllText(path, "edited");
+        await Send(HttpMethod.Post, $"/v3/Items({id})/FileLock", HttpStatusCode.OK);
+        await Send(HttpMethod.Post, $"/v3/Items({await host.IdOf("lock-again")})/FileLock({id})/Discard", HttpStatusCode.OK);
+        Assert.Equal("v2", File.ReadAllText(path));
+    }
+
+    [Fact]
     public async Task Delete_releases_the_lock_once()
     {
         string id = await NewFile("lock-delete", "plan.txt", "v1");

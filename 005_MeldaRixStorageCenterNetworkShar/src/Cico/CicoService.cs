@@ -104,16 +104,17 @@ public class CicoService : ICicoService
     }
 
     /// <summary>
-    /// A second check-out by the lock's holder keeps the original of the first.
+    /// A second check-out by the lock's holder keeps the original of the first; any other keeps the file as it is now.
     /// </summary>
     public async Task<LockedFileInfo> CheckOut(string filePath, FileInfo tempFileInfo)
     {
         var (_, user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync();
+        bool heldAlready = await GetLockedFileInfo(filePath) != null;
         LockedFileInfo lockedFileInfo = await RefusedIfLockedByOther(() => LockFile(filePath, user.Id));
-        if (!tempFileInfo.Exists)
+        if (!heldAlready || !tempFileInfo.Exists)
         {
             tempFileInfo.Directory.Create();
-            System.IO.File.Copy(filePath, tempFileInfo.FullName);
+            System.IO.File.Copy(filePath, tempFileInfo.FullName, true);
         }
 
         await _cicoEventHandler.Value.FileLockCreateEvent(filePath, lockedFileInfo, _httpContext.Request.Url);
