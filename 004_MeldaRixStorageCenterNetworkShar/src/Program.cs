@@ -22,9 +22,10 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
 
-// The zone's settings, as the CLI reads them: defaults, then the component settings files.
+// The zone's settings, as the CLI reads them: defaults, then the component settings files, read
+// again when they change.
 var optionsManager = new SzcConfigurationManager(new ConfigurationManager(), true);
-optionsManager.AddDefaultConfiguration().AddComponentStorage<ComponentOptionsBase>(Product.V6);
+optionsManager.AddDefaultConfiguration().AddComponentStorage<ComponentOptionsBase>(Product.V6, reloadOnChange: true);
 services.AddSingleton<IOptionsManager>(optionsManager);
 services.AddComponentOptions(Product.V6);
 

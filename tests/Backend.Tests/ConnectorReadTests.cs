@@ -1,5 +1,6 @@
 using Xunit;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace Backend.Tests;
@@ -100,5 +101,30 @@ public class ConnectorReadTests(ConnectorHost host)
     {
         var response = await host.Client.GetAsync("/v3/Items(bm90LWFuLWlk)");
         Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_settings_file_changed_while_running_takes_effect()
+    {
+        string settings = Path.Combine(host.Root, "Configs", "networkshareconnector-settings.json"), text = File.ReadAllText(settings);
+        string parent = await host.NewFolder("settings");
+        async Task CreateFolderAnswers(HttpStatusCode expected)
+        {
+            // The file watcher reads the change a moment later.
+            var status = HttpStatusCode.OK;
+            for (var i = 0; i < 50 && (status = (await host.Client.PostAsJsonAsync($"/v3/Items({parent})/Folder?overwrite=true", new { Name = "plans" })).StatusCode) != expected; i++)
+                await Task.Delay(100);
+            Assert.Equal(expected, status);
+        }
+        try
+        {
+            File.WriteAllText(settings, text.Replace("\"IsWriteEnable\":true", "\"IsWriteEnable\":false"));
+            await CreateFolderAnswers(HttpStatusCode.Forbidden);
+        }
+        finally
+        {
+            File.WriteAllText(settings, text);
+            await CreateFolderAnswers(HttpStatusCode.OK);
+        }
     }
 }

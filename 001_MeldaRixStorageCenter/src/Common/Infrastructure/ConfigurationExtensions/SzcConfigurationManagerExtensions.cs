@@ -33,9 +33,9 @@ public static class SzcConfigurationManagerExtensions
     /// <summary>
     /// Adds each settings file of the product whose sections are of type <typeparamref name="T"/>
     /// as a source. A missing or broken file is recorded as a load error; a missing one only when
-    /// the files are not optional.
+    /// the files are not optional. With <paramref name="reloadOnChange"/> a changed file is read again.
     /// </summary>
-    public static SzcConfigurationManager AddComponentStorage<T>(this SzcConfigurationManager manager, Product product, bool optional = true, ILogger? logger = null)
+    public static SzcConfigurationManager AddComponentStorage<T>(this SzcConfigurationManager manager, Product product, bool optional = true, ILogger? logger = null, bool reloadOnChange = false)
         where T : ComponentOptionsBase
     {
         foreach (var file in product.ConfigurationStorage.Where(x => typeof(T).IsAssignableFrom(x.Type)).Select(x => x.FilePath).Distinct())
@@ -45,7 +45,7 @@ public static class SzcConfigurationManagerExtensions
             {
                 Path = Path.GetFullPath(file),
                 Optional = optional,
-                ReloadOnChange = false,
+                ReloadOnChange = reloadOnChange,
                 OnLoadException = manager.OnLoadException,
             };
             source.ResolveFileProvider();

@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 using MeldaRix.StorageCenter.Common.Utilities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Primitives;
 
 namespace MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions;
 
@@ -49,6 +50,8 @@ public class WritableOptions<T> : IWritableOptions<T> where T : class, new()
         _storage = storage;
         _logger = logger;
         _value = Bind();
+        // The settings read again (a reload, or a file changed under a source that watches it) are the new value.
+        ChangeToken.OnChange(() => manager.GetSection(storage.SectionName).GetReloadToken(), () => _value = Bind());
     }
 
     public T Value => _value;
