@@ -60,7 +60,7 @@ public class CliDlpTests
         Assert.True(noHost.ExitCode == 1, noHost.Output);
         Assert.Contains("'--meldarix-host' is required for multi-tenant", noHost.Output);
         Assert.True(exitCode == 0, output);
-        Assert.Contains("fiT1", QueuedFileIds(zone));
+        Assert.Equal(["fiT1"], QueuedFileIds(zone));
         var blob = JsonNode.Parse((string)JsonNode.Parse(File.ReadAllText(zone.ZoneServicesFile))!["queues"]![UploadQueue]!["items"]![0]!["DataBlob"]!)!;
         Assert.Equal("initech.cloud.test", (string?)blob["meldarixhost"]);
         Assert.Equal("bucketT", (string?)blob["bucket"]);

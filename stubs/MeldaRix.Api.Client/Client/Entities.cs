@@ -152,8 +152,8 @@ namespace MeldaRix.Api.Client.Entities
         }
 
         /// <summary>
-        /// The zone's files in the given DLP state created before the date, newest first, as many
-        /// as Top asks for; Expand("Creator") adds the creator.
+        /// The zone's files of the caller's account in the given DLP state created before the date,
+        /// newest first, as many as Top asks for; Expand("Creator") adds the creator.
         /// </summary>
         public Query<ODataFeed<Item>> ByDlpStatus(DlpStatus status, string zoneId, DateTime createdBefore)
         {
@@ -166,6 +166,7 @@ namespace MeldaRix.Api.Client.Entities
                 var before = createdBefore.ToUniversalTime();
                 var files = data.Items
                     .Where(i => i.Type == "File" && i.ZoneId == zoneId && i.CreationDate < before
+                        && (i.AccountId ?? caller.Zone.AccountId) == caller.Account.Id
                         && string.Equals(i.DlpStatus, status.ToString(), StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(i => i.CreationDate)
                     .Take(query.TopCount ?? int.MaxValue)
