@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using MeldaRix.Libraries.Security.Cryptography;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 
 namespace Backend.Tests;
 
@@ -45,6 +47,8 @@ public class ConnectorWriteTests(ConnectorHost host)
         var update = await host.CloudEvent("Update", "final.txt");
         Assert.Equal("u1", (string?)update["UserId"]);
         Assert.Equal("alice@example.com", (string?)update["EventUserEmail"]);
+        string PathOf(string? id) => EncryptionService.Instance.DecryptFromBase64(OnPremise.DecodeId(id), "item-id-key");
+        Assert.Equal(PathOf((string?)update["StreamId"]).Replace("final.txt", "draft.txt"), PathOf((string?)update["OldStreamId"]));
 
         // The folder's move goes through the X-HTTP-Method-Override of a POST.
         string target = await host.NewFolder("patch-target");

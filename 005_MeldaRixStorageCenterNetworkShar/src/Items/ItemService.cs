@@ -327,7 +327,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             try
             {
                 (IInternalMeldaRixClient sf, User user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync(false);
-                string itemId = _onPremise.EncodeId(_onPremise.EncryptKeyAES(fsItem.FullName, _onPremise.GetEncryptionKey()));
+                string itemId = _onPremise.EncodeId(_onPremise.EncryptKeyAES(originalFolderPath, _onPremise.GetEncryptionKey()));
                 await _eventHandler.PublishConnectorUpdateEvent(sf, _mapper.Map<MeldaRix.Api.Client.Models.Item>(itemResponse), "CIFS", itemId, user);
             }
             catch (Exception ex)
