@@ -1,4 +1,7 @@
+using System.Text;
 using System.Text.Json.Nodes;
+using MeldaRix.StorageCenter.Common.Security;
+using MeldaRix.Stubs.Dpapi;
 using Xunit;
 
 namespace Backend.Tests;
@@ -43,6 +46,9 @@ public class CliMigrationTests
 
             [{Registry}\StorageZone\StorageCenters]
             "sc1"="https://sc1.acme.test/"
+
+            [{Registry}\StorageZone\CloudStorageUploaderConfig]
+            "AzureAccountName"="initechstore"
             """);
         File.WriteAllText(Path.Combine(previous, "SCFileCleanSvc", "SCFileCleanSvc.exe.config"),
             """<configuration><appSettings><add key="DeleteTimerInterval" value="60000"/></appSettings></configuration>""");
@@ -69,6 +75,8 @@ public class CliMigrationTests
         Assert.Equal("00:01:00", (string?)service["FileDeleteQueueProcessorTask"]!["Period"]);
         Assert.Equal("scan.exe", (string?)service["AntivirusFileScanTask"]!["CommandLineScannerSettings"]!["FileToRun"]);
         Assert.Equal("00:00:05", (string?)service["AntivirusFileScanTask"]!["CommandLineScannerSettings"]!["Timeout"]);
+        var accountName = Convert.FromBase64String((string)service["CloudStorageUploaderService"]!["AzureAccountName"]!);
+        Assert.Equal("initechstore", Encoding.UTF8.GetString(DpapiStandIn.Unprotect(accountName, PlatformEncryption.AdditionalEntropy, Path.Combine(root, "machine.key"))));
         foreach (var file in new[] { "networkshareconnector-settings.json", "sharepointconnector-settings.json", "storagecenter-state.json" })
             Assert.True(File.Exists(Path.Combine(root, "Configs", file)), file);
     }

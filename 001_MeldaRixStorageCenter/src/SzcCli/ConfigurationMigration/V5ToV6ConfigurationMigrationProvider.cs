@@ -139,8 +139,8 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
         private void MapCloudStorageUploaderService()
         {
             // Only the account name goes through the protect converter; the secret keys below are
-            // copied as plain text. The protect converter throws unless the process runs as a
-            // Network Service, Local Service or Local System account. In that case this value is
+            // copied as plain text. On Windows the protect converter throws unless the process runs
+            // as a Network Service, Local Service or Local System account. In that case this value is
             // skipped and logged.
             Cfg.Map<CloudStorageUploaderServiceOptions, string>( x => x.AzureAccountName, Reg.CloudStorageUploaderConfig, "AzureAccountName", Converter.FromUnprotectedStringToProtect );
             Cfg.Map<CloudStorageUploaderServiceOptions, string>( x => x.AzureContainerName, Reg.CloudStorageUploaderConfig, "AzureContainerName" );
@@ -620,11 +620,12 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
             [SupportedOSPlatform( "windows" )]
             public static string? FromUnprotectedStringToProtect( string value )
             {
-                // Only the built-in service accounts may protect the value, so the protected
-                // result stays tied to the account the service runs under.
+                // On Windows only the built-in service accounts may protect the value, so the
+                // protected result stays tied to the account the service runs under; elsewhere the
+                // platform's stand-in protects it for this process.
                 var allowedIdentityTypes = new List<WellKnownSidType> { WellKnownSidType.NetworkServiceSid, WellKnownSidType.LocalServiceSid, WellKnownSidType.LocalSystemSid };
-                var windowsPrincipal = WindowsIdentity.GetCurrent();
-                if ( !allowedIdentityTypes.Exists( x => windowsPrincipal.User?.IsWellKnown( x ) ?? false ) )
+                var windowsPrincipal = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
+                if ( windowsPrincipal != null && !allowedIdentityTypes.Exists( x => windowsPrincipal.User?.IsWellKnown( x ) ?? false ) )
                 {
                     throw new UnauthorizedAccessException( $"Current user '{windowsPrincipal.Name}' is not allowed to migrate protected configuration data" );
                 }
