@@ -84,6 +84,7 @@ public class ConnectorReadTests(ConnectorHost host)
         var all = Names(await host.GetJson($"/v3/Items({await host.IdOf()})/Children")).ToList();
         var page = await host.GetJson($"/v3/Items({await host.IdOf()})/Children?$orderby=Name desc&$skip=1&$top=1");
         Assert.Equal(all.OrderByDescending(x => x, StringComparer.CurrentCulture).Skip(1).Take(1), Names(page));
+        Assert.Equal(all.Count, page.GetProperty("odata.count").GetInt32());
     }
 
     [Fact]

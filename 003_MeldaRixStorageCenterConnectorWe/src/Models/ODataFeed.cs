@@ -24,7 +24,7 @@ namespace MeldaRix.Api.Models
         [JsonProperty("odata.count")]
         public int Count
         {
-            get { return Feed != null ? Feed.Count : 0; }
+            get { return Feed is Page page ? page.Total : Feed != null ? Feed.Count : 0; }
         }
 
         [JsonProperty("value")]
@@ -78,7 +78,7 @@ namespace MeldaRix.Api.Models
 
         public void ApplyPagingFilters()
         {
-            int skip, top;
+            int skip, top, total = Count;
             if (Feed != null && int.TryParse(Option("$skip"), out skip))
             {
                 Feed = Feed.Skip(skip).ToList();
@@ -87,6 +87,23 @@ namespace MeldaRix.Api.Models
             {
                 Feed = Feed.Take(top).ToList();
             }
+            if (Feed != null)
+            {
+                Feed = new Page(Feed, total);
+            }
+        }
+
+        /// <summary>
+        /// A page of entities that keeps the number before $skip and $top, also in a feed made of it.
+        /// </summary>
+        private sealed class Page : List<T>
+        {
+            public Page(IEnumerable<T> items, int total) : base(items)
+            {
+                Total = total;
+            }
+
+            public int Total { get; }
         }
 
         private string Option(string name)
