@@ -82,6 +82,22 @@ public class CliDiagnosticTests
     }
 
     [Fact]
+    public void Scan_of_an_account_without_preferences_takes_the_default_retention_period()
+    {
+        var (zone, _, server) = NewZone();
+        var cloud = JsonNode.Parse(File.ReadAllText(zone.CloudFile))!;
+        cloud["Accounts"]![0]!.AsObject().Remove("Preferences");
+        File.WriteAllText(zone.CloudFile, cloud.ToJsonString());
+        using (server)
+        {
+            var (exitCode, output) = zone.Run(new Dictionary<string, string>(), "storage", "diagnostic");
+
+            Assert.True(exitCode == 0, output);
+            Assert.Contains("Retention Period for the account: 45 days", output);
+        }
+    }
+
+    [Fact]
     public void Scan_refuses_a_batch_size_out_of_range()
     {
         var zone = new CliZone();

@@ -52,6 +52,7 @@ namespace MeldaRix.Api.Client.Entities
         {
             var account = CloudData.Copy(stored);
             account.url = new Uri("https://" + account.Subdomain + "." + caller.ControlPlane + "/sf/v3/Accounts(" + account.Id + ")");
+            account.Preferences = account.Preferences ?? new AccountPreferences();
             if (query == null || !query.Expands.Contains("Preferences"))
             {
                 account.Preferences = null;
