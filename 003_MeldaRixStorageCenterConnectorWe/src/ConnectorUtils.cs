@@ -13,8 +13,6 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared
 {
     using MeldaRix.Api.Models;
     using MeldaRix.Libraries.StorageCenter.V3APIUtils;
-    using StorageCenter.Web.Shared.Logging;
-    using StorageCenter.Web.Shared.Logging.Event;
     
     public static class ConnectorUtils 
     {

@@ -7,7 +7,6 @@ using System.Security.AccessControl;
 using System.Text;
 using Microsoft.Extensions.Logging;
 using MeldaRix.Api.Models;
-using MeldaRix.Extensions.Security;
 using MeldaRix.Libraries.Logging;
 using MeldaRix.Libraries.Security.Cryptography;
 using MeldaRix.Libraries.StorageCenter.Connectors;

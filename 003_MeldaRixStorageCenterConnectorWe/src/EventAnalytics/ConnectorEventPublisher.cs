@@ -8,7 +8,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
-using MeldaRix.StorageCenter.Common.Constants;
 using System.IO;
 using MeldaRix.StorageCenter.Web.Shared;
 

@@ -12,7 +12,6 @@ using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
-using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.Models;
 using MeldaRix.StorageCenter.Web.Shared.ApiCommon;

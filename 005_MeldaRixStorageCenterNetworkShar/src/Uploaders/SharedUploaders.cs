@@ -10,19 +10,3 @@ namespace SharePointConnector.Uploaders
         public static IHttpContextWrapper Current => new HttpContextWrapper();
     }
 }
-
-namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels
-{
-    /// <summary>Marks the namespace of the upload models, which are SharePointConnector.Uploaders' (built in the shared connector code).</summary>
-    public static class UploadModelsNamespace
-    {
-    }
-}
-
-namespace MeldaRix.StorageCenter.Common.Interfaces
-{
-    /// <summary>Marks the namespace of the common interfaces.</summary>
-    public static class CommonInterfacesNamespace
-    {
-    }
-}

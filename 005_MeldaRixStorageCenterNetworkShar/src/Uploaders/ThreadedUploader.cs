@@ -2,7 +2,6 @@ using System.Web;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.StorageCenter.Connector.Web.Shared;
-using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels;
 using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;

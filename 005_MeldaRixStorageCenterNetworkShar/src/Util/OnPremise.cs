@@ -6,7 +6,6 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
     using MeldaRix.Libraries.V6Compatibility;
     using MeldaRix.StorageCenter.Common.Configuration;
     using MeldaRix.StorageCenter.Common.Security;
-    using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels;
     using MeldaRix.StorageCenter.Web.Shared.Authentication;
     using System;
     using System.IO;
