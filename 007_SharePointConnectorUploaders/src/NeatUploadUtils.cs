@@ -6,7 +6,8 @@ namespace SharePointConnector.Uploaders
     {
         public static void DeleteDirectory(string path)
         {
-            new FileManager().DeleteDirectory(path);
+            if (System.IO.Directory.Exists(path))
+                new FileManager().DeleteDirectory(path);
         }
     }
 }

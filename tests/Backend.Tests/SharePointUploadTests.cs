@@ -138,6 +138,31 @@ public class SharePointUploadTests : IClassFixture<SharePointSite>
     }
 
     [Fact]
+    public void StreamedUploadThatCannotBeStoredAnswersTheJsonFailure()
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var writer = new StreamWriter(archive.CreateEntry("sub/inner.txt").Open()))
+            writer.Write("inner");
+        // A library that does not exist ("Nope:"), and a zip whose file sits in a subfolder.
+        foreach (var (data, parentId, name) in new[] { ("lost"u8.ToArray(), "Tm9wZTo", "lost.txt"), (zip.ToArray(), SharePointSite.LibraryId, "sub.zip") })
+        {
+            var job = NewJob(new StreamingUpload(), name, data.Length, unzip: name.EndsWith(".zip"));
+            job.Save();
+
+            var answer = _site.Post($"upload-streaming-2.aspx?uploadid={job.UploadId}&parentid={parentId}&hash={SharePointSite.Md5(data)}&finish=1&filehash={SharePointSite.Md5(data)}&fmt=json", Raw(data));
+
+            Assert.Contains("\"errorCode\":\"UploadFileFail\"", answer);
+            Assert.False(Directory.Exists(job.TempDir));
+        }
+        var good = "still lands"u8.ToArray();
+        var next = NewJob(new StreamingUpload(), "after-failure.txt", good.Length);
+        next.Save();
+        _site.Post($"upload-streaming-2.aspx?uploadid={next.UploadId}&parentid={SharePointSite.LibraryId}&hash={SharePointSite.Md5(good)}&finish=1&filehash={SharePointSite.Md5(good)}", Raw(good));
+        Assert.Equal(good, File.ReadAllBytes(Path.Combine(_site.Library, "after-failure.txt")));
+    }
+
+    [Fact]
     public void ThreadedUploadTakesChunksAtTheirOffsetsAndFinishes()
     {
         var data = RandomNumberGenerator.GetBytes(500_000);
