@@ -43,9 +43,10 @@ public class ConnectorLockTests(ConnectorHost host)
 
         await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = folderId } }, cookie);
         await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = await host.NewFolder("second-favorite") } }, cookie);
+        await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = await host.IdOf("docs") } }, cookie);
         var favorites = JsonNode.Parse(File.ReadAllText(host.CloudFile))!["Favorites"]!.AsArray();
-        Assert.Equal(["docs", "second-favorite"], favorites.Select(f => (string?)f!["Favorite"]!["Item"]!["FileName"]));
-        var stored = favorites[0]!;
+        Assert.Equal(["second-favorite", "docs"], favorites.Select(f => (string?)f!["Favorite"]!["Item"]!["FileName"]));
+        var stored = favorites[1]!;
         Assert.Equal("u1", (string?)stored["UserId"]);
         Assert.Equal("docs", (string?)stored["Favorite"]!["Item"]!["FileName"]);
         Assert.Equal("sl1", (string?)stored["Favorite"]!["Item"]!["Parent"]!["Id"]);

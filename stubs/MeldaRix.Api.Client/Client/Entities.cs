@@ -239,7 +239,7 @@ namespace MeldaRix.Api.Client.Entities
             });
         }
 
-        /// <summary>Stores a favorite of the user at url; a favorite of the same item (by Id, else StreamID) is replaced.</summary>
+        /// <summary>Stores a favorite of the user at url; a favorite of the same item (by Id, else Path, else StreamID) is replaced.</summary>
         public Query<Favorite> CreateFavorite(Uri url, Favorite favorite)
         {
             return new Query<Favorite>(_client, true, (query, data, caller) =>
@@ -247,9 +247,9 @@ namespace MeldaRix.Api.Client.Entities
                 var userId = OwnUser(url, caller);
                 var stored = CloudData.Copy(favorite);
                 stored.Id = stored.Id ?? Guid.NewGuid().ToString();
-                var itemKey = stored.Item?.Id ?? stored.Item?.StreamID;
-                data.Favorites.RemoveAll(f => (string)f["UserId"] == userId && (string)(f["Favorite"]?["Item"]?["Id"] ?? f["Favorite"]?["Item"]?["StreamID"]) == itemKey);
-                data.Favorites.Add(new JObject { ["UserId"] = userId, ["Favorite"] = CloudData.ToStored(stored) });
+                var storedFavorite = CloudData.ToStored(stored);
+                data.Favorites.RemoveAll(f => (string)f["UserId"] == userId && ItemKey(f["Favorite"]) == ItemKey(storedFavorite));
+                data.Favorites.Add(new JObject { ["UserId"] = userId, ["Favorite"] = storedFavorite });
                 return stored;
             });
         }
@@ -263,6 +263,12 @@ namespace MeldaRix.Api.Client.Entities
                     .Select(f => f["Favorite"].ToObject<Favorite>()).ToList();
                 return new ODataFeed<Favorite> { Feed = favorites };
             });
+        }
+
+        private static string ItemKey(JToken favorite)
+        {
+            var item = favorite?["Item"];
+            return (string)(item?["Id"] ?? item?["Path"] ?? item?["StreamID"]);
         }
 
         private static string OwnUser(Uri url, Caller caller)
