@@ -101,7 +101,7 @@ public class QueueApiClient : IQueueApiClient
             this.GetQueueResponse<string?>(updateItemRequest, qitem, false);
 
             qitem = GetQueueItem(qitem.id);
-            ownsItem = qitem.LockServerID.Equals(currentId, StringComparison.InvariantCultureIgnoreCase);
+            ownsItem = string.Equals(qitem.LockServerID, currentId, StringComparison.InvariantCultureIgnoreCase);
         }
 
         _logger.LogDebug("exit. {ItemId} locked? {OwnsItem}", qitem.id, ownsItem);
