@@ -624,13 +624,14 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Services
                     model.Config.ZoneConfig.StorageRepositoryConfig.AmazonConfig = null;
                     model.Config.ZoneConfig.SelectedStorageProviderType = StorageProviderType.NetworkShare;
                 }
-                // A create that failed and left no storage center ID reloads the view from stored
-                // data and switches to edit mode. ResetMode then makes no change, because the
-                // state is now Update.
+                // A create that failed and left no storage center ID reloads the caller's model
+                // from stored data and switches it to edit mode. ResetMode then makes no change,
+                // because the state is now Update.
                 if (model.State == StorageCenterState.SubmitCreate && string.IsNullOrEmpty(_onPremiseWrapper.GetStorageCenterId()))
                 {
                     var vm2 = await GetViewModel();
-                    model = vm2;
+                    model.Config = vm2.Config;
+                    model.StorageCenterType = vm2.StorageCenterType;
                     model.State = StorageCenterState.Update;
                     model.StorageCenterEditMode = StorageCenterEditMode.Edit;
                 }
