@@ -195,12 +195,12 @@ namespace SharePointConnector.Uploaders
             public CustomMultipartFormDataStreamProvider(string path) : base(path) { }
 
             /// <summary>
-            /// Strips quotes and any directory part from the client-supplied name, so the temp file
-            /// stays inside the root folder.
+            /// A new name for each part, so chunks of one upload sent at the same time under the same
+            /// client file name do not share a temp file.
             /// </summary>
             public override string GetLocalFileName(System.Net.Http.Headers.HttpContentHeaders headers)
             {
-                return Path.GetFileName(headers.ContentDisposition.FileName.Replace("\"", string.Empty));
+                return Guid.NewGuid().ToString("n");
             }
         }
 

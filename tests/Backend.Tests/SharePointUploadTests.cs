@@ -179,4 +179,25 @@ public class SharePointUploadTests : IClassFixture<SharePointSite>
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(_site.Library, "threaded.bin")));
         Assert.True(_site.HasUploadEvent("threaded.bin"));
     }
+
+    [Fact]
+    public void ThreadedUploadTakesChunksSentInParallelUnderOneClientFileName()
+    {
+        var data = RandomNumberGenerator.GetBytes(8 * 300_000);
+        var job = NewJob(new ThreadedUpload(), "parallel.bin", data.Length);
+        job.Save();
+        var query = $"?uploadid={job.UploadId}&parentid={SharePointSite.LibraryId}";
+
+        var answers = Task.WhenAll(Enumerable.Range(0, 8).Select(i =>
+        {
+            var chunk = data[(i * 300_000)..((i + 1) * 300_000)];
+            var form = new MultipartFormDataContent { { new ByteArrayContent(chunk), "File1", "blob" } };
+            return Task.Run(() => _site.Post($"v3/ThreadedFile{query}&byteOffset={i * 300_000}&hash={SharePointSite.Md5(chunk)}", form));
+        })).Result;
+        var answer = _site.Post($"v3/ThreadedFileFinish{query}&filesize={data.Length}&filehash={SharePointSite.Md5(data)}", Raw([]));
+
+        Assert.All(answers, chunkAnswer => Assert.Contains("\"OK\"", chunkAnswer));
+        Assert.Contains("\"filename\":\"parallel.bin\"", answer);
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(_site.Library, "parallel.bin")));
+    }
 }
