@@ -130,7 +130,7 @@ public class ConnectorUploadTests(ConnectorHost host)
     }
 
     [Fact]
-    public async Task A_chunk_whose_hash_does_not_match_and_an_unknown_upload_id_are_refused()
+    public async Task A_chunk_whose_hash_does_not_match_an_unknown_upload_id_and_a_taken_name_are_refused()
     {
         string folder = await host.NewFolder("refused");
         var (chunk, _) = await Specification(folder, "method=threaded&fileName=bad.bin&fileSize=3");
@@ -141,5 +141,12 @@ public class ConnectorUploadTests(ConnectorHost host)
         (status, _) = await Post($"/v3/ThreadedFile?uploadid=rsu-{Guid.NewGuid():n}&parentid={folder}", [1, 2, 3]);
         Assert.Equal(HttpStatusCode.NotFound, status);
         Assert.False(File.Exists(Path.Combine(host.LocalShare, "refused", "bad.bin")));
+
+        File.WriteAllText(Path.Combine(host.LocalShare, "refused", "taken.txt"), "v1");
+        (chunk, _) = await Specification(folder, "method=streamed&fileName=taken.txt&fileSize=2");
+        (status, string body) = await Post($"{chunk}&hash={Md5("v2"u8.ToArray())}&finish=1&filehash={Md5("v2"u8.ToArray())}&filesize=2", "v2"u8.ToArray());
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Contains("File already exists in target path", body);
+        Assert.Equal("v1", File.ReadAllText(Path.Combine(host.LocalShare, "refused", "taken.txt")));
     }
 }

@@ -94,6 +94,11 @@ public class StreamingUploadService : IStreamingUploadService
         _logger.LogInformation($"upload-streaming-2: ID='{uploadId}' calling GetAndValidateUploadJob()");
         var targetPath = FileUtility.GetDecryptedFolderPathById(parentId);
         targetPath = $"{targetPath.TrimEnd(Path.DirectorySeparatorChar)}{Path.DirectorySeparatorChar}{uploadId}{Path.DirectorySeparatorChar}";
+        // An id that is not a plain name would lead out of the target and temp folders; it names no upload.
+        if (Path.GetFileName(Path.GetFullPath(targetPath).TrimEnd(Path.DirectorySeparatorChar)) != uploadId)
+        {
+            throw new StreamingUploadException(StreamingUploadErrorCode.FileNameMissing);
+        }
         var job = new StreamingUpload(uploadId);
 
         if (job.Filename == "")
@@ -339,7 +344,7 @@ public class StreamingUploadService : IStreamingUploadService
             {
                 throw;
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not StreamingUploadException)
             {
                 _logger.LogError(exception, "upload-streaming-2 :: Exception thrown");
                 throw new StreamingUploadException(StreamingUploadErrorCode.UnexpectedException, string.IsNullOrEmpty(exception.Message)
@@ -374,13 +379,13 @@ public class StreamingUploadService : IStreamingUploadService
             if (computedHash != job.FileHash)
             {
                 _logger.LogError($"{message} Sent hash was '{job.FileHash}' but the received file's computed hash is '{computedHash}'.");
-                throw new ApplicationException(message);
+                throw new StreamingUploadException(StreamingUploadErrorCode.UnexpectedException, message);
             }
 
             if (!calculatedHash.IsNullOrEmpty() && calculatedHash != job.FileHash)
             {
                 _logger.LogError($"{message} Sent hash was '{job.FileHash}' but the received file's calculated hash is '{calculatedHash}'.");
-                throw new ApplicationException(message);
+                throw new StreamingUploadException(StreamingUploadErrorCode.UnexpectedException, message);
             }
         }
 
@@ -408,7 +413,7 @@ public class StreamingUploadService : IStreamingUploadService
     {
         var fileData = new byte[contentLength];
         fileContentStream.Seek(0, SeekOrigin.Begin);
-        fileContentStream.Read(fileData, 0, contentLength);
+        fileContentStream.ReadExactly(fileData, 0, contentLength);
         return fileData;
     }
 
