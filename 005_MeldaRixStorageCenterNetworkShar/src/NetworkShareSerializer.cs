@@ -499,7 +499,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
                     path = reference.ItemIdPath;
                 }
 
-                foreach (var item in items)
+                foreach (var item in items ?? new List<FileSystemInfo>())
                 {
                     var odataitem = ToOData(item, requestUri: requestUri, knownRoots: knownRoots, parentPath: path);
 
@@ -591,15 +591,20 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
 
                         if (bWriteAccess)
                         {
-                            System.IO.File.SetAttributes(testFilePath, FileAttributes.Hidden);
-
-                            using (FileStream fsTest = new FileStream(testFilePath, FileMode.Open, FileAccess.Read))
-                            using (StreamReader srTest = new StreamReader(fsTest))
+                            try
                             {
-                                srTest.ReadLine();
-                            }
+                                System.IO.File.SetAttributes(testFilePath, FileAttributes.Hidden);
 
-                            System.IO.File.Delete(testFilePath);
+                                using (FileStream fsTest = new FileStream(testFilePath, FileMode.Open, FileAccess.Read))
+                                using (StreamReader srTest = new StreamReader(fsTest))
+                                {
+                                    srTest.ReadLine();
+                                }
+                            }
+                            finally
+                            {
+                                System.IO.File.Delete(testFilePath);
+                            }
                         }
                     }
                 });

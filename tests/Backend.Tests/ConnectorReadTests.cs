@@ -58,15 +58,21 @@ public class ConnectorReadTests(ConnectorHost host)
     [Fact]
     public async Task Breadcrumbs_lead_from_the_root_to_the_item()
     {
+        async Task<IEnumerable<string>> Breadcrumbs(string rootId, string itemPath)
+        {
+            var rootCookie = $"sfroot{rootId}={new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/", ChildItemId = rootId }.Encode(true)}";
+            var request = new HttpRequestMessage(HttpMethod.Get, $"/v3/Items({await host.IdOf(itemPath)})/Breadcrumbs");
+            request.Headers.Add("Cookie", rootCookie);
+            var response = await host.Client.SendAsync(request);
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, body);
+            return Names(JsonDocument.Parse(body).RootElement);
+        }
         string rootId = await host.IdOf();
         await host.GetJson($"/v3/Items({rootId})?setRoot=true");
-        var rootCookie = $"sfroot{rootId}={new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/", ChildItemId = rootId }.Encode(true)}";
-        var request = new HttpRequestMessage(HttpMethod.Get, $"/v3/Items({await host.IdOf("docs/report.txt")})/Breadcrumbs");
-        request.Headers.Add("Cookie", rootCookie);
-        var response = await host.Client.SendAsync(request);
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, body);
-        Assert.Equal(["share", "docs"], Names(JsonDocument.Parse(body).RootElement));
+        Assert.Equal(["share", "docs"], await Breadcrumbs(rootId, "docs/report.txt"));
+        // A known root that is not above the item leads to no breadcrumbs.
+        Assert.Empty(await Breadcrumbs(await host.IdOf("docs"), "notes.txt"));
     }
 
     [Fact]
