@@ -381,6 +381,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                         sfItem.Delete();
                     });
                 }
+                else
+                {
+                    throw new ODataException(HttpStatusCode.InternalServerError, "Lock on the file could not released");
+                }
             }
 
             try
