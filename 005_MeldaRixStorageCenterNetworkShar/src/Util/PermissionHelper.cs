@@ -35,11 +35,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
             {
                 AuthorizationRuleCollection acl = dirInfo.GetAccessControl()
                     .GetAccessRules(true, true, typeof(SecurityIdentifier));
-                WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
+                using WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new(currentUser);
-                // The first rule whose SID is one of the user's roles and whose rights cover every
-                // requested bit decides the result. A matching Deny gives false and a matching
-                // Allow gives true; later rules are not examined.
+                // The first rule whose SID is one of the user's roles decides the result: a Deny of
+                // any requested bit gives false, an Allow of every requested bit gives true; later
+                // rules are not examined.
                 foreach (FileSystemAccessRule rule in acl)
                 {
                     // Rules whose identity cannot be translated to a SID are skipped.
@@ -48,9 +48,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                     {
                         if (principal.IsInRole(sid))
                         {
-                            // Subset test: the rule must include all requested bits, so a request
-                            // containing Synchronize never matches a rule that lacks it.
-                            if ((fileSystemRights & rule.FileSystemRights) == fileSystemRights)
+                            // An Allow must include all requested bits, so a request containing
+                            // Synchronize never matches an Allow that lacks it.
+                            if (rule.AccessControlType == AccessControlType.Deny ? (fileSystemRights & rule.FileSystemRights) != 0
+                                : (fileSystemRights & rule.FileSystemRights) == fileSystemRights)
                             {
                                 return rule.AccessControlType == AccessControlType.Allow;
                             }
