@@ -39,6 +39,7 @@ public class CliMigrationTests
             "DeleteSvcTopLimit"=dword:000003e8
 
             [{Registry}\StorageZone]
+            @="the key's default value"
             "DLPEnabled"=dword:00000001
 
             [{Registry}\StorageZone\FilePreviewsConfig]

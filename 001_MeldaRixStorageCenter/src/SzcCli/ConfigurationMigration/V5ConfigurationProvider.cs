@@ -204,14 +204,14 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
               continue;
             }
 
-            if (line[0] == '[' || line[0] == '"')
+            if (line[0] == '[' || line[0] == '"' || line[0] == '@')
             {
               items.Add(line);
             }
             else
             {
-              // A line that starts with neither bracket nor quote is joined to the previous entry,
-              // which rejoins values split over several lines.
+              // A line that starts with neither bracket, quote nor at-sign is joined to the previous
+              // entry, which rejoins values split over several lines.
               items[items.Count - 1] += line;
             }
           }
@@ -223,8 +223,8 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
 
           // The first entry holds any text before the first key or value line, so the header check
           // uses it and it is then dropped; entries under five characters are skipped as too short
-          // to be a key or value.
-          items = items.Skip(1).Where(x => x.Length >= 5)
+          // to be a key or value, and a key's unnamed default value (@=...) maps to no setting.
+          items = items.Skip(1).Where(x => x.Length >= 5 && x[0] != '@')
             .Select(x =>
             {
               if (x.StartsWith("[") && x.EndsWith("]"))
@@ -243,7 +243,8 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
 
               // Strips the outer quotes and splits on the quote-equals-quote separator, so
               // "Name"="C:\\x" becomes Name=C:\x after unescaping; a line without that separator,
-              // such as another non-string value, keeps its raw text.
+              // such as another non-string value (hex:...), keeps a quote in its name and so maps to
+              // no setting.
               var parts = x.Substring(1, x.Length - 2).Split("\"=\"");
               return parts.Length == 1 ? parts[0] : parts[0] + "=" + Regex.Unescape(string.Concat(parts.Skip(1)));
             })
