@@ -20,9 +20,8 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationRecovery
     public static class Utils
     {
         /// <summary>
-        /// Saves the passphrase in protected form, then the server id, as two separate updates. A
-        /// failed TryUpdate result is not checked here, so true means only that no exception was
-        /// thrown.
+        /// Saves the passphrase in protected form, then the server id, as two separate updates, and
+        /// returns false at the first update that fails.
         /// </summary>
         public static bool SavePassAndScid(string passphrase, string scid, DPAPIWrapper dpapi)
         {
@@ -33,18 +32,19 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationRecovery
                 string protectedPassphrase = dpapi.Protect(passphrase);
 
                 var storageCenterOptions = MeldaRix.Libraries.V6Compatibility.V6Config.GetWritable<StorageCenterOptions>();
-                storageCenterOptions.TryUpdate(x =>
+                if (!storageCenterOptions.TryUpdate(x =>
                     {
                         return x.SetTempData1(protectedPassphrase);   
                     }
-                );
+                ))
+                {
+                    return false;
+                }
 
-                storageCenterOptions.TryUpdate(x =>
+                return storageCenterOptions.TryUpdate(x =>
                 {
                     return x.SetStorageCenterId(scid);
                 });
-
-                return true;
             }
             catch (Exception exc)
             {
