@@ -12,14 +12,14 @@ public class CliDiagnosticTests
     /// list (one from the recycle bin), a recent file and an orphan, with the cloud and zone services
     /// data to match; the zone reaches the cloud host's HTTPS through its proxy setting.
     /// </summary>
-    private static (CliZone Zone, string Files, ZoneServicesServer Server) NewZone()
+    private static (CliZone Zone, string Files, ZoneServicesServer Server) NewZone(string cloudHost = "acme.cloud.test")
     {
         var zone = new CliZone();
         zone.WriteCloud(("fi01", "Allowed", "2026-12-01T10:00:00Z"), ("fi02", "Allowed", "2026-12-01T10:00:00Z"), ("ch_3_fi09", "Allowed", "2026-12-01T10:00:00Z"));
         var deleted = (int days) => DateTime.UtcNow.AddDays(-days).ToString("o");
         File.WriteAllText(zone.ZoneServicesFile, new JsonObject
         {
-            ["accounts"] = new JsonObject { ["acc1"] = new JsonObject { ["Host"] = "acme.cloud.test" } },
+            ["accounts"] = new JsonObject { ["acc1"] = new JsonObject { ["Host"] = cloudHost } },
             ["retention"] = new JsonObject
             {
                 ["zone1"] = new JsonObject
@@ -94,6 +94,27 @@ public class CliDiagnosticTests
 
             Assert.True(exitCode == 0, output);
             Assert.Contains("Retention Period for the account: 45 days", output);
+        }
+    }
+
+    [Fact]
+    public void Scan_of_a_multi_tenant_zone_reaches_each_tenant_at_its_subdomain_of_the_cloud_host()
+    {
+        // The current account's subdomain also occurs in the domain part of the cloud host.
+        var (zone, files, server) = NewZone("acme.acmecloud.test");
+        var settings = Path.Combine(zone.Root, "Configs", "storagecenter-settings.json");
+        File.WriteAllText(settings, File.ReadAllText(settings).Replace("acme.cloud.test", "acme.acmecloud.test"));
+        var cloud = JsonNode.Parse(File.ReadAllText(zone.CloudFile))!;
+        cloud["Accounts"]!.AsArray().Add(JsonNode.Parse("""{"Id":"accT","Subdomain":"initech","CompanyName":"Initech"}"""));
+        cloud["Zones"]![0]!["Tenants"] = new JsonArray("accT");
+        File.WriteAllText(zone.CloudFile, cloud.ToJsonString());
+        Directory.CreateDirectory(Path.Combine(files, "..", "..", "accT"));
+        using (server)
+        {
+            var (exitCode, output) = zone.Run(new Dictionary<string, string>(), "storage", "diagnostic");
+
+            Assert.True(exitCode == 0, output);
+            Assert.Contains("Creating MeldaRix client with base URL: https://initech.acmecloud.test/sf/v3", output);
         }
     }
 

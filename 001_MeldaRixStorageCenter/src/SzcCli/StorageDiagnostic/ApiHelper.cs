@@ -143,9 +143,12 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                         throw new TaskCanceledException("Task cancellation requested");
                     }
 
-                    // A timeout is counted but, unlike other errors, never checked against
-                    // ErrorCountLimit, so timeouts alone keep the loop retrying.
+                    // A timeout counts against ErrorCountLimit like any other error.
                     fatalErrorCount += 1;
+                    if (fatalErrorCount > ErrorCountLimit)
+                    {
+                        throw;
+                    }
                     Program.Logger.LogError($"Task fetching files until after {minItemId} was cancelled. Could be due to http Timeout. \nRetrying...");
                 }
                 catch (Exception ex)

@@ -88,10 +88,9 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                     continue;
                 }
 
-                // Swaps the current account's subdomain for the tenant's in the host; the
-                // subdomain is used as a regex pattern, matched case-insensitively with a 100 ms
-                // timeout.
-                string? hostnameToConnect = Regex.Replace(currentHost, currentAccount.Subdomain, account.Subdomain,
+                // Swaps the current account's subdomain, the host's leading label, for the
+                // tenant's; matched case-insensitively with a 100 ms timeout.
+                string? hostnameToConnect = Regex.Replace(currentHost, "^" + Regex.Escape(currentAccount.Subdomain) + @"(?=\.)", account.Subdomain,
                     RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(100));
                 IInternalMeldaRixClient meldaRixClient = GetMeldaRixClient(zoneId, hostnameToConnect);
 

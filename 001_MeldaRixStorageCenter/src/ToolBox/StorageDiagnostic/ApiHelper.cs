@@ -131,6 +131,10 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
 
                     // Log this as it very likely means there is a timeout occurring
                     fatalErrorCount++;
+                    if (fatalErrorCount > ErrorCountLimit)
+                    {
+                        throw;
+                    }
                     Program.Logger.LogError($"Task fetching files until after {minItemId} was cancelled. Could be due to http Timeout. \nRetrying...");
                 }
                 catch (Exception e)
@@ -252,21 +256,20 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
             try
             {
                 json = SafeJsonConverter.Deserialize<JObject>(response);
-                // A response flagged as an error yields an empty set rather than an exception, so
-                // that window's items are silently missed and the scan continues.
+                // A response flagged as an error throws, like one that does not parse, because a
+                // window's missing items would class retained files as orphaned.
                 if (Convert.ToBoolean(json["error"]?.ToString()))
                 {
-                    Program.Logger.LogError("Error in checking a queue. Returning empty set.");
+                    Program.Logger.LogError("Error in checking a queue.");
                     var errorMessage = json["errorMessage"];
                     var errorCode = json["errorCode"];
-                    Program.Logger.LogDebug($"Error in queue response. Returning empty set. Error: {errorMessage} | {errorCode}");
-                    return parseSet;
+                    throw new InvalidOperationException($"Error in queue response. Error: {errorMessage} | {errorCode}");
                 }
             }
             catch (Exception e)
             {
-                Program.Logger.LogError($"Exception while parsing {response}\n {e}. Returning empty set");
-                return parseSet;
+                Program.Logger.LogError($"Exception while parsing {response}\n {e}");
+                throw;
             }
 
             var values = json["value"];

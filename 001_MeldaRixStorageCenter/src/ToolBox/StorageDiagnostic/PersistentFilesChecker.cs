@@ -113,10 +113,10 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
                     
                 }
 
-                // The tenant host is built by swapping subdomains in the current host, ignoring
-                // case; "alpha.host.com" becomes "beta.host.com" for tenant "beta". The subdomain
-                // is used as a pattern, and a match running past 100 ms throws.
-                var subHost = Regex.Replace(currentHost, currentAccount.Subdomain, account.Subdomain, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(100));
+                // The tenant host is built by swapping the subdomain, the current host's leading
+                // label, ignoring case; "alpha.host.com" becomes "beta.host.com" for tenant "beta".
+                // A match running past 100 ms throws.
+                var subHost = Regex.Replace(currentHost, "^" + Regex.Escape(currentAccount.Subdomain) + @"(?=\.)", account.Subdomain, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(100));
 
                 var meldaRixClient = GetMeldaRixClient(zoneId, subHost);
 
