@@ -169,9 +169,8 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 				var dateFileContent = await System.IO.File.ReadAllTextAsync(dateFile);
 				if (DateTime.TryParse(dateFileContent, out var parsedDate))
 				{
-					// The saved value is treated as local time, although batches are written from
-					// the item creation dates.
-					endDate = DateTime.SpecifyKind(parsedDate, DateTimeKind.Local);
+					// The saved value is UTC, as the item creation dates it is written from.
+					endDate = DateTime.SpecifyKind(parsedDate, DateTimeKind.Utc);
 
 					Program.Logger.LogInformation($"Date read: {endDate:yyyy-MM-dd HH:mm:ss.fff}");
 				}
