@@ -67,7 +67,7 @@ namespace MeldaRix.StorageCenter.SzcCli.Interop
 
                 if (!doNotRemove)
                 {
-                    ExtractedFiles[name] = path;
+                    ExtractedFiles[path] = path;
                 }
             }
 
