@@ -368,7 +368,7 @@ namespace SharePointConnector.Uploaders
 		/// Uploads each file.  "File1".."File10" are supported.  There is also a special FileData but
 		/// it is not currently functioning.  
 		/// </summary>
-		private static int ProcessFileControls(IEnumerable<InputFile> fileControls, string uploadId,
+		private int ProcessFileControls(IEnumerable<InputFile> fileControls, string uploadId,
 			Hashtable files, Hashtable fileHashes, string parentid, List<ItemUpload> itemsUploaded)
 		{
 			int numfiles = 0;
@@ -387,7 +387,7 @@ namespace SharePointConnector.Uploaders
 		/// </summary>
 		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.MSInternal", "CA903:InternalNamespaceShouldNotContainPublicTypes")]
 		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA2202:Do not dispose objects multiple times")]
-		private static int ProcessFileControl(InputFile fileControl, string uploadId,
+		private int ProcessFileControl(InputFile fileControl, string uploadId,
 			Hashtable files, Hashtable fileHashes, string parentid, List<ItemUpload> itemsUploaded)
 		{
 			if (!fileControl.HasFile)
@@ -436,7 +436,7 @@ namespace SharePointConnector.Uploaders
 		/// <param name="parentid">Folder where we'll create this file.</param>
 		/// <returns></returns>
 		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.MSInternal", "CA903:InternalNamespaceShouldNotContainPublicTypes")]
-		private static int ProcessZeroByteFile(string filename, string uploadId, Hashtable files, string parentid, List<ItemUpload> itemsUploaded)
+		private int ProcessZeroByteFile(string filename, string uploadId, Hashtable files, string parentid, List<ItemUpload> itemsUploaded)
 		{
 			filename = Utils.SanitizeFilename(filename);
 
@@ -557,6 +557,6 @@ namespace SharePointConnector.Uploaders
 		}
 		#endregion
 
-		private static string targetPath = "";
+		private string targetPath = "";
 	}
 }
