@@ -56,6 +56,16 @@ public class SharePointUploadTests : IClassFixture<SharePointSite>
     }
 
     [Fact]
+    public void OneStepUploadWithoutAFileAnswersOnlyItsError()
+    {
+        var uploadId = $"rsu-{Guid.NewGuid():N}";
+
+        var answer = _site.Post($"upload.aspx?uploadid={uploadId}&parentid={SharePointSite.LibraryId}&fmt=json", new StringContent(""));
+
+        Assert.Equal($$"""{"error":true,"errorMessage":"upload.aspx: ID='{{uploadId}}' No files were received!","errorCode":"GeneralError"}""", answer);
+    }
+
+    [Fact]
     public void CallerWhoIsNotSignedInIsRefused()
     {
         using var anonymous = new HttpClient { BaseAddress = _site.Client.BaseAddress };
