@@ -300,7 +300,7 @@ namespace SharePointConnector.Uploaders
                                 unzipped ? StorageCenter.EncryptionLibrary.Utils.BytesToHex(StorageCenter.Libraries.Encryption.Wrapper.CreateMD5Object().GetBytes(System.IO.File.ReadAllBytes(localFile))) : hash, mFileId: fileLeafRef);
                             itemsUploaded.Add(fileUploaded);
                         }
-                        catch (Exception ex) { _logger.LogError(ex, "upload-streaming-2 :: Exception thrown"); }
+                        catch (Exception ex) { _logger.LogError(ex, "upload-streaming-2 :: Exception thrown"); throw; }
                     }
 
                     ArrayList folderNames = new ArrayList();
@@ -364,6 +364,7 @@ namespace SharePointConnector.Uploaders
                 {
                     UploadList.FinishedOneStepUpload(uploadId, size, size, clientName: message);
                     NeatUploadUtils.DeleteDirectory(job.TempDir);
+                    NeatUploadUtils.DeleteDirectory(Configuration.TempDir + "ulz-" + uploadId + Path.DirectorySeparatorChar);
                 }
             }
 
