@@ -254,7 +254,9 @@ namespace SharePointConnector.Uploaders
                     _fileData = new byte[stream.Length];
                     if (_fileData.Length > 0)
                     {
-                        stream.Read(_fileData, 0, _fileData.Length);
+                        int read = 0, count;
+                        while (read < _fileData.Length && (count = stream.Read(_fileData, read, _fileData.Length - read)) > 0)
+                            read += count;
                     }
                 }).Wait();
             }
