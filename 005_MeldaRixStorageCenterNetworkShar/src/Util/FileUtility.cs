@@ -58,10 +58,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                 // "\\srv\share\" and "\\srv\share" compare equal.
                 var pathUri = Uri.UnescapeDataString(new Uri(pathToCheck).AbsoluteUri).TrimEnd('/');
 
-                // An entry of "*" matches every path. Any other entry matches by a
-                // case-insensitive prefix, so allowing "\\srv\share" also allows
-                // "\\srv\share\docs\a.txt".
-                return !list.Any(x => x == "*") ? list.Select(str => Uri.UnescapeDataString(new Uri(str).AbsoluteUri).TrimEnd('/')).Any(x => pathUri.StartsWith(x, StringComparison.CurrentCultureIgnoreCase)) : true;
+                // An entry of "*" matches every path. Any other entry matches the path itself and
+                // what lies below it, case-insensitively, so allowing "\\srv\share" also allows
+                // "\\srv\share\docs\a.txt" but not "\\srv\share2".
+                return !list.Any(x => x == "*") ? list.Select(str => Uri.UnescapeDataString(new Uri(str).AbsoluteUri).TrimEnd('/')).Any(x => (pathUri + "/").StartsWith(x + "/", StringComparison.CurrentCultureIgnoreCase)) : true;
             }
 
             // A null or empty path is refused before any URI is built from it.
@@ -137,7 +137,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                 // A file id also encrypts the last write time, so it changes whenever the file is
                 // written. StreamID stays the path-only id.
                 DateTime lastModified = System.IO.File.GetLastWriteTimeUtc(path);
-                item.Id = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64($"{path}{lastModified}", key));
+                item.Id = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64($"{path}?{lastModified}", key));
             }
 
             item.StreamID = id;
@@ -232,7 +232,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                     }
                     else
                     {
-                        DirectoryEntry entry = new DirectoryEntry("WinNT://" + domainSegment + "/" + userSegment);
+                        using DirectoryEntry entry = new DirectoryEntry("WinNT://" + domainSegment + "/" + userSegment);
                         var prop = entry.Properties[homeDirectoryProperty];
                         if (prop != null && prop.Value != null)
                         {
@@ -262,7 +262,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                     }
                     else
                     {
-                        DirectoryEntry entry = new DirectoryEntry("WinNT://" + domainSegment + "/" + userSegment);
+                        using DirectoryEntry entry = new DirectoryEntry("WinNT://" + domainSegment + "/" + userSegment);
                         var prop = entry.Properties[homeDirectoryProperty];
                         if (prop != null && prop.Value != null)
                         {
@@ -550,7 +550,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
             DirectoryInfo sourceFolder = (DirectoryInfo)source,
                 targetFolder = null;
             // A folder copied onto an existing file replaces that file with a folder of the same
-            // name only when overwrite is set.
+            // name only when overwrite is set, and the copy goes into that folder.
             if ((target.Attributes & FileAttributes.Directory) != FileAttributes.Directory)
             {
                 targetFolder = ((FileInfo)target).Directory;
@@ -558,7 +558,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                 {
                     var targetFolderName = target.Name;
                     target.Delete();
-                    target = targetFolder.CreateSubdirectory(targetFolderName);
+                    targetFolder = targetFolder.CreateSubdirectory(targetFolderName);
                 }
                 else
                 {
