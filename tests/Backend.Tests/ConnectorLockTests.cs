@@ -37,13 +37,15 @@ public class ConnectorLockTests(ConnectorHost host)
     public async Task Folders_become_favorites_in_the_cloud_below_their_root_link_and_a_file_is_refused()
     {
         string rootId = await host.IdOf();
-        var root = new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/sl1", ChildItemId = rootId, SymbolicLinkId = "sl1", SymbolicLinkParent = new Uri("https://acme.cloud.test/sf/v3/Items(fo1)") };
-        string cookie = $"sfroot{rootId}={root.Encode(true)}";
-        string folderId = await host.IdOf("docs");
+        string Root(string id, string link) => new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/" + link, ChildItemId = id, SymbolicLinkId = link, SymbolicLinkParent = new Uri("https://acme.cloud.test/sf/v3/Items(fo1)") }.Encode(true);
+        string cookie = $"sfroot{rootId}={Root(rootId, "sl1")}";
+        string folderId = await host.IdOf("docs"), secondId = await host.NewFolder("second-favorite");
 
         await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = folderId } }, cookie);
-        await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = await host.NewFolder("second-favorite") } }, cookie);
-        await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = await host.IdOf("docs") } }, cookie);
+        await Send(HttpMethod.Post, $"/v3/Users(u1)/Favorites?root={Root(rootId, "sl2")}", HttpStatusCode.OK, new { Item = new { StreamID = secondId } }, cookie);
+        Assert.Equal("sl2", (string?)JsonNode.Parse(File.ReadAllText(host.CloudFile))!["Favorites"]![1]!["Favorite"]!["Item"]!["Parent"]!["Id"]);
+        // Of two known roots, the one that holds the folder is its parent.
+        await Send(HttpMethod.Post, "/v3/Users(u1)/Favorites", HttpStatusCode.OK, new { Item = new { StreamID = await host.IdOf("docs") } }, $"sfroot{secondId}={Root(secondId, "sl3")}; {cookie}");
         var favorites = JsonNode.Parse(File.ReadAllText(host.CloudFile))!["Favorites"]!.AsArray();
         Assert.Equal(["second-favorite", "docs"], favorites.Select(f => (string?)f!["Favorite"]!["Item"]!["FileName"]));
         var stored = favorites[1]!;

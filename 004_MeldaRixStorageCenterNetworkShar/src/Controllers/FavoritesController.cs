@@ -80,7 +80,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
             var knownRoots = HttpContext.Items["knownRoots"] as Dictionary<string, RemoteReference>;
             
             // The parent item of this favorite can be only one of the roots.
-            var parentReference = GetRemoteReference(knownRoots);
+            var parentReference = GetRemoteReference(knownRoots, unencryptedPath);
             // When no known root can be resolved, the request fails with 404 before a client is
             // created or anything is written upstream.
             if (parentReference == null)
@@ -104,13 +104,15 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
         }
 
         /// <summary>
-        /// Finds the first known root whose decrypted path maps back to a known root id.
+        /// Finds the nearest known root that is the folder or holds it and whose decrypted path
+        /// maps back to a known root id.
         /// </summary>
-        private RemoteReference GetRemoteReference(Dictionary <string, RemoteReference> knownRoots)
+        private RemoteReference GetRemoteReference(Dictionary <string, RemoteReference> knownRoots, string folderPath)
         {
             // Stays null when the dictionary is empty or no entry resolves, and the caller turns
             // that into a 404.
             RemoteReference parentReference = null;
+            string parentPath = null;
 
             foreach (var key in knownRoots)
             {
@@ -118,16 +120,17 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
                 // Each key is an encrypted root id; a key that does not decrypt is skipped and
                 // does not stop the search.
                 string rootPath = _fileUtility.GetDecryptedFolderPathById(encryptedPath);
-                if (!string.IsNullOrEmpty(rootPath))
+                if (!string.IsNullOrEmpty(rootPath) && (folderPath + Path.DirectorySeparatorChar).StartsWith(rootPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+                    && (parentPath == null || rootPath.Length > parentPath.Length))
                 {
                     var rootId = BusinessLogic.Util.FileUtility.GetEncryptedPath(rootPath).Id;
                     // Re-encrypting the decrypted path must produce an id that is itself a key,
-                    // which confirms that the entry round-trips; the first such match in
-                    // enumeration order is returned.
+                    // which confirms that the entry round-trips; of the roots above the folder the
+                    // nearest is kept.
                     if (!string.IsNullOrEmpty(rootId) && knownRoots.ContainsKey(rootId))
                     {
                         parentReference = knownRoots[rootId];
-                        break;
+                        parentPath = rootPath;
                     }
                 }
             }

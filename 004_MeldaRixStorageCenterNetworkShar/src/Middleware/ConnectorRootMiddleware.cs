@@ -32,11 +32,12 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Middleware
 
             var root = context.Request.Query["root"].FirstOrDefault();
             var iOSroot = context.Request.Query["iospath"].FirstOrDefault();
-            // Order sets precedence: the root parameter, then the iOS path, then cookies; a later
-            // source overwrites an earlier entry with the same key.
+            // Order sets precedence: cookies, then the root parameter, then the iOS path; a later
+            // source overwrites an earlier entry with the same key, and the iOS path keeps the
+            // symbolic link of the root it replaces.
+            AddFromCookies(knownRoots, context);
             AddRoot(knownRoots, root);
             AddIosRoot(knownRoots, iOSroot, requestUri);
-            AddFromCookies(knownRoots, context);
 
             context.Items["knownRoots"] = knownRoots;
 
