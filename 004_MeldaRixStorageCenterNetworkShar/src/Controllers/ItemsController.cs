@@ -365,8 +365,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
                     }
                     catch (InvalidByteRangeException e)
                     {
-                        // An unsatisfiable or malformed range becomes 400. The exception message
-                        // is appended directly after the fixed text, with no separator.
+                        // An unsatisfiable or malformed range becomes 400, and the file is closed.
+                        // The exception message is appended directly after the fixed text, with
+                        // no separator.
+                        fileStream.Dispose();
                         throw new ODataException(HttpStatusCode.BadRequest, "Invalid Range header" + e.Message);
                     }
                 }

@@ -89,6 +89,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                         _authService.RunImpersonated<bool>(() => OnPremise.DeleteDirectory(uploadResult.Job.TempDir), null);
                         OnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir(uploadResult.Job.UploadId));
                     }
+                    // When the upload service threw there is no job, but the per-upload temp
+                    // folder is known by the upload id.
+                    else if (uploadResult == null && Directory.Exists(ConfigurationWrapper.GetTempDir(uploadParams.UploadId)))
+                        OnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir(uploadParams.UploadId));
                 }
             }
 
