@@ -99,6 +99,8 @@ public class ConnectorUploadTests(ConnectorHost host)
         Assert.Equal("first", File.ReadAllText(Path.Combine(host.LocalShare, "unzip", "a.txt")));
         Assert.Equal("second", File.ReadAllText(Path.Combine(host.LocalShare, "unzip", "sub", "b.txt")));
         Assert.False(File.Exists(Path.Combine(host.LocalShare, "unzip", "pack.zip")));
+        // The extraction folder goes with the upload's temp folders.
+        Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(), "ulz-" + System.Web.HttpUtility.ParseQueryString(new Uri(host.Client.BaseAddress!, chunk).Query)["uploadid"])));
     }
 
     [Fact]

@@ -88,6 +88,9 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                         // temp folder from configuration is deleted under the service identity.
                         _authService.RunImpersonated<bool>(() => OnPremise.DeleteDirectory(uploadResult.Job.TempDir), null);
                         OnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir(uploadResult.Job.UploadId));
+                        // A zip that was unpacked leaves its extraction folder.
+                        if (Directory.Exists(ConfigurationWrapper.GetTempDir("ulz-" + uploadResult.Job.UploadId)))
+                            OnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir("ulz-" + uploadResult.Job.UploadId));
                     }
                     // When the upload service threw there is no job, but the per-upload temp
                     // folder is known by the upload id.
