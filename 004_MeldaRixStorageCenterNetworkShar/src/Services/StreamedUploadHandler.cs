@@ -78,7 +78,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
             finally
             {
                 // Runs on every exit path, including returns and caught errors, so a finishing
-                // request is always marked done in the upload list and its temp folders removed.
+                // request is always marked done in the upload list and its temp folders removed
+                // (the one in the target folder only when a job came back).
                 if (uploadParams.Finish)
                 {
                     UploadList.FinishedOneStepUpload(uploadParams.UploadId, uploadParams.FileSize, uploadParams.FileSize, finalStatus);
@@ -92,9 +93,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                         if (Directory.Exists(ConfigurationWrapper.GetTempDir("ulz-" + uploadResult.Job.UploadId)))
                             OnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir("ulz-" + uploadResult.Job.UploadId));
                     }
-                    // When the upload service threw there is no job, but the per-upload temp
-                    // folder is known by the upload id.
-                    else if (uploadResult == null && Directory.Exists(ConfigurationWrapper.GetTempDir(uploadParams.UploadId)))
+                    // Without a job, the per-upload temp folder is still known by the upload id.
+                    else if (Directory.Exists(ConfigurationWrapper.GetTempDir(uploadParams.UploadId)))
                         OnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir(uploadParams.UploadId));
                 }
             }

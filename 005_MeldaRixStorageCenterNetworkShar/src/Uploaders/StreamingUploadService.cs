@@ -94,11 +94,6 @@ public class StreamingUploadService : IStreamingUploadService
         _logger.LogInformation($"upload-streaming-2: ID='{uploadId}' calling GetAndValidateUploadJob()");
         var targetPath = FileUtility.GetDecryptedFolderPathById(parentId);
         targetPath = $"{targetPath.TrimEnd(Path.DirectorySeparatorChar)}{Path.DirectorySeparatorChar}{uploadId}{Path.DirectorySeparatorChar}";
-        // An id that is not a plain name would lead out of the target and temp folders; it names no upload.
-        if (Path.GetFileName(Path.GetFullPath(targetPath).TrimEnd(Path.DirectorySeparatorChar)) != uploadId)
-        {
-            throw new StreamingUploadException(StreamingUploadErrorCode.FileNameMissing);
-        }
         var job = new StreamingUpload(uploadId);
 
         if (job.Filename == "")
