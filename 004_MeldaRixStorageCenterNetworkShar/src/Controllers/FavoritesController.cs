@@ -109,8 +109,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
         /// </summary>
         private RemoteReference GetRemoteReference(Dictionary <string, RemoteReference> knownRoots, string folderPath)
         {
-            // Stays null when the dictionary is empty or no entry resolves, and the caller turns
-            // that into a 404.
+            // Stays null when the dictionary is empty, no entry resolves or no root holds the
+            // folder, and the caller turns that into a 404.
             RemoteReference parentReference = null;
             string parentPath = null;
 

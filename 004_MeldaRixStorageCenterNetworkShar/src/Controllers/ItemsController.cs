@@ -350,7 +350,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
                 // The file is opened under the caller's Windows identity, so share permissions
                 // decide access. FileShare.ReadWrite lets the file be read while other processes
                 // hold it open for writing. The stream is handed to the result and not disposed
-                // here.
+                // here, except when the range is refused.
                 FileStream fileStream = new FileStream(decryptedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 // Any non-empty Range header selects a 206 partial response. Its absence sends the

@@ -37,9 +37,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                     .GetAccessRules(true, true, typeof(SecurityIdentifier));
                 using WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new(currentUser);
-                // The first rule whose SID is one of the user's roles decides the result: a Deny of
-                // any requested bit gives false, an Allow of every requested bit gives true; later
-                // rules are not examined.
+                // The first rule of one of the user's roles that denies any requested bit (false) or
+                // allows every requested bit (true) decides the result; later rules are not examined.
                 foreach (FileSystemAccessRule rule in acl)
                 {
                     // Rules whose identity cannot be translated to a SID are skipped.

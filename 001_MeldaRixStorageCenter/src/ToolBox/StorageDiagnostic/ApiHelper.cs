@@ -122,8 +122,9 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
                 }
                 catch (TaskCanceledException e)
                 {
-                    // Only a cancellation that was actually requested is fatal; other
-                    // cancellations are treated as HTTP timeouts and retried.
+                    // Only a cancellation that was actually requested is fatal at once; other
+                    // cancellations are treated as HTTP timeouts and retried until ErrorCountLimit
+                    // is passed.
                     if (e.CancellationToken.IsCancellationRequested)
                     {
                         throw new TaskCanceledException("Task cancellation requested");
