@@ -101,6 +101,10 @@ public class ConnectorReadTests(ConnectorHost host)
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
         var escape = await host.Client.GetAsync($"/v3/Items({await host.IdOf()})/ByPath?path=" + Uri.EscapeDataString("../other"));
         Assert.Equal(HttpStatusCode.Forbidden, escape.StatusCode);
+        // A sibling share whose name begins with the allowed share's name is not allowed.
+        Directory.CreateDirectory(host.LocalShare + "2");
+        var sibling = await host.Client.GetAsync("/v3/Items/ByPath?path=" + Uri.EscapeDataString(host.Share + "2"));
+        Assert.Equal(HttpStatusCode.Forbidden, sibling.StatusCode);
     }
 
     [Fact]

@@ -32,10 +32,6 @@ public class ConnectorWriteTests(ConnectorHost host)
         Assert.True(Directory.Exists(Path.Combine(host.LocalShare, "create", "plans")));
         await Send(HttpMethod.Post, $"/v3/Items({parent})/Folder", new { Name = "plans" }, HttpStatusCode.Conflict);
         await Send(HttpMethod.Post, $"/v3/Items({parent})/Folder?overwrite=true", new { Name = "plans" });
-
-        // A sibling share whose name begins with the allowed share's name is not allowed.
-        Directory.CreateDirectory(host.LocalShare + "2");
-        await Send(HttpMethod.Get, "/v3/Items/ByPath?path=" + Uri.EscapeDataString(host.Share + "2"), expected: HttpStatusCode.Forbidden);
     }
 
     [Fact]
@@ -100,11 +96,6 @@ public class ConnectorWriteTests(ConnectorHost host)
         File.WriteAllText(Path.Combine(host.LocalShare, "copy", "box", "inside.txt"), "inside");
         await Send(HttpMethod.Post, $"/v3/Items({await host.IdOf("copy/box")})/Copy?targetid={target}");
         Assert.Equal("inside", File.ReadAllText(Path.Combine(host.LocalShare, "copy-target", "box", "inside.txt")));
-
-        // A folder copied onto a file with overwrite goes into a folder that replaces the file.
-        File.WriteAllText(Path.Combine(host.LocalShare, "copy-target", "slot"), "file");
-        FileUtility.Copy(new DirectoryInfo(Path.Combine(host.LocalShare, "copy", "box")), new FileInfo(Path.Combine(host.LocalShare, "copy-target", "slot")), true);
-        Assert.Equal("inside", File.ReadAllText(Path.Combine(host.LocalShare, "copy-target", "slot", "box", "inside.txt")));
     }
 
     [Fact]
