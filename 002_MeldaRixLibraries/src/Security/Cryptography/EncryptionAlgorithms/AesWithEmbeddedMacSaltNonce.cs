@@ -40,10 +40,10 @@ public class AesWithEmbeddedMacSaltNonce : IEncryptionAlgorithm
     public string Decrypt(byte[] encryptedData, string encryptionKey)
     {
         int encDataLength = encryptedData.Length - InitVectorSize - SaltSize;
-        byte[] iv = encryptedData.AsSpan(encDataLength + InitVectorSize, InitVectorSize).ToArray();
-        byte[] salt = encryptedData.AsSpan(encDataLength, SaltSize).ToArray();
+        byte[] salt = encryptedData.AsSpan(encDataLength + InitVectorSize, SaltSize).ToArray();
+        byte[] iv = encryptedData.AsSpan(encDataLength, InitVectorSize).ToArray();
         var e = new AesEngine();
-        var aeadParms = new AeadParameters(new KeyParameter(GenerateDerivedBytes(encryptionKey, iv, e.GetBlockSize())), e.GetBlockSize() * 8, salt);
+        var aeadParms = new AeadParameters(new KeyParameter(GenerateDerivedBytes(encryptionKey, salt, e.GetBlockSize())), e.GetBlockSize() * 8, iv);
         var gcmBlockCipher = new GcmBlockCipher(e);
         gcmBlockCipher.Init(false, aeadParms);
 
