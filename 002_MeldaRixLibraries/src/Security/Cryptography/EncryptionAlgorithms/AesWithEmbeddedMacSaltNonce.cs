@@ -47,11 +47,11 @@ public class AesWithEmbeddedMacSaltNonce : IEncryptionAlgorithm
         var gcmBlockCipher = new GcmBlockCipher(e);
         gcmBlockCipher.Init(false, aeadParms);
 
-        byte[] encryptedData2 = new byte[gcmBlockCipher.GetOutputSize(encDataLength)];
-        int oLen = gcmBlockCipher.ProcessBytes(encryptedData, 0, encDataLength, encryptedData2, 0);
-        gcmBlockCipher.DoFinal(encryptedData2, oLen);
+        byte[] decryptedData = new byte[gcmBlockCipher.GetOutputSize(encDataLength)];
+        int oLen = gcmBlockCipher.ProcessBytes(encryptedData, 0, encDataLength, decryptedData, 0);
+        gcmBlockCipher.DoFinal(decryptedData, oLen);
 
-        return Strings.FromUtf8ByteArray(Decompress(encryptedData2));
+        return Strings.FromUtf8ByteArray(Decompress(decryptedData));
     }
 
     private static byte[] Compress(byte[] input)
