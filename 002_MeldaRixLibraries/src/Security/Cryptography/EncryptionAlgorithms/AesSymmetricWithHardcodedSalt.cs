@@ -68,10 +68,10 @@ public class AesSymmetricWithHardcodedSalt : IEncryptionAlgorithm
 
     public byte[] GenerateDerivedBytes(string encryptionKey, byte[] salt, int length)
     {
-        var key = new Pkcs5S2ParametersGenerator(new Sha1Digest());
-        key.Init(GetStringBytes(encryptionKey), salt, 1000);
+        var generator = new Pkcs5S2ParametersGenerator(new Sha1Digest());
+        generator.Init(GetStringBytes(encryptionKey), salt, 1000);
 
-        if (key.GenerateDerivedMacParameters(length * 8) is KeyParameter kp)
+        if (generator.GenerateDerivedMacParameters(length * 8) is KeyParameter kp)
         {
             return kp.GetKey();
         }

@@ -82,10 +82,10 @@ public class AesWithEmbeddedMacSaltNonce : IEncryptionAlgorithm
 
     public byte[] GenerateDerivedBytes(string encryptionKey, byte[] salt, int length)
     {
-        var key = new Pkcs5S2ParametersGenerator(new Sha512Digest());
-        key.Init(GetStringBytes(encryptionKey), salt, 1000);
+        var generator = new Pkcs5S2ParametersGenerator(new Sha512Digest());
+        generator.Init(GetStringBytes(encryptionKey), salt, 1000);
 
-        if (key.GenerateDerivedMacParameters(length * 8) is KeyParameter kp)
+        if (generator.GenerateDerivedMacParameters(length * 8) is KeyParameter kp)
         {
             return kp.GetKey();
         }
