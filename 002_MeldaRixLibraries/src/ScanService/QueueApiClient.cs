@@ -117,7 +117,7 @@ public class QueueApiClient : IQueueApiClient
             wc.Proxy = OnPremise.GetProxyObject();
         }
 
-        string s;
+        string json;
         if (qitem != null)
         {
             NameValueCollection encodedProperties = GetPropertiesCollection(qitem);
@@ -125,18 +125,18 @@ public class QueueApiClient : IQueueApiClient
             encodedProperties.Add("qid", QueueId);
             encodedProperties.Add("ItemBlob", qitem.DataBlob);
 
-            s = Encoding.UTF8.GetString(wc.UploadValues(uri, encodedProperties));
+            json = Encoding.UTF8.GetString(wc.UploadValues(uri, encodedProperties));
         }
         else
         {
-            s = wc.DownloadString(uri);
+            json = wc.DownloadString(uri);
         }
 
-        var sfr = SafeJsonConverter.Deserialize<MeldaRixResponse<T>>(s);
+        var response = SafeJsonConverter.Deserialize<MeldaRixResponse<T>>(json);
 
-        if (sfr.error)
+        if (response.error)
         {
-            string errorMessage = $"{uri} | {sfr.errorMessage}";
+            string errorMessage = $"{uri} | {response.errorMessage}";
             if (throwExceptionOnError)
             {
                 throw new Exception(errorMessage);
@@ -147,7 +147,7 @@ public class QueueApiClient : IQueueApiClient
             }
         }
 
-        return sfr.value;
+        return response.value;
     }
 
     private static NameValueCollection GetPropertiesCollection(object o)
