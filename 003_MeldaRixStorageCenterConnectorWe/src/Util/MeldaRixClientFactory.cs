@@ -106,8 +106,8 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
         {
             string url = ConnectorUtils.GetSfApiUrl();
 
-            string appSubdomain = V6Config.Get<StorageCenterOptions>().ZoneId;
-            string clientSecret = OnPremise.GetZoneSecret();
+            string zoneId = V6Config.Get<StorageCenterOptions>().ZoneId;
+            string zoneSecret = OnPremise.GetZoneSecret();
             var oauthProvider = new HmacSha256Provider();
             IInternalMeldaRixClient sfclient;
 
@@ -120,7 +120,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
 
                 sfclient = new InternalMeldaRixClient(url, configuration)
                 {
-                    CustomAuthentication = new ZoneAuthentication(appSubdomain, clientSecret)
+                    CustomAuthentication = new ZoneAuthentication(zoneId, zoneSecret)
                 };
             }
 
