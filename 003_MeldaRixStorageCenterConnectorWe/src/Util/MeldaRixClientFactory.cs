@@ -57,10 +57,10 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
         public async Task<(IInternalMeldaRixClient, User)> GetMeldaRixClientDetailsAsync(bool useZoneUser = false,
             string sfUserId = null)
         {
-            var username = String.Empty;
+            var email = String.Empty;
             if (!useZoneUser && string.IsNullOrEmpty(sfUserId))
             {
-                string username2 = null;
+                string windowsName = null;
                 // The Windows name is read inside the impersonated block so it belongs to the
                 // caller rather than the app pool identity.
                 _authService.RunImpersonated(() =>
@@ -68,11 +68,11 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
                     // Without a Windows sign-in the work runs as the service account, so the
                     // caller is the signed-in request user.
                     var identity = _httpContext.User.Identity;
-                    username2 = identity is WindowsIdentity ? WindowsIdentity.GetCurrent().Name : identity.Name;
-                    _logger.LogDebug("GetMeldaRixClientAsync: Username acquired - " + username2);
+                    windowsName = identity is WindowsIdentity ? WindowsIdentity.GetCurrent().Name : identity.Name;
+                    _logger.LogDebug("GetMeldaRixClientAsync: Username acquired - " + windowsName);
                 });
                 // Acquire User Email From AD
-                if (!OnPremise.GetEmailIdFromADContext(ref username, username2))
+                if (!OnPremise.GetEmailIdFromADContext(ref email, windowsName))
                 {
                     throw new MeldaRix.Api.Models.ODataException(HttpStatusCode.Forbidden,
                         "Failed to get email address from Active Directory.");
@@ -87,7 +87,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
             {
                 // The lookup runs with zone credentials before UserId is set, so the client is not
                 // yet acting as any user.
-                user = await sfInternalClient.Users.Get(null, username).ExecuteAsync();
+                user = await sfInternalClient.Users.Get(null, email).ExecuteAsync();
                 sfUserId = user.Id;
             }
 
