@@ -5,7 +5,6 @@ using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Events;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Security;
-using MeldaRix.Api.Client.Security.Cryptography;
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Libraries.V6Compatibility;
@@ -108,7 +107,6 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
 
             string zoneId = V6Config.Get<StorageCenterOptions>().ZoneId;
             string zoneSecret = OnPremise.GetZoneSecret();
-            var oauthProvider = new HmacSha256Provider();
             IInternalMeldaRixClient sfclient;
 
             // Only the configuration and client construction run under the shared lock. Resolving
