@@ -29,11 +29,11 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared
             string domainUrl = request.Origin;
             if (!string.IsNullOrEmpty(domainUrl))
             {
-                string spcUrl = _meldaRixService.GetV3MappingUrl(domainUrl);
+                string mappedUrl = _meldaRixService.GetV3MappingUrl(domainUrl);
 
-                if (!domainUrl.Equals(spcUrl, StringComparison.OrdinalIgnoreCase))
+                if (!domainUrl.Equals(mappedUrl, StringComparison.OrdinalIgnoreCase))
                 {
-                    return spcUrl + "/sf/v3";
+                    return mappedUrl + "/sf/v3";
                 }
             }
 
@@ -44,11 +44,11 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared
                 // Only scheme, host and port are kept, so the lookup key has the same form as an
                 // Origin header value.
                 domainUrl = request.UrlReferrer.GetLeftPart(UriPartial.Authority);
-                string spcUrl = _meldaRixService.GetV3MappingUrl(domainUrl);
+                string mappedUrl = _meldaRixService.GetV3MappingUrl(domainUrl);
 
-                if (!domainUrl.Equals(spcUrl, StringComparison.OrdinalIgnoreCase))
+                if (!domainUrl.Equals(mappedUrl, StringComparison.OrdinalIgnoreCase))
                 {
-                    return spcUrl + "/sf/v3";
+                    return mappedUrl + "/sf/v3";
                 }
             }
 
