@@ -405,7 +405,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
             if (userAccountDictionary.TryGetValue(userID, out accountId))
             {
                 string fileName = item.FileName;
-                var updateEvent = new ConnectorFileDirectShareEvent
+                var directShareEvent = new ConnectorFileDirectShareEvent
                 {
                     __type = "MeldaRix.Api.Models.ConnectorFileDirectShareEvent",
                     MetadataUrl = this.GetMetadataUrl(item, "$metadata#MeldaRix.Api.Models.ConnectorFileDirectShareEvent"),
@@ -424,16 +424,16 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
                 };
                 if (item.Parent != null)
                 {
-                    updateEvent.ParentId = item.Parent.Id;
+                    directShareEvent.ParentId = item.Parent.Id;
                 }
                 if (item.url != null)
                 {
-                    updateEvent.UrlPath = item.url.ToString();
+                    directShareEvent.UrlPath = item.url.ToString();
                 }
 
                 var connectorEventDetails = new ConnectorEventDetails
                 {
-                    ConnectorEvent = updateEvent,
+                    ConnectorEvent = directShareEvent,
                     ZoneAuthClient = client,
                 };
                 this.EnqueueEvent(connectorEventDetails);
