@@ -134,8 +134,8 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
             }
             // Assumes the client authenticates as a zone user. The user id from that
             // authentication is the cache key.
-            var user = (client.CustomAuthentication as ZoneAuthentication);
-            var userId = user.UserId;
+            var zoneAuthentication = client.CustomAuthentication as ZoneAuthentication;
+            var userId = zoneAuthentication.UserId;
             string accountId;
 
             // Only a cache miss costs a service call. Two callers missing at the same time may
