@@ -23,14 +23,14 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.WebUtils
         /// <summary>
         /// Converting HttpRequest form and querystring into easy to use single NameValueCollection
         /// </summary>
-        private static NameValueCollection GetUploadParams(NameValueCollection formKeys, NameValueCollection queryString)
+        private static NameValueCollection GetUploadParams(NameValueCollection form, NameValueCollection queryString)
         {
             var uploadParms = new NameValueCollection();
-            foreach (string key in formKeys)
+            foreach (string key in form)
             {
                 // For a repeated key, the indexer returns the values joined by commas, so each key
                 // ends up with one combined entry.
-                uploadParms.Set(key, formKeys[key]);
+                uploadParms.Set(key, form[key]);
             }
 
             foreach (string key in queryString)
