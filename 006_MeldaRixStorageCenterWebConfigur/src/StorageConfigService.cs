@@ -187,8 +187,8 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Services
             // The stored zone controller configuration must exist. A null result throws, so a
             // created zone never renders with half-filled settings. GetFailedConfigViewModel is
             // the path that reports this case.
-            var szcp = ConfigServiceHelpers.GetConfigfromCS(ConfigServiceHelpers.ConfigServerType.Official, true, null, true);
-            if (szcp == null)
+            var storageCenterConfig = ConfigServiceHelpers.GetConfigfromCS(ConfigServiceHelpers.ConfigServerType.Official, true, null, true);
+            if (storageCenterConfig == null)
             {
                 _logger.LogError("Failed to get StorageZones Controller configuration from Configuration Service website");
                 throw new System.NullReferenceException("Failed to get StorageZones Controller configuration from Configuration Service website");
@@ -197,7 +197,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Services
             // The zone config has to be filled before the repository, preview, Azure and S3 steps,
             // because each of them returns early unless EnableStorageZonesForMeldaRixData is set.
             await SetZoneConfig(model);
-            SetStorageRepositoryConfig(model, szcp);
+            SetStorageRepositoryConfig(model, storageCenterConfig);
             SetConnectorConfig(model);
             SetOfficeFilePreviewConfig(model);
             // Azure runs before S3, and both set SelectedStorageProviderType. If both are enabled
@@ -367,7 +367,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Services
             }
         }
 
-        private void SetStorageRepositoryConfig(MeldaRixDataViewModel model, MeldaRix.StorageCenter.Common.Configuration.StorageCenterConfig szcp)
+        private void SetStorageRepositoryConfig(MeldaRixDataViewModel model, MeldaRix.StorageCenter.Common.Configuration.StorageCenterConfig storageCenterConfig)
         {
             if (!model.Config.ZoneConfig.EnableStorageZonesForMeldaRixData)
             {
@@ -393,15 +393,15 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Services
             {
                 repoConfig.AntivirusService.URL = _productOptions.AntivirusScanTask.Value.IcapRespModUrl;
             }
-            repoConfig.Location = szcp.StorageLocation;
-            repoConfig.UserName = szcp.StorageUserName;
+            repoConfig.Location = storageCenterConfig.StorageLocation;
+            repoConfig.UserName = storageCenterConfig.StorageUserName;
 
             // The storage password is decrypted with the zone passphrase only when encrypted data
             // exists. An absent value gives an empty password, never null.
-            if (!string.IsNullOrEmpty(szcp.StorageTempData))
+            if (!string.IsNullOrEmpty(storageCenterConfig.StorageTempData))
             {
                 var passPhrase = _onPremiseWrapper.GetPassPhrase();
-                repoConfig.Password = _onPremiseWrapper.DecryptKeyAES(szcp.StorageTempData, passPhrase, true);
+                repoConfig.Password = _onPremiseWrapper.DecryptKeyAES(storageCenterConfig.StorageTempData, passPhrase, true);
             }
             else
             {
@@ -512,7 +512,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Services
             var zc = vm.Config.ZoneConfig;
             // The configuration service is only queried for a zone that already exists. A new zone
             // passes a null StorageCenterConfig.
-            var szcp = model.IsStorageCenterCreated ? ConfigServiceHelpers.GetConfigfromCS(ConfigServiceHelpers.ConfigServerType.Official, true, null, true) : null;
+            var storageCenterConfig = model.IsStorageCenterCreated ? ConfigServiceHelpers.GetConfigfromCS(ConfigServiceHelpers.ConfigServerType.Official, true, null, true) : null;
             var storage = szc.StorageRepositoryConfig;
             var officeConfig = storage?.OfficeOnlinePreviewService;
 
@@ -592,7 +592,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Services
                 IsEncryptionEnabled = !OnPremise.IsEncrDisabled(),
                 StorageProviderTypeSelected = szc?.SelectedStorageProviderType ?? StorageProviderType.NetworkShare,
                 EnableEncryption = storage?.EnableEncryption ?? false,
-                StorageCenterConfig = szcp,
+                StorageCenterConfig = storageCenterConfig,
                 IsMultiTenant = model.State == StorageCenterState.SubmitCreate ? model.Config.IsMultitenant : vm.Config.IsMultitenant
             };
             // The outcome comes from the returned result. The code below, not exceptions, turns
