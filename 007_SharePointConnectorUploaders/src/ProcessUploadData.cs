@@ -313,17 +313,17 @@ namespace SharePointConnector.Uploaders
         /// </summary>
         public string SaveUploadedFile()
         {
-            string strReturn;
+            string error;
             string fileId;
 
             //Save file to StorageZone
-            var iReturn = SharePointUtility.Upload(_job.Filename, _parentId, _localPath, out strReturn, out fileId);
-            if (!iReturn)
+            var uploaded = SharePointUtility.Upload(_job.Filename, _parentId, _localPath, out error, out fileId);
+            if (!uploaded)
             {
                 // set the status to "Done" so the client knows about it if polling
                 UploadList.FinishedOneStepUpload(_uploadId, _fileSize, _fileSize, finalStatus);
                 NeatUploadUtils.DeleteDirectory(_job.TempDir);
-                throw new ODataException(HttpStatusCode.InternalServerError, strReturn ?? "File data not saved.");
+                throw new ODataException(HttpStatusCode.InternalServerError, error ?? "File data not saved.");
             }
             return fileId;
         }

@@ -400,27 +400,27 @@ namespace SharePointConnector.Uploaders
 			var filepath = targetPath + filename;
 
 			//get file content
-			string sfid;
-			string checksum;
+			string error;
+			string fileId;
 			long numBytes = fileControl.ContentLength;
 
 			//Beyond Trust software may be used in certain environments that scans for web delimiters. 
 			//Due to this a workaround of writing to temp disk and checking the file size was implemented.
 			//That should be compliant with BT because there is no usage of batch web delimiters.
 			//This method is significant memory usage reduction as we simply dont stream the file into memory before sending. 
-			if (!SharePointUtility.Upload(filename, parentid, fileControl.TmpFile.FullName.ToString(), out sfid, out checksum))
+			if (!SharePointUtility.Upload(filename, parentid, fileControl.TmpFile.FullName.ToString(), out error, out fileId))
 			{
-				_logger.LogError("upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:(" + filename + ") Error:(" + sfid + ")");
+				_logger.LogError("upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:(" + filename + ") Error:(" + error + ")");
 
-				if (!String.IsNullOrEmpty(sfid))
-					ApiHelper.WriteError(ApiErrorCode.GeneralError, sfid);
+				if (!String.IsNullOrEmpty(error))
+					ApiHelper.WriteError(ApiErrorCode.GeneralError, error);
 				else
 					ApiHelper.WriteError(ApiErrorCode.GeneralError, String.Format("Upload failed for File:({0})", filename));
 
 				HttpContext.Current.Response.End();
 			}
 
-			ItemUpload item = new ItemUpload(filename, numBytes, filepath, fileControl.FinalHash, checksum, string.Empty);
+			ItemUpload item = new ItemUpload(filename, numBytes, filepath, fileControl.FinalHash, fileId, string.Empty);
 			itemsUploaded.Add(item);
 			return 1;
 		}
@@ -452,12 +452,12 @@ namespace SharePointConnector.Uploaders
 			new FileStream(tempdir + tempfile, FileMode.Create).Close();
 			files.Add(tempdir + tempfile, filename);
 
-			string sfid;
+			string error;
 			string fileId;
-			if (!SharePointUtility.Upload(filename, parentid, tempdir + tempfile, out sfid, out fileId))
+			if (!SharePointUtility.Upload(filename, parentid, tempdir + tempfile, out error, out fileId))
 			{
-				_logger.LogError("upload.aspx.cs ProcessZeroByteFile(): Upload failed for File:(" + filename + ") Error:(" + sfid + ")");
-				ApiHelper.WriteError(ApiErrorCode.GeneralError, sfid ?? String.Format("Upload failed for File:({0})", filename));
+				_logger.LogError("upload.aspx.cs ProcessZeroByteFile(): Upload failed for File:(" + filename + ") Error:(" + error + ")");
+				ApiHelper.WriteError(ApiErrorCode.GeneralError, error ?? String.Format("Upload failed for File:({0})", filename));
 				NeatUploadUtils.DeleteDirectory(tempdir);
 				HttpContext.Current.Response.End();
 			}
@@ -499,16 +499,16 @@ namespace SharePointConnector.Uploaders
 			fs.Write(buffer, 0, ContentLength);
 			fs.Close();
 
-			string sfid;
-			string checksum;
+			string error;
+			string fileId;
 
-			if (!SharePointUtility.Upload(filename, parentid, tempfile, out sfid, out checksum))
+			if (!SharePointUtility.Upload(filename, parentid, tempfile, out error, out fileId))
 			{
 				_logger.LogError("upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:(" + filename +
-				                 ") Error:(" + sfid + ")");
+				                 ") Error:(" + error + ")");
 
-				if (!String.IsNullOrEmpty(sfid))
-					ApiHelper.WriteError(ApiErrorCode.GeneralError, sfid);
+				if (!String.IsNullOrEmpty(error))
+					ApiHelper.WriteError(ApiErrorCode.GeneralError, error);
 				else
 					ApiHelper.WriteError(ApiErrorCode.GeneralError, String.Format("Upload failed for File:({0})", filename));
 
@@ -518,7 +518,7 @@ namespace SharePointConnector.Uploaders
 
 			NeatUploadUtils.DeleteDirectory(tempdir);
 
-			ItemUpload item = new ItemUpload(filename, ContentLength, filepath, string.Empty, checksum, string.Empty);
+			ItemUpload item = new ItemUpload(filename, ContentLength, filepath, string.Empty, fileId, string.Empty);
 			itemsUploaded.Add(item);
 			return 1;
 		}

@@ -266,20 +266,20 @@ namespace SharePointConnector.Uploaders
                             string fileName = string.Empty;
                             fileName = (string)files[localFile];
 
-                            string libraryName, fileLeafRef;
-                            bool uploaded = SharePointUtility.Upload(fileName, parentId, localFile, out libraryName, out fileLeafRef);
+                            string error, fileId;
+                            bool uploaded = SharePointUtility.Upload(fileName, parentId, localFile, out error, out fileId);
                             if (!uploaded && SharePointConnector.Util.OnPremise.ReadFromConfigFile("RenameFileOnUploadConflict") == "1")
                             {
                                 fileName = GetUnusedFileName(fileName, parentId);
-                                uploaded = SharePointUtility.Upload(fileName, parentId, localFile, out libraryName, out fileLeafRef);
+                                uploaded = SharePointUtility.Upload(fileName, parentId, localFile, out error, out fileId);
                             }
                             if (!uploaded)
                             {
-                                _logger.LogError($"upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:({fileName}) Error:({libraryName})");
+                                _logger.LogError($"upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:({fileName}) Error:({error})");
 
-                                if (!string.IsNullOrEmpty(libraryName))
+                                if (!string.IsNullOrEmpty(error))
                                 {
-                                    ApiHelper.WriteError(ApiErrorCode.UploadFileFail, libraryName);
+                                    ApiHelper.WriteError(ApiErrorCode.UploadFileFail, error);
                                 }
                                 else
                                 {
@@ -297,7 +297,7 @@ namespace SharePointConnector.Uploaders
                             // A file taken from an unpacked zip has its own size and hash.
                             var unzipped = localFile != localFilename;
                             ItemUpload fileUploaded = new ItemUpload(fileName, unzipped ? new FileInfo(localFile).Length : job.FileSize, outputString,
-                                unzipped ? StorageCenter.EncryptionLibrary.Utils.BytesToHex(StorageCenter.Libraries.Encryption.Wrapper.CreateMD5Object().GetBytes(System.IO.File.ReadAllBytes(localFile))) : hash, mFileId: fileLeafRef);
+                                unzipped ? StorageCenter.EncryptionLibrary.Utils.BytesToHex(StorageCenter.Libraries.Encryption.Wrapper.CreateMD5Object().GetBytes(System.IO.File.ReadAllBytes(localFile))) : hash, mFileId: fileId);
                             itemsUploaded.Add(fileUploaded);
                         }
                         catch (Exception ex) { _logger.LogError(ex, "upload-streaming-2 :: Exception thrown"); throw; }
