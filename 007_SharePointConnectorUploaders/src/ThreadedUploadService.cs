@@ -22,7 +22,7 @@ namespace SharePointConnector.Uploaders
     {
         private readonly ILogger<ThreadedUploadService> _logger = new SzcLogger<ThreadedUploadService>();
         protected ConnectorEventHandler eventHandler = new ConnectorEventHandler();
-        protected SharePointSerializer ss = SharePointSerializer.GetInstance();
+        protected SharePointSerializer serializer = SharePointSerializer.GetInstance();
 
         public HttpResponseMessage HandleUploadData(HttpRequestMessage request)
         {
@@ -58,16 +58,16 @@ namespace SharePointConnector.Uploaders
             // still gets its success response for the stored file.
             try
             {
-                var filepath = string.Empty;
-                var filename = string.Empty;
-                var fileType = string.Empty;
-                SharePointUtility.GetDecryptedPathById(itemUploaded.FileID, out filepath, out filename, out fileType);
-                var _so = SharePointUtility.Get(filepath, filename, fileType);
-                var oItem = ss.ToOData(_so, null, null, null, null, null);
+                var libraryName = string.Empty;
+                var decodedFilePath = string.Empty;
+                var fileLeafRef = string.Empty;
+                SharePointUtility.GetDecryptedPathById(itemUploaded.FileID, out libraryName, out decodedFilePath, out fileLeafRef);
+                var clientObject = SharePointUtility.Get(libraryName, decodedFilePath, fileLeafRef);
+                var oDataItem = serializer.ToOData(clientObject, null, null, null, null, null);
 
                 IInternalMeldaRixClient client = await ShareUtility.GetMeldaRixClientAsync();
                 IMapper mapper = SFClientModelMapper.GetMapper();
-                await eventHandler.PublishConnectorUploadEvent(client, mapper.Map<Item>(oItem), itemUploaded.Size,
+                await eventHandler.PublishConnectorUploadEvent(client, mapper.Map<Item>(oDataItem), itemUploaded.Size,
                     itemUploaded.Hash
                     , "SP", null);
             }
