@@ -317,15 +317,15 @@ namespace SharePointConnector.Uploaders
 
 
                     var item = itemsUploaded.First();
-                    var r = new CompoundResponse();
+                    var results = new CompoundResponse();
 
                     if (filecount == 1)
                     {
-                        r.Add("id", item.FileID);
-                        r.Add("filename", item.Filename);
-                        r.Add("displayname", item.Filename);
-                        r.Add("size", item.Size);
-                        r.Add("md5", item.Hash);
+                        results.Add("id", item.FileID);
+                        results.Add("filename", item.Filename);
+                        results.Add("displayname", item.Filename);
+                        results.Add("size", item.Size);
+                        results.Add("md5", item.Hash);
                     }
 
                     _logger.LogDebug("upload-streaming-2 returning the uploaded Item");
@@ -339,7 +339,7 @@ namespace SharePointConnector.Uploaders
                     {
                         _logger.LogError(ex, "Exception while Publishing");
                     }
-                    ApiHelper.WriteSuccessCompoundArray("item", new CompoundResponse[] { r });
+                    ApiHelper.WriteSuccessCompoundArray("item", new CompoundResponse[] { results });
                     Response.End();
                 }
             }
@@ -380,22 +380,22 @@ namespace SharePointConnector.Uploaders
                     string libraryName, decodedFilePath, fileLeafRef;
                     var serializer = SharePointSerializer.GetInstance();
 
-                    ConnectorEventHandler ceh = new ConnectorEventHandler();
+                    ConnectorEventHandler eventHandler = new ConnectorEventHandler();
 
                     SharePointUtility.GetDecryptedPathById(itemUploaded.FileID, out libraryName, out decodedFilePath, out fileLeafRef);
 
-                    ClientObject co;
+                    ClientObject clientObject;
 
-                    co = SharePointUtility.Get(libraryName, decodedFilePath, fileLeafRef);
-                    var oDataItem = serializer.ToOData(co);
-                    string s = oDataItem.url.ToString();
-                    s = s.Replace("upload-streaming-2.aspx", "v3");
-                    oDataItem.url = new Uri(s);
+                    clientObject = SharePointUtility.Get(libraryName, decodedFilePath, fileLeafRef);
+                    var oDataItem = serializer.ToOData(clientObject);
+                    string urlPath = oDataItem.url.ToString();
+                    urlPath = urlPath.Replace("upload-streaming-2.aspx", "v3");
+                    oDataItem.url = new Uri(urlPath);
 
                     var meldaRixClient = await ShareUtility.GetMeldaRixClientAsync();
 
                     var mapperToSfClient = SFClientModelMapper.GetMapper();
-                    await ceh.PublishConnectorUploadEvent(meldaRixClient, mapperToSfClient.Map<MeldaRix.Api.Client.Models.Item>(oDataItem), itemUploaded.Size,
+                    await eventHandler.PublishConnectorUploadEvent(meldaRixClient, mapperToSfClient.Map<MeldaRix.Api.Client.Models.Item>(oDataItem), itemUploaded.Size,
                         itemUploaded.Hash, "SP");
                 }
                 catch (Exception ex)
