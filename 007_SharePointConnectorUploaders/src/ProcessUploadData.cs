@@ -87,12 +87,12 @@ namespace SharePointConnector.Uploaders
                 long byteOffset = uploadParams["byteOffset"] == null ? -1 : long.Parse(uploadParams["byteOffset"]);
                 int index = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("index") == null ? -1 : int.Parse(HttpUtility.ParseQueryString(request.RequestUri.Query).Get("index"));
 
-                UploadFileWrapper _finalFile = new UploadFileWrapper(_job);
+                UploadFileWrapper finalFile = new UploadFileWrapper(_job);
 
                 // The running hash is updated before the bytes are written, so a failed write can
                 // leave the hash ahead of the file contents.
-                _finalFile.UpdateRunningHash(_fileData, byteOffset, index, _job.NumberOfUploadThreads);
-                _finalFile.WriteBytes(_fileData, byteOffset, index); // write to the file
+                finalFile.UpdateRunningHash(_fileData, byteOffset, index, _job.NumberOfUploadThreads);
+                finalFile.WriteBytes(_fileData, byteOffset, index); // write to the file
                 // The byte count is persisted to the status file before the in-memory upload list
                 // is updated, so a poller may briefly see the older count.
                 _job.BytesReceivedSoFar += numBytesRead;
@@ -248,9 +248,9 @@ namespace SharePointConnector.Uploaders
             else
             {
                 var t = request.Content.ReadAsStreamAsync();
-                t.ContinueWith(_ =>
+                t.ContinueWith(readTask =>
                 {
-                    var stream = _.Result;
+                    var stream = readTask.Result;
                     _fileData = new byte[stream.Length];
                     if (_fileData.Length > 0)
                     {
@@ -273,17 +273,17 @@ namespace SharePointConnector.Uploaders
             // The client sends the file's hash with the finish call.
             if (_job.FileHash.IsNullOrEmpty())
                 _job.FileHash = _fileHash;
-            UploadFileWrapper _finalFile = new UploadFileWrapper(_job);
-            var real_computed_hash = _finalFile.ComputeFinalHash();
+            UploadFileWrapper finalFile = new UploadFileWrapper(_job);
+            var computedHash = finalFile.ComputeFinalHash();
             // Stays empty, so only the computed-hash branch can fire.
             var calcHash = "";
 
-            if (_job.FileSize > 0 && _job.FileHash.ToLower() != "none" && (real_computed_hash != _job.FileHash || (!calcHash.IsNullOrEmpty() && calcHash != _job.FileHash)))
+            if (_job.FileSize > 0 && _job.FileHash.ToLower() != "none" && (computedHash != _job.FileHash || (!calcHash.IsNullOrEmpty() && calcHash != _job.FileHash)))
             {
                 var msg = "File hash does not match.";
-                if (real_computed_hash != _job.FileHash) // first check the initial size and hash
+                if (computedHash != _job.FileHash) // first check the initial size and hash
                 {
-                    _logger.LogError(msg + " Sent hash was '" + _job.FileHash + "' but the received file's computed hash is '" + real_computed_hash + "'.");
+                    _logger.LogError(msg + " Sent hash was '" + _job.FileHash + "' but the received file's computed hash is '" + computedHash + "'.");
                     throw new ApplicationException(msg); // caught by the global exception handler
                 }
                 else if (!calcHash.IsNullOrEmpty() && calcHash != _job.FileHash) // then the calculated hash, if we have one
@@ -293,7 +293,7 @@ namespace SharePointConnector.Uploaders
                 }
             }
 
-            _computedFinalHash = real_computed_hash;
+            _computedFinalHash = computedHash;
         }
 
         public void GetOverwriteSetting(HttpRequestMessage request)
