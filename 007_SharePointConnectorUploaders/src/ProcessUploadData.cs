@@ -240,7 +240,7 @@ namespace SharePointConnector.Uploaders
                 _fileData = new byte[bytesToRead];
                 FileStream fs = new FileStream(fullfilename, FileMode.Open, FileAccess.Read,
                     FileShare.Read);
-                fs.Read(_fileData, 0, (int)bytesToRead);
+                fs.Read(_fileData, 0, bytesToRead);
                 fs.Close();
 
                 System.IO.File.Delete(fullfilename);

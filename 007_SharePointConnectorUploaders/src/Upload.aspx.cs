@@ -408,7 +408,7 @@ namespace SharePointConnector.Uploaders
 			//Due to this a workaround of writing to temp disk and checking the file size was implemented.
 			//That should be compliant with BT because there is no usage of batch web delimiters.
 			//This method is significant memory usage reduction as we simply dont stream the file into memory before sending. 
-			if (!SharePointUtility.Upload(filename, parentid, fileControl.TmpFile.FullName.ToString(), out error, out fileId))
+			if (!SharePointUtility.Upload(filename, parentid, fileControl.TmpFile.FullName, out error, out fileId))
 			{
 				_logger.LogError("upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:(" + filename + ") Error:(" + error + ")");
 

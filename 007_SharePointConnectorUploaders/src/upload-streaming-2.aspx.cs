@@ -195,7 +195,7 @@ namespace SharePointConnector.Uploaders
                     }
                     UploadFileWrapper fw = new UploadFileWrapper(job);
                     fw.UpdateRunningHash(fileData, job.BytesReceivedSoFar, (int)job.Index, 1);
-                    fw.WriteBytes(fileData, (long)job.BytesReceivedSoFar, (int)job.Index);
+                    fw.WriteBytes(fileData, job.BytesReceivedSoFar, (int)job.Index);
                     _logger.LogDebug("Filewrapper.writeBytes done");
                     wroteData = true;
                     job.BytesReceivedSoFar += dataLen;
@@ -207,7 +207,7 @@ namespace SharePointConnector.Uploaders
                 if (wroteData)
                 {
                     _logger.LogDebug("chunkreceived updateupload");
-                    UploadList.UpdateUpload(job.UploadId, (long)job.BytesReceivedSoFar);
+                    UploadList.UpdateUpload(job.UploadId, job.BytesReceivedSoFar);
                 }
 
                 if (!finishReceived && wroteData)
