@@ -92,7 +92,7 @@ namespace SharePointConnector.Uploaders
 			if (Details != null)
 				finishBuilder.Append("&details=" + HttpUtility.UrlEncode(Details));
 
-			if (!NeatUploadUtils.IsNullOrWhiteSpace(Title))
+			if (!string.IsNullOrWhiteSpace(Title))
 				finishBuilder.Append("&title=" + HttpUtility.UrlEncode(Title));
 
 			if (!IsEmptyFile)
