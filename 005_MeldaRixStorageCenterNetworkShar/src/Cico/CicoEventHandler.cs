@@ -14,7 +14,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 
-using IItem = MeldaRix.Api.Models.Item;
+using ODataItem = MeldaRix.Api.Models.Item;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 
@@ -53,10 +53,10 @@ public class CicoEventHandler : ICicoEventHandler
     /// Builds the item for an event from the file on disk. Lock details are filled in only when
     /// lock info is passed in; delete and discard events send the bare item.
     /// </summary>
-    private IItem GetItemWithFileLockInfo(string path, Uri requestUri, LockedFileInfo lockedFileInfo = null)
+    private ODataItem GetItemWithFileLockInfo(string path, Uri requestUri, LockedFileInfo lockedFileInfo = null)
     {
         FileSystemInfo fsi = FileUtility.Get(path);
-        IItem item = _ns.ToOData(fsi, requestUri, null, null, null, null);
+        ODataItem item = _ns.ToOData(fsi, requestUri, null, null, null, null);
 
         if(lockedFileInfo == null)
         {
@@ -76,7 +76,7 @@ public class CicoEventHandler : ICicoEventHandler
     {
         try
         {
-            IItem item = GetItemWithFileLockInfo(path, requestUri, lockedFileInfo);
+            ODataItem item = GetItemWithFileLockInfo(path, requestUri, lockedFileInfo);
             Api.Client.IInternalMeldaRixClient client = await _meldaRixClientFactory.GetMeldaRixClientAsync();
 
             // The literal "CIFS" matches CifsConstants.ConnectorType.
@@ -92,7 +92,7 @@ public class CicoEventHandler : ICicoEventHandler
     {
         try
         {
-            IItem item = GetItemWithFileLockInfo(path, requestUri);
+            ODataItem item = GetItemWithFileLockInfo(path, requestUri);
             Api.Client.IInternalMeldaRixClient client = await _meldaRixClientFactory.GetMeldaRixClientAsync();
 
             // There is no lock owner after a delete, so the user name is sent empty.
@@ -108,7 +108,7 @@ public class CicoEventHandler : ICicoEventHandler
     {
         try
         {
-            IItem item = GetItemWithFileLockInfo(path, requestUri);
+            ODataItem item = GetItemWithFileLockInfo(path, requestUri);
             Api.Client.IInternalMeldaRixClient client = await _meldaRixClientFactory.GetMeldaRixClientAsync();
 
             // A discard carries no owner either, so the user name is empty here as well.

@@ -2,7 +2,7 @@ using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 
 using System.Threading.Tasks;
 
-using IItem = MeldaRix.Api.Models.Item;
+using Item = MeldaRix.Api.Models.Item;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 
@@ -11,5 +11,5 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 /// </summary>
 public interface IFileLockEnumeration
 {
-    Task FillFileLockInfoForItem(IItem item, LockedFileInfo lockedFileInfo = null);
+    Task FillFileLockInfoForItem(Item item, LockedFileInfo lockedFileInfo = null);
 }
