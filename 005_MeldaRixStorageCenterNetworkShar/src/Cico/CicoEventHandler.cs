@@ -26,7 +26,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 public class CicoEventHandler : ICicoEventHandler
 {
     private readonly IConnectorEventHandler _eventHandler;
-    private readonly INetworkShareSerializer _ns;
+    private readonly INetworkShareSerializer _networkShareSerializer;
     private readonly ILogger<CicoEventHandler> _logger;
     private readonly IFileLockEnumeration _fileLockEnumeration;
     private readonly IMeldaRixClientFactory _meldaRixClientFactory;
@@ -34,13 +34,13 @@ public class CicoEventHandler : ICicoEventHandler
     private readonly IMapper _mapper;
     public CicoEventHandler(
         IConnectorEventHandler eventHandler,
-        INetworkShareSerializer ns,
+        INetworkShareSerializer networkShareSerializer,
         IFileLockEnumeration fileLockEnumeration,
         IMeldaRixClientFactory meldaRixClientFactory,
         ILogger<CicoEventHandler> logger)
     {
         this._eventHandler = eventHandler ?? throw new ArgumentNullException(nameof(eventHandler));
-        this._ns = ns ?? throw new ArgumentNullException(nameof(ns));
+        this._networkShareSerializer = networkShareSerializer ?? throw new ArgumentNullException(nameof(networkShareSerializer));
         this._fileLockEnumeration = fileLockEnumeration ?? throw new ArgumentNullException(nameof(fileLockEnumeration));
         this._meldaRixClientFactory = meldaRixClientFactory ?? throw new ArgumentNullException(nameof(meldaRixClientFactory));
         this._logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -56,7 +56,7 @@ public class CicoEventHandler : ICicoEventHandler
     private ODataItem GetItemWithFileLockInfo(string path, Uri requestUri, LockedFileInfo lockedFileInfo = null)
     {
         FileSystemInfo fsi = FileUtility.Get(path);
-        ODataItem item = _ns.ToOData(fsi, requestUri, null, null, null, null);
+        ODataItem item = _networkShareSerializer.ToOData(fsi, requestUri, null, null, null, null);
 
         if(lockedFileInfo == null)
         {

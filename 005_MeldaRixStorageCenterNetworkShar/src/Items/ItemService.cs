@@ -26,7 +26,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
         private readonly ILogger<ItemService> _logger = new SzcLogger<ItemService>();
         private readonly IConnectorEventHandler _eventHandler;
-        private readonly INetworkShareSerializer _ns;
+        private readonly INetworkShareSerializer _networkShareSerializer;
         private readonly ICicoService _cicoService;
         private readonly ICicoUtility _cicoUtility;
         private readonly IFileUtility _fileUtility;
@@ -43,7 +43,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
         #region Constructor
 
         public ItemService(IConnectorEventHandler eventHandler,
-                            INetworkShareSerializer ns,
+                            INetworkShareSerializer networkShareSerializer,
                             ICicoService cicoService,
                             ICicoUtility cicoUtility,
                             IFileUtility fileUtility,
@@ -55,7 +55,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                             IInputParameterValidator inputParameterValidator)
         {
             _eventHandler = eventHandler ?? throw new ArgumentNullException(nameof(eventHandler));
-            _ns = ns ?? throw new ArgumentNullException(nameof(ns));
+            _networkShareSerializer = networkShareSerializer ?? throw new ArgumentNullException(nameof(networkShareSerializer));
             _cicoService = cicoService ?? throw new ArgumentNullException(nameof(cicoService));
             _cicoUtility = cicoUtility ?? throw new ArgumentNullException(nameof(cicoUtility));
             _fileUtility = fileUtility ?? throw new ArgumentNullException(nameof(fileUtility));
@@ -78,7 +78,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             FileSystemInfo folder = _fileUtility.Get(folderPath);
 
             Dictionary<string, RemoteReference> updatedKnownRoots = _fileUtility.SetCookiesForV1Call(id, folder, knownRoots);
-            Item item = _ns.ToOData(folder, requestUri, updatedKnownRoots, null, null, null, id);
+            Item item = _networkShareSerializer.ToOData(folder, requestUri, updatedKnownRoots, null, null, null, id);
 
             _fileLockEnumeration.FillFileLockInfoForItem(item).ExecuteSync();
 
@@ -91,7 +91,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             {
                 string key = _onPremise.GetEncryptionKey();
                 string encryptedAndBase64Encoded = _onPremise.EncodeId(MeldaRix.Libraries.Security.Cryptography.EncryptionService.Instance.EncryptToBase64(path, key));
-                ODataContext oc = _ns.Navigate(null, null, requestUri);
+                ODataContext oc = _networkShareSerializer.Navigate(null, null, requestUri);
                 return new Folder(encryptedAndBase64Encoded, oc);
             }
             else
@@ -108,7 +108,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                         fsInfo = new FileInfo(path);
                     }
                 });
-                return _ns.ToOData(fsInfo, requestUri, null, null, null, null);
+                return _networkShareSerializer.ToOData(fsInfo, requestUri, null, null, null, null);
             }
         }
 
@@ -128,7 +128,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             {
                 string key = _onPremise.GetEncryptionKey();
                 string encryptedAndBase64Encoded = _onPremise.EncodeId(_onPremise.EncryptKeyAES(path, key));
-                ODataContext oc = _ns.Navigate(null, null, requestUri);
+                ODataContext oc = _networkShareSerializer.Navigate(null, null, requestUri);
                 return new Folder(encryptedAndBase64Encoded, oc);
             }
             else
@@ -153,7 +153,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                     }
                 });
                 var updatedKnownRoots = FileUtility.SetCookiesForV1Call(parentId, fsInfo, knownRoots);
-                return _ns.ToOData(fsInfo, requestUri, updatedKnownRoots, null, null, null);
+                return _networkShareSerializer.ToOData(fsInfo, requestUri, updatedKnownRoots, null, null, null);
             }
         }
 
@@ -177,7 +177,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             });
 
             Dictionary<string, RemoteReference> updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, sfItem, knownRoots);
-            Item itemResponse = _ns.ToOData(newFolder, requestUri, updatedKnownRoots, null, null, null);
+            Item itemResponse = _networkShareSerializer.ToOData(newFolder, requestUri, updatedKnownRoots, null, null, null);
 
             return itemResponse;
         }
@@ -190,7 +190,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             ODataContext oc = new ODataContext(requestUri, "Parent");
 
             Dictionary<string, RemoteReference> updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, sfItem, knownRoots);
-            Item result = _ns.ToOData(sfItem, requestUri, updatedKnownRoots, null, oc, null, parentId, null).Parent;
+            Item result = _networkShareSerializer.ToOData(sfItem, requestUri, updatedKnownRoots, null, oc, null, parentId, null).Parent;
 
             return result;
         }
@@ -208,7 +208,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             ODataContext oc = new ODataContext(requestUri, "Children");
 
             Dictionary<string, RemoteReference> updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, fsInfo, knownRoots);
-            Item folder = _ns.ToOData(fsInfo, requestUri, updatedKnownRoots, null, oc, null, parentId);
+            Item folder = _networkShareSerializer.ToOData(fsInfo, requestUri, updatedKnownRoots, null, oc, null, parentId);
 
             _fileLockEnumeration.FillFileLockInfoForItem(folder).ExecuteSync();
 
@@ -225,7 +225,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
             ODataContext oc = new ODataContext(requestUri, "Search");
 
-            ODataFeed<Item> result = _ns.ToODataSearchFeed(folderPath, query, requestUri, recursive, oc, null);
+            ODataFeed<Item> result = _networkShareSerializer.ToODataSearchFeed(folderPath, query, requestUri, recursive, oc, null);
 
             return result;
         }
@@ -323,7 +323,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
             var item2 = _fileUtility.Get(Path.Combine(newParentFolderPath, newItemName));
 
-            Item itemResponse = _ns.ToOData(item2, requestUri, knownRoots, null, null, null);
+            Item itemResponse = _networkShareSerializer.ToOData(item2, requestUri, knownRoots, null, null, null);
             try
             {
                 (IInternalMeldaRixClient sf, User user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync(false);
@@ -342,7 +342,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             string folderPath = _fileUtility.GetDecryptedFolderPathById(id);
             FileSystemInfo sfItem = _fileUtility.Get(folderPath);
 
-            Item item = _ns.ToOData(sfItem, requestUri, null, null, null, null);
+            Item item = _networkShareSerializer.ToOData(sfItem, requestUri, null, null, null, null);
 
             if (sfItem is DirectoryInfo directoryInfo)
             {
@@ -410,7 +410,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
             FileSystemInfo result = _authService.RunImpersonated(() => _fileUtility.Copy(sfItem, sfTargetItem, false));
 
-            Item itemResponse = _ns.ToOData(result, requestUri, updatedKnownRoots, null, null, null);
+            Item itemResponse = _networkShareSerializer.ToOData(result, requestUri, updatedKnownRoots, null, null, null);
             try
             {
                 IInternalMeldaRixClient sf = await _meldaRixClientFactory.GetMeldaRixClientAsync(false);
@@ -433,7 +433,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
             Dictionary<string, RemoteReference> updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, sfItem, knownRoots);
 
-            Item item = _ns.ToOData(sfItem, requestUri, updatedKnownRoots, null, oc, null, parentId);
+            Item item = _networkShareSerializer.ToOData(sfItem, requestUri, updatedKnownRoots, null, oc, null, parentId);
             ItemInfo itemInfo = null;
 
             switch (item)
@@ -459,9 +459,9 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             string key = _onPremise.GetEncryptionKey();
             ODataFeed<Item> result = _authService.RunImpersonated(() =>
             {
-                var items = _ns.GetBreadcrumbs(sfItem, updatedKnownRoots, key, requestUri, null, null);
+                var items = _networkShareSerializer.GetBreadcrumbs(sfItem, updatedKnownRoots, key, requestUri, null, null);
 
-                return _ns.CreateFeed(items, "Items", requestUri, null, null, true);
+                return _networkShareSerializer.CreateFeed(items, "Items", requestUri, null, null, true);
             });
 
             return result;
