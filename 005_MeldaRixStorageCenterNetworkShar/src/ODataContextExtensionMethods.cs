@@ -47,8 +47,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
 
             foreach (var expand in context.Expand)
             {
-                var x = expand.EndsWith("*") == false ? expand : expand.Substring(0, expand.Length - 1) + property;
-                if (x.StartsWith(propertyPath))
+                var expandPath = expand.EndsWith("*") == false ? expand : expand.Substring(0, expand.Length - 1) + property;
+                if (expandPath.StartsWith(propertyPath))
                 {
                     return true;
                 }

@@ -321,9 +321,9 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                 }
             }
 
-            var item2 = _fileUtility.Get(Path.Combine(newParentFolderPath, newItemName));
+            var updatedFsItem = _fileUtility.Get(Path.Combine(newParentFolderPath, newItemName));
 
-            Item itemResponse = _networkShareSerializer.ToOData(item2, requestUri, knownRoots, null, null, null);
+            Item itemResponse = _networkShareSerializer.ToOData(updatedFsItem, requestUri, knownRoots, null, null, null);
             try
             {
                 (IInternalMeldaRixClient sf, User user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync(false);

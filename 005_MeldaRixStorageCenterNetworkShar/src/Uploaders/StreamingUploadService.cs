@@ -234,9 +234,9 @@ public class StreamingUploadService : IStreamingUploadService
 
             _authService.RunImpersonated(() =>
             {
-                var ufw = new UploadFileWrapper(job);
-                ufw.UpdateRunningHash(fileData, job.BytesReceivedSoFar, (int)job.Index);
-                ufw.WriteBytes(fileData, job.BytesReceivedSoFar, (int)job.Index);
+                var fileWrapper = new UploadFileWrapper(job);
+                fileWrapper.UpdateRunningHash(fileData, job.BytesReceivedSoFar, (int)job.Index);
+                fileWrapper.WriteBytes(fileData, job.BytesReceivedSoFar, (int)job.Index);
             });
             chunkSaved = true;
             job.BytesReceivedSoFar += bytesInChunk;
