@@ -253,17 +253,17 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
                 if (!string.IsNullOrEmpty(domainSegment) && !string.IsNullOrEmpty(userSegment))
                 {
                     string userParameters = null;
-                    string homeDirectoryProperty = "Parameters";
+                    string parametersProperty = "Parameters";
 
                     var dcs = Configuration.DomainControllers;
                     if (dcs.Count() > 0)
                     {
-                        userParameters = OnPremise.GetUserPropertyFromDomainController(dcs, userSegment, homeDirectoryProperty);
+                        userParameters = OnPremise.GetUserPropertyFromDomainController(dcs, userSegment, parametersProperty);
                     }
                     else
                     {
                         using DirectoryEntry entry = new DirectoryEntry("WinNT://" + domainSegment + "/" + userSegment);
-                        var prop = entry.Properties[homeDirectoryProperty];
+                        var prop = entry.Properties[parametersProperty];
                         if (prop != null && prop.Value != null)
                         {
                             userParameters = prop.Value.ToString();
