@@ -9,7 +9,6 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
     using MeldaRix.StorageCenter.Web.Shared.Authentication;
     using System;
     using System.IO;
-    using System.Security.Principal;
     using System.Threading;
     using ILogger = Microsoft.Extensions.Logging.ILogger;
 
@@ -133,11 +132,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
         public static void CleanupUploadTempFolders(string uploadID, long fileSize, string finalStatus, ThreadedUpload job, string tempFolderInTarget)
         {
             MeldaRix.Libraries.StorageCenter.UploadList.FinishedOneStepUpload(uploadID, fileSize, fileSize, finalStatus);
-            DeleteDirectory(job.TempDir!);
+            DeleteDirectory(job.TempDir);
             _authService.RunImpersonated(() =>
             {
                 return DeleteDirectory(tempFolderInTarget);
-            }, (WindowsIdentity)null);
+            }, null);
         }
     }
 }
