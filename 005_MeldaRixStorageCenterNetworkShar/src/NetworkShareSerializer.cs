@@ -33,8 +33,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic
         private readonly IPermissionHelper _permissionHelper;
         private readonly IHttpContextWrapper _httpContext;
         private readonly IAuthService _authService;
-        private readonly AutoMapper.IMapper
- _mapper;
+        private readonly AutoMapper.IMapper _mapper;
         private readonly Microsoft.Extensions.Logging.ILogger<NetworkShareSerializer> _logger;
 
         /// <summary>
