@@ -79,8 +79,7 @@ public class CicoService : ICicoService
         {
             return null;
         }
-        LockedFileInfo lockedFileInfo = await _cicoClient.GetLockedFileInfo(filePath);
-        return lockedFileInfo;
+        return await _cicoClient.GetLockedFileInfo(filePath);
     }
 
     public async Task<LockedFileInfo> LockFile(string filePath, string sfUserId, bool temporaryOperation = false, string oldFilePath = null)
@@ -175,8 +174,7 @@ public class CicoService : ICicoService
             return null;
         }
 
-        Dictionary<string, LockedFileInfo> unlockedFiles = await _cicoClient.ReleaseLocksForFolderOps(folderPath);
-        return unlockedFiles;
+        return await _cicoClient.ReleaseLocksForFolderOps(folderPath);
     }
 
     public async Task<Dictionary<string, LockedFileInfo>> GetCheckedOutFiles(string parentFolderPath)

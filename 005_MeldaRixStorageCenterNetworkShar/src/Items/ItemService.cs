@@ -177,9 +177,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             });
 
             Dictionary<string, RemoteReference> updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, sfItem, knownRoots);
-            Item itemResponse = _networkShareSerializer.ToOData(newFolder, requestUri, updatedKnownRoots, null, null, null);
-
-            return itemResponse;
+            return _networkShareSerializer.ToOData(newFolder, requestUri, updatedKnownRoots, null, null, null);
         }
 
         public Item GetParent(string parentId, Uri requestUri, Dictionary<string, RemoteReference> knownRoots)
@@ -190,9 +188,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             ODataContext oc = new ODataContext(requestUri, "Parent");
 
             Dictionary<string, RemoteReference> updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, sfItem, knownRoots);
-            Item result = _networkShareSerializer.ToOData(sfItem, requestUri, updatedKnownRoots, null, oc, null, parentId, null).Parent;
-
-            return result;
+            return _networkShareSerializer.ToOData(sfItem, requestUri, updatedKnownRoots, null, oc, null, parentId, null).Parent;
         }
 
         public ODataFeed<Item> GetChildren(string parentId, Uri requestUri, Dictionary<string, RemoteReference> knownRoots)
@@ -225,9 +221,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
             ODataContext oc = new ODataContext(requestUri, "Search");
 
-            ODataFeed<Item> result = _networkShareSerializer.ToODataSearchFeed(folderPath, query, requestUri, recursive, oc, null);
-
-            return result;
+            return _networkShareSerializer.ToODataSearchFeed(folderPath, query, requestUri, recursive, oc, null);
         }
 
         public async Task<Item> Update(string id, Item item, Uri requestUri, Dictionary<string, RemoteReference> knownRoots)
@@ -457,14 +451,12 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             var updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, sfItem, knownRoots);
 
             string key = _onPremise.GetEncryptionKey();
-            ODataFeed<Item> result = _authService.RunImpersonated(() =>
+            return _authService.RunImpersonated(() =>
             {
                 var items = _networkShareSerializer.GetBreadcrumbs(sfItem, updatedKnownRoots, key, requestUri, null, null);
 
                 return _networkShareSerializer.CreateFeed(items, "Items", requestUri, null, null, true);
             });
-
-            return result;
         }
 
         #endregion
