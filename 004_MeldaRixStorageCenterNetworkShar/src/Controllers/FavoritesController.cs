@@ -114,9 +114,9 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
             RemoteReference parentReference = null;
             string parentPath = null;
 
-            foreach (var key in knownRoots)
+            foreach (var knownRoot in knownRoots)
             {
-                var encryptedPath = key.Key;
+                var encryptedPath = knownRoot.Key;
                 // Each key is an encrypted root id; a key that does not decrypt is skipped and
                 // does not stop the search.
                 string rootPath = _fileUtility.GetDecryptedFolderPathById(encryptedPath);
