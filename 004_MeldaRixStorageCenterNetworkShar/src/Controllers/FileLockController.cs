@@ -169,6 +169,6 @@ public class FileLockController : ControllerBase
         bool filelockFound = await _cicoService.DeleteFileLock(decryptedId);
 
         // A missing lock is reported as a 404 status result, not as an exception.
-        return filelockFound ? ApiResult.CompletedTask() : ApiResult.CompletedTask(404);
+        return filelockFound ? ApiResult.CompletedTask() : ApiResult.CompletedTask(StatusCodes.Status404NotFound);
     }
 }

@@ -19,7 +19,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Middleware
 
             var httpContext = context.HttpContext;
             // Cookies are sent only on a 200 response that is not a CORS preflight.
-            if (httpContext.Response.StatusCode == 200 && httpContext.Request.Method != HttpMethods.Options)
+            if (httpContext.Response.StatusCode == StatusCodes.Status200OK && httpContext.Request.Method != HttpMethods.Options)
             {
                 // Relies on the root middleware having stored "knownRoots"; without it this cast
                 // is null.
