@@ -14,8 +14,7 @@ using MeldaRix.StorageCenter.Common.Infrastructure.Configuration;
 using MeldaRix.StorageCenter.Common.Security;
 using MeldaRix.StorageCenter.SzcCli.Interop;
 using static System.Environment;
-using Version = MeldaRix.Libraries.StorageCenter.OnPremise;
-using ConsoleApp = System.Console;
+using OnPremise = MeldaRix.Libraries.StorageCenter.OnPremise;
 
 namespace MeldaRix.StorageCenter.SzcCli.Commands;
 
@@ -118,7 +117,7 @@ public static class CommandHelpers
             }
         }
 
-        ConsoleApp.WriteLine();
+        Console.WriteLine();
 
         #endregion Output
     }
@@ -239,7 +238,7 @@ public static class CommandHelpers
     /// </summary>
     public static void LogErrorAndExit(string message, Exception exception = null)
     {
-        ConsoleApp.WriteLine();
+        Console.WriteLine();
 
         Program.Logger.LogError($"Error: {message}");
 
@@ -294,7 +293,7 @@ public static class CommandHelpers
         // Markers are replaced after the fallbacks, so they work in both the initial and the
         // user-supplied names.
         outputFileName = outputFileName.Replace(DateTimeMarker, $"{DateTime.Now:yyyy-MM-dd-HH-mm-ss}");
-        outputFileName = outputFileName.Replace(VersionMarker, Version.Version ?? "");
+        outputFileName = outputFileName.Replace(VersionMarker, OnPremise.Version ?? "");
 
         return (sourceFolderPath.EnsureEndsWithDirectorySeparator(), outputFileName);
     }
