@@ -329,7 +329,7 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
 
             // The shared lock serialises changes to the configuration object returned by
             // Configuration.Default().
-            lock (SpinLock)
+            lock (ConfigurationLock)
             {
                 // The option is in minutes and is capped at 30; for example, 45 becomes 30, which
                 // is 1,800,000 ms.
@@ -358,7 +358,7 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
         }
 
         private const int MilliSecondsPerMinute = 60 * 1000;
-        private static readonly object SpinLock = new object();
+        private static readonly object ConfigurationLock = new object();
     }
 
     // Class to manage optional parameters required only for Test & Development

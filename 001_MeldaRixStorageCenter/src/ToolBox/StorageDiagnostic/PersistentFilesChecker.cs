@@ -33,7 +33,7 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
     public class PersistentFilesChecker
     {
         private SDOptions _sdOptions;
-        private static readonly object SpinLock = new object();
+        private static readonly object ConfigurationLock = new object();
         /// <summary>
         /// Divisor that turns a byte length into gigabytes; a 1,610,612,736-byte file counts as
         /// 1.5.
@@ -344,7 +344,7 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
 
             string zoneSecret = GetZoneSecret();
 
-            lock (SpinLock)
+            lock (ConfigurationLock)
             {
                 // Values above 30 minutes are capped: 45 becomes 30, which is 1,800,000 ms.
                 var timeout = _sdOptions.HttpTimeout > 30 ? 30 : _sdOptions.HttpTimeout;
