@@ -319,8 +319,6 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
         /// </summary>
         private IInternalMeldaRixClient GetMeldaRixClient(string zoneId, string? sfHost = null)
         {
-            var seed = new MeldaRix.Api.Client.Security.Cryptography.HmacSha256Provider();
-
             string sfBaseUrl = Utils.GetSfApiBaseUrl(sfHost);
             Program.Logger.LogInformation("Creating MeldaRix client with base URL: " + sfBaseUrl);
 

@@ -334,7 +334,6 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
         /// </summary>
         private IInternalMeldaRixClient GetMeldaRixClient(string zoneId, string sfHost = null)
         {
-            var hmacSha256Provider = new HmacSha256Provider();
             var url = Utils.GetSfApiBaseUrl(sfHost);
 
             Program.Logger.LogInformation("Creating MeldaRix client with base URL: " + url);
