@@ -178,10 +178,10 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                 string accountPersistentStoragePath = accountDirectory.Parent.FullName;
                 // The parent of the account directory is the bucket, so this value is the bucket
                 // directory's name.
-                string accountId = accountDirectory.Parent.Name;
+                string bucketName = accountDirectory.Parent.Name;
 
                 // When enabled, orphaned files will be moved to this folder.
-                string destination = Path.Combine(orphanedFilesFolder, accountId);
+                string destination = Path.Combine(orphanedFilesFolder, bucketName);
 
                 double currentUsage = 0.0;
                 double retentionUsage = 0.0;
