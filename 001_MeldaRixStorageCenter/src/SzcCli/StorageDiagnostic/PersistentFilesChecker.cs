@@ -215,8 +215,8 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                             // Keeps the name from the first "fi" onwards; if "fi" is missing,
                             // IndexOf returns -1, Substring throws, and the file is counted as an
                             // error.
-                            string temp = fileName.Substring(fileName.IndexOf("fi", StringComparison.Ordinal));
-                            filePath = filePath.Replace(fileName, temp);
+                            string strippedFileName = fileName.Substring(fileName.IndexOf("fi", StringComparison.Ordinal));
+                            filePath = filePath.Replace(fileName, strippedFileName);
                         }
 
                         //Remove the parent path portion to get the sharepath, whose separator is '\\' on every platform
