@@ -222,8 +222,8 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
 
                     // The request is signed with the zone secret over the full URI, and the
                     // signature is added as the h parameter.
-                    var ha = MeldaRix.Libraries.StorageCenter.OnPremise.Sign(new Uri(queueUri), zoneSecret);
-                    string response = Utils.SendRequest(queueUri + "&h=" + Uri.EscapeDataString(ha), 15 * 60 * 1000);
+                    var signature = MeldaRix.Libraries.StorageCenter.OnPremise.Sign(new Uri(queueUri), zoneSecret);
+                    string response = Utils.SendRequest(queueUri + "&h=" + Uri.EscapeDataString(signature), 15 * 60 * 1000);
                     Program.Logger.LogDebug($"Response with files in retention: response.Length={response?.Length}");
 
                     allFilesPath.UnionWith(JsonParseFilePaths(response));
