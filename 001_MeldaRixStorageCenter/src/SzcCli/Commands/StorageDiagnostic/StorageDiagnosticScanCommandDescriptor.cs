@@ -33,7 +33,7 @@ public class StorageDiagnosticScanCommandDescriptor : Command
             DefaultValueFactory = _ => 50000
         };
 
-        var orphanedFiles = new Option<bool>("--move-orphaned-files")
+        var moveOrphanedFiles = new Option<bool>("--move-orphaned-files")
         {
             Description = "If you wish to move orphaned files to separate folder, set this to 'True'.",
             DefaultValueFactory = _ => false
@@ -50,8 +50,8 @@ public class StorageDiagnosticScanCommandDescriptor : Command
         Add(retentionPeriodDays);
         Add(httpTimeout);
         Add(batchSize);
-        Add(orphanedFiles);
+        Add(moveOrphanedFiles);
         Add(destinationPath);
-        Action = new StorageDiagnosticScanCommandHandler(psExecLocation, retentionPeriodDays, httpTimeout, batchSize, orphanedFiles, destinationPath);
+        Action = new StorageDiagnosticScanCommandHandler(psExecLocation, retentionPeriodDays, httpTimeout, batchSize, moveOrphanedFiles, destinationPath);
     }
 }
