@@ -73,10 +73,10 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
     {
       foreach (var filePath in Directory.EnumerateFiles(_rootConfigPath, "*.json", SearchOption.AllDirectories))
       {
-        var scriptFilePath = filePath.Substring(_rootConfigPath.Length).TrimStart(Path.DirectorySeparatorChar);
+        var relativePath = filePath.Substring(_rootConfigPath.Length).TrimStart(Path.DirectorySeparatorChar);
         // A file directly under the root goes under StorageCenter; a file in a subfolder goes
         // under that subfolder's first name.
-        var schemeName = scriptFilePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : scriptFilePath.Split(Path.DirectorySeparatorChar)[0];
+        var schemeName = relativePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : relativePath.Split(Path.DirectorySeparatorChar)[0];
 
         try
         {
@@ -131,8 +131,8 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
         // Any path containing log4net, in either a folder or file name, is skipped.
         if (!filePath.Contains("log4net", StringComparison.OrdinalIgnoreCase))
         {
-          var scriptFilePath = filePath.Substring(_rootConfigPath.Length).TrimStart(Path.DirectorySeparatorChar);
-          var schemeName = scriptFilePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : scriptFilePath.Split(Path.DirectorySeparatorChar)[0];
+          var relativePath = filePath.Substring(_rootConfigPath.Length).TrimStart(Path.DirectorySeparatorChar);
+          var schemeName = relativePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : relativePath.Split(Path.DirectorySeparatorChar)[0];
 
           try
           {
@@ -145,7 +145,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
               continue;
             }
 
-            var staff = new Dictionary<string, string>();
+            var settings = new Dictionary<string, string>();
 
             foreach (var item in nodes)
             {
@@ -158,22 +158,22 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
                 // is ignored.
                 if (element.Name == "remove")
                 {
-                  if (staff.ContainsKey(key))
+                  if (settings.ContainsKey(key))
                   {
-                    staff.Remove(key);
+                    settings.Remove(key);
                   }
                 }
 
                 if (element.Name == "add")
                 {
-                  staff[key] = value;
+                  settings[key] = value;
                 }
               }
             }
 
-            if (staff.Any())
+            if (settings.Any())
             {
-              configBuilder.AddInMemoryCollection(staff);
+              configBuilder.AddInMemoryCollection(settings);
             }
           }
           catch (Exception error)
