@@ -557,11 +557,11 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
             /// </summary>
             public static string? FromTicksAsDateTime( string value )
             {
-                if ( !long.TryParse( value, out var tickieTick ) )
+                if ( !long.TryParse( value, out var ticks ) )
                 {
                     return null!;
                 }
-                return new DateTime( tickieTick, DateTimeKind.Local ).ToString( CultureInfo.InvariantCulture );
+                return new DateTime( ticks, DateTimeKind.Local ).ToString( CultureInfo.InvariantCulture );
             }
 
             /// <summary>
