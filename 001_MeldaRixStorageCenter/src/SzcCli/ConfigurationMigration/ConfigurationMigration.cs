@@ -57,9 +57,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
                 return PropertyPathFragments<TModel>((expr.Expression as MemberExpression)).Append(expr.Member.Name);
             }
 
-            var list = new List<string>();
-            IEnumerable<string> ret = list.AsReadOnly();
-            return ret;
+            return new List<string>().AsReadOnly();
         }
 
         /// <summary>
