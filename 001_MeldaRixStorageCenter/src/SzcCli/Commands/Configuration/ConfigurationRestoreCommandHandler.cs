@@ -165,8 +165,7 @@ public class ConfigurationRestoreCommandHandler : AsynchronousCommandLineAction
             // lines.
             using (var sr = new StreamReader(backupFile.FullName, true))
             {
-                var readFirst = sr.ReadLine();
-                szcp = readFirst.Deserialize<StorageZoneConfig>();
+                szcp = sr.ReadLine().Deserialize<StorageZoneConfig>();
                 scid = sr.ReadLine().Deserialize<string>();
                 var compName = sr.ReadLine().Deserialize<string>();
                 var userAccount = sr.ReadLine().Deserialize<string>();
