@@ -71,7 +71,7 @@ public class ConfigurationRestoreCommandHandler : AsynchronousCommandLineAction
         {
             // The flag is true exactly when extraction succeeded, so a readable zip is always
             // treated as a V6 backup.
-            if (tryV6Backup is not false)
+            if (tryV6Backup)
             {
                 RestoreFromV6Backup(parseResult, dpapi, tmpDir);
             }
