@@ -26,21 +26,18 @@ namespace MeldaRix.StorageCenter.SzcCli.Commands.Configuration
 
         public ConfigurationBackupCommandDescriptor() : base("backup", "Creates a backup of current configuration.")
         {
-            var outputPath = new Option<FileInfo>("--output")
+            OutputPath = new Option<FileInfo>("--output")
             {
                 Description = "Backup file name and/or location."
             };
-            OutputPath = outputPath;
 
             // When the option is absent, the factory supplies the working directory at the time of
             // parsing.
-            var psExecPath = new Option<string>("--ps-exec-location")
+            PsExecPath = new Option<string>("--ps-exec-location")
             {
                 Description = "PsExec location if differs from current directory.",
                 DefaultValueFactory = _ => Environment.CurrentDirectory
             };
-            PsExecPath = psExecPath; 
-            
 
             Add(OutputPath);
             Add(PsExecPath);
