@@ -499,11 +499,11 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
         /// </summary>
         public static string GetSfApiBaseUrl(string sfHost = null)
         {
-            var certifiedString = !string.IsNullOrEmpty(sfHost) && !string.Equals(sfHost, "localhost",
+            var baseDomainUri = !string.IsNullOrEmpty(sfHost) && !string.Equals(sfHost, "localhost",
             StringComparison.OrdinalIgnoreCase)
             ? new UriBuilder(Uri.UriSchemeHttps, sfHost)
             : new UriBuilder(ConfigurationHelpers.MeldaRixUrl());
-            var url = (certifiedString).Uri.GetLeftPart(UriPartial.Authority);
+            var url = baseDomainUri.Uri.GetLeftPart(UriPartial.Authority);
             return MeldaRixAuthService.GetV3MappingUrl(url) + "/sf/v3";
 
         }
