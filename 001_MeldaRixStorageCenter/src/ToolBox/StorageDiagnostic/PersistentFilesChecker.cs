@@ -237,7 +237,7 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
                         // "acc_1\fi_2" becomes "acc-1\fi-2".
                         sfPath = sfPath.Replace(accountDirParentPath, string.Empty).Replace('_', '-').TrimStart('\\');
 
-                        var size = file.Length / (double)GB;
+                        var size = file.Length / GB;
                         var filePath = file.FullName;
 
                         // Current is checked before retention, so each file is added to exactly
