@@ -112,8 +112,7 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
                     // the loop.
                     if (zoneFilesBatch.Count > 0)
                     {
-                        var next = queryDecrypter.Decrypt(zoneFilesBatch[zoneFilesBatch.Count - 1].ItemId, zoneSecretObj).Split('&')[0];
-                        minItemId = next;
+                        minItemId = queryDecrypter.Decrypt(zoneFilesBatch[zoneFilesBatch.Count - 1].ItemId, zoneSecretObj).Split('&')[0];
                     }
 
                     // Reset fatalErrorCount on a successful attempt. This is to continue retrying if
