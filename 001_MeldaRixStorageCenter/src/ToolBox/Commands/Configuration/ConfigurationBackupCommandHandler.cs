@@ -38,7 +38,7 @@ public class ConfigurationBackupCommandHandler : ICommandHandler
     /// </summary>
     public Task<int> InvokeAsync(InvocationContext context)
     {
-        var pv = CommandHelpers.EnsureDPAPIAccessible(context.ParseResult.GetValueForOption(_descriptor.PsExecPath), _descriptor.PsExecPath!.Name);
+        var dpapi = CommandHelpers.EnsureDPAPIAccessible(context.ParseResult.GetValueForOption(_descriptor.PsExecPath), _descriptor.PsExecPath!.Name);
         // The version and second-resolution timestamp keep successive backups apart; two runs
         // within the same second would share a name.
         var backupName = $"backup-{MeldaRix.Libraries.StorageCenter.OnPremise.Version}-{DateTime.Now:yyyy-MM-dd-HH-mm-ss}";
@@ -64,9 +64,9 @@ public class ConfigurationBackupCommandHandler : ICommandHandler
             
             // The passphrase must be unprotected and passed to Initialize before the transform
             // runs, because FromDPAPIToAes needs the initialized key.
-            var passphrase = pv.UnProtect(passphraseEncrypted);
-            pv.Initialize(passphrase);
-            ConfigurationBackupRestoreHelpers.ModifySensitiveData(sp, pv.FromDPAPIToAes);
+            var passphrase = dpapi.UnProtect(passphraseEncrypted);
+            dpapi.Initialize(passphrase);
+            ConfigurationBackupRestoreHelpers.ModifySensitiveData(sp, dpapi.FromDPAPIToAes);
             var (outputDirectory, outputFile) = CommandHelpers.GetPathFromFileInfo(CommonAppFolders.ConfigsBackupFolder, backupName + ".zip", context.ParseResult.GetValueForOption(_descriptor.OutputPath));
             var backupFile = Path.Combine(outputDirectory, outputFile);
             backupFile.EnsureDirectoryExists();
