@@ -117,14 +117,14 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 			try
 			{
 				var qResponse = QueueSvcHelpers.sendQSvcRequest("countqitem", "B86DF0CF-0D75-42DD-ACC2-F03E8FAAAD75", null, null, null, 0);
-				var strresp = JsonConvert.DeserializeObject<QueueSvcResponse>(qResponse);
+				var result = JsonConvert.DeserializeObject<QueueSvcResponse>(qResponse);
 
-				if (strresp.error)
+				if (result.error)
 				{
 					CommandHelpers.LogErrorAndExit("Queue server connection was successful but server returned an error.");
 				}
 
-				return int.Parse(strresp.value);
+				return int.Parse(result.value);
 			}
 			catch (FormatException ex)
 			{
@@ -143,8 +143,8 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 			var sfClient = SfApiClient.GetMeldaRixClient(null, "dlpbot", sfHost?.ToString());
 
 			var accountPref = await sfClient.Accounts.GetPreferences().ExecuteAsync();
-			var primaryStorageBasePath = accountPref.PrimaryStorageBasePath;
-			var accountBasePath = primaryStorageBasePath;
+			var bucket = accountPref.PrimaryStorageBasePath;
+			var accountBasePath = bucket;
 
 			// Keeps the last non-empty path segment other than "s3" as the bucket name. For
 			// example, "\s3\bucket1\" gives "bucket1". The full path is kept separately as the
@@ -153,7 +153,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 			{
 				if (s != "" && s != "s3")
 				{
-					primaryStorageBasePath = s;
+					bucket = s;
 				}
 			}
 
@@ -216,21 +216,21 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 					// The job id is "fi" followed by the GUID string with its first two characters
 					// dropped, so it keeps the length of a GUID string.
 					var jobId = "fi" + System.Guid.NewGuid().ToString().Substring(2);
-					string date, storageId = file.Creator.Id;
+					string date, userId = file.Creator.Id;
 					var dateUtcNow = DateTime.Now;
 					dateUtcNow = dateUtcNow.ToUniversalTime();
 					date = dateUtcNow.Ticks.ToString();
 
-					//no storageId for anon*
-					if (string.IsNullOrEmpty(storageId) || storageId.ToLower().Contains("anon"))
+					//no userId for anon*
+					if (string.IsNullOrEmpty(userId) || userId.ToLower().Contains("anon"))
 					{
-						storageId = string.Empty;
+						userId = string.Empty;
 					}
-					var item = new SFQItem(jobId, "upload", date, "None", "None", storageId, string.Empty, "0", string.Empty, "None", "1");
+					var item = new SFQItem(jobId, "upload", date, "None", "None", userId, string.Empty, "0", string.Empty, "None", "1");
 					item.AddToItemBlob("filename", file.FileName);
 					item.AddToItemBlob("fileid", file.Id);
 					item.AddToItemBlob("filepath", file.FilePath);
-					item.AddToItemBlob("bucket", primaryStorageBasePath);
+					item.AddToItemBlob("bucket", bucket);
 					item.AddToItemBlob("basepath", accountBasePath);
 
 					if (sfHost != null)
