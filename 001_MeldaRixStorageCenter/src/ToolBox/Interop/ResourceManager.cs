@@ -21,21 +21,21 @@ namespace MeldaRix.StorageCenter.ToolBox.Interop
         /// </summary>
         public static string EnsureInitialized(string name, bool doNotRemove = false)
         {
-            string appFolder = Path.Combine(CommonAppFolders.TempFolder, name);
-            appFolder.EnsureDirectoryExists();
+            string path = Path.Combine(CommonAppFolders.TempFolder, name);
+            path.EnsureDirectoryExists();
             lock (SyncLock)
             {
                 // The existence check runs inside the lock, so concurrent callers do not write the
                 // same file at the same time.
-                if (!File.Exists(appFolder))
+                if (!File.Exists(path))
                 {
-                    string errorMessage = $"Unpack of {name} to {appFolder} failed: {{0}}";
-                    string execFile = Assembly.GetExecutingAssembly().GetManifestResourceNames().FirstOrDefault(x => x.EndsWith(name))
+                    string errorMessage = $"Unpack of {name} to {path} failed: {{0}}";
+                    string resName = Assembly.GetExecutingAssembly().GetManifestResourceNames().FirstOrDefault(x => x.EndsWith(name))
                         ?? throw new ApplicationException(string.Format(errorMessage, "Resource Id for "+ name +" not found."));
-                    using (Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(execFile) ?? 
-                                          throw new ApplicationException(string.Format(errorMessage, "Resource stream " + execFile + " not found.")))
+                    using (Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName) ?? 
+                                          throw new ApplicationException(string.Format(errorMessage, "Resource stream " + resName + " not found.")))
                     {
-                        using (FileStream output = new FileStream(appFolder, FileMode.Create, FileAccess.Write))
+                        using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write))
                         {
                             input.CopyTo(output);
                         }
@@ -46,10 +46,10 @@ namespace MeldaRix.StorageCenter.ToolBox.Interop
                 // and a later call in the same process may still register it.
                 if (!doNotRemove)
                 {
-                    ExtractedFiles[name] = appFolder;   
+                    ExtractedFiles[name] = path;   
                 }
             }
-            return appFolder;
+            return path;
         }
 
         static ResourceManager()
