@@ -20,7 +20,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
 {
     public class MeldaRixClientFactory : IMeldaRixClientFactory
     {
-        private static readonly object SpinLock = new object();
+        private static readonly object ConfigurationLock = new object();
         private readonly ILogger<MeldaRixClientFactory> _logger = new SzcLogger<MeldaRixClientFactory>();
         private readonly IAuthService _authService = new AuthService();
         private readonly IHttpContextWrapper _httpContext = new HttpContextWrapper();
@@ -111,7 +111,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util
 
             // Only the configuration and client construction run under the shared lock. Resolving
             // the URL and secret runs outside it.
-            lock (SpinLock)
+            lock (ConfigurationLock)
             {
                 var configuration = MeldaRix.Api.Client.Configuration.Default();
                 configuration.ProxyConfiguration = OnPremise.GetProxyObject();
