@@ -1,5 +1,5 @@
 // Stand-in for the authentication types of the maker's cloud API client
-// (MeldaRix.Api.Client.Security, .Cryptography, .Authentication.OAuth2).
+// (MeldaRix.Api.Client.Security, .Authentication.OAuth2).
 using System;
 using System.Linq;
 using System.Net;
@@ -23,14 +23,6 @@ namespace MeldaRix.Api.Client.Security
         public string ZoneUser { get; }
         public string Secret { get; }
         public string UserId { get; set; }
-    }
-}
-
-namespace MeldaRix.Api.Client.Security.Cryptography
-{
-    /// <summary>The signing provider; the stand-in service checks the zone secret itself.</summary>
-    public class HmacSha256Provider
-    {
     }
 }
 

@@ -5,7 +5,6 @@ using MeldaRix.Api.Client.Entities;
 using MeldaRix.Api.Client.FluentQuery.Extensions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Security;
-using MeldaRix.Api.Client.Security.Cryptography;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Libraries.StorageCenter.V3APIUtils;
