@@ -80,7 +80,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
     {
         CommandHelpers.LogInputParameters(parseResult);
 
-        var scanType = parseResult.GetValue(_commandDescriptor.Status);
+        var status = parseResult.GetValue(_commandDescriptor.Status);
         var createdBefore = parseResult.GetValue(_commandDescriptor.CreatedBefore);
         var queueLimit = parseResult.GetValue(_commandDescriptor.QueueLimit);
         var sfHost = parseResult.GetValue(_commandDescriptor.MeldaRixHost);
@@ -103,7 +103,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
         QueueItemsCount();
 
         // Converted to UTC before the query; the resume date is kept in the file as UTC too.
-        await PopulateUploadQueue(scanType, createdBefore.ToUniversalTime(), queueLimit, sfHost);
+        await PopulateUploadQueue(status, createdBefore.ToUniversalTime(), queueLimit, sfHost);
 
         return 0;
     }
@@ -135,7 +135,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
         throw new InvalidOperationException("Unreachable point reached.");
     }
 
-    private async Task PopulateUploadQueue(DlpStatus scanType, DateTime createdBefore, int queueLimit, Uri sfHost)
+    private async Task PopulateUploadQueue(DlpStatus status, DateTime createdBefore, int queueLimit, Uri sfHost)
     {
         var sfClient = SfApiClient.GetMeldaRixClient(null, "dlpbot", sfHost?.ToString());
 
@@ -219,7 +219,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
 
             #endregion prepare batchSize for next batch processing
 
-            var data = await sfClient.Items.ByDlpStatus(scanType, ConfigurationHelpers.ZoneId(), endDate).Expand("Creator").Top(batchSize).ExecuteAsync();
+            var data = await sfClient.Items.ByDlpStatus(status, ConfigurationHelpers.ZoneId(), endDate).Expand("Creator").Top(batchSize).ExecuteAsync();
 
             // The loop ends once a batch returns no files, or when the queue reaches the limit.
             count = 0;
@@ -290,7 +290,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
 
         // A nonzero count here means the loop stopped because the queue reached its limit.
         Program.Logger.LogInformation(count == 0
-                                      ? $"All files marked as {scanType} has been populated in the queue by the tool. The job is done now."
+                                      ? $"All files marked as {status} has been populated in the queue by the tool. The job is done now."
                                       : $"More than {queueLimit} items present in the queue. Stopping queue population.");
 
         Program.Logger.LogInformation("Done");

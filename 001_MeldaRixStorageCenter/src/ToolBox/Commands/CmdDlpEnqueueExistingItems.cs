@@ -138,7 +138,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 			throw new InvalidOperationException("Unreachable point reached.");
 		}
 
-		private async Task PopulateUploadQueue(DlpStatus scanType, DateTime createdBefore, int queueLimit, Uri sfHost)
+		private async Task PopulateUploadQueue(DlpStatus status, DateTime createdBefore, int queueLimit, Uri sfHost)
 		{
 			var sfClient = SfApiClient.GetMeldaRixClient(null, "dlpbot", sfHost?.ToString());
 
@@ -203,7 +203,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 					}
 				}
 
-				var items = await sfClient.Items.ByDlpStatus(scanType, ConfigurationHelpers.ZoneId(), endDate)
+				var items = await sfClient.Items.ByDlpStatus(status, ConfigurationHelpers.ZoneId(), endDate)
 					.Expand("Creator")
 					.Top(topN)
 					.ExecuteAsync();
@@ -261,7 +261,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 			// limit was reached.
 			Program.Logger.LogInformation(
 				count == 0 ?
-				$"All files marked as {scanType} has been populated in the queue by the tool. The job is done now." :
+				$"All files marked as {status} has been populated in the queue by the tool. The job is done now." :
 				$"More than {queueLimit} items present in the queue. Stopping queue population.");
 
 			Program.Logger.LogInformation("Done");
