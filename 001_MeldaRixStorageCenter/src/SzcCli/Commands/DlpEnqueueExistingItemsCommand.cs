@@ -115,7 +115,7 @@ public class DlpEnqueueExistingItemsCommandHandler : AsynchronousCommandLineActi
         try
         {
             var result = JsonConvert.DeserializeObject<QueueSvcResponse>(QueueSvcHelpers.sendQSvcRequest("countqitem",
-                                                                                                          "B86DF0CF-0D75-42DD-ACC2-F03E8FAAAD75",
+                                                                                                          UploadQueueId,
                                                                                                           null));
 
             if (result.error) CommandHelpers.LogErrorAndExit("Queue server connection was successful but server returned an error.");

@@ -116,7 +116,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 		{
 			try
 			{
-				var qResponse = QueueSvcHelpers.sendQSvcRequest("countqitem", "B86DF0CF-0D75-42DD-ACC2-F03E8FAAAD75", null, null, null, 0);
+				var qResponse = QueueSvcHelpers.sendQSvcRequest("countqitem", UploadQueueId, null, null, null, 0);
 				var result = JsonConvert.DeserializeObject<QueueSvcResponse>(qResponse);
 
 				if (result.error)
