@@ -175,7 +175,7 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                 string orphanedFilesFolder = _sdOptions.OrphanedFilesDestination;
                 // The bucket directory is the root that share paths are taken relative to, so each
                 // path starts with the account Id.
-                string accountPersistentStoragePath = accountDirectory.Parent.FullName;
+                string bucketPath = accountDirectory.Parent.FullName;
                 // The parent of the account directory is the bucket, so this value is the bucket
                 // directory's name.
                 string bucketName = accountDirectory.Parent.Name;
@@ -220,7 +220,7 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                         }
 
                         //Remove the parent path portion to get the sharepath, whose separator is '\\' on every platform
-                        filePath = filePath.Replace(accountPersistentStoragePath, string.Empty)
+                        filePath = filePath.Replace(bucketPath, string.Empty)
                             .Replace('_', '-').Replace(Path.DirectorySeparatorChar, '\\').TrimStart('\\'); //trimming is not required, just for sanity
                         // Length is in bytes; for example, 536870912 bytes / 1073741824 gives 0.5
                         // GB.
@@ -249,7 +249,7 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                             orphanedUsage += size;
                             // The destination mirrors the path below the bucket, so moved files
                             // keep their relative layout under the orphaned-files folder.
-                            string destFile = filePathNow.Replace(accountPersistentStoragePath, destination);
+                            string destFile = filePathNow.Replace(bucketPath, destination);
                             if (_sdOptions.MoveOrphanedFiles && Utils.MoveFile(filePathNow, destFile))
                             {
                                 movedCount++;
