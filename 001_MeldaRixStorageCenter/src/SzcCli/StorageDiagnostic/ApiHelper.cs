@@ -85,13 +85,13 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
                 {
                     // The end time is one second in the past. The header asks for AES-encoded
                     // fields, but the batch still says whether they are AES or RC4.
-                    var zoneFilesBatchRequest =
+                    var zoneFilesBatchResponse =
                         await client.Zones.GetFileMetadataByZoneId(zoneUri, DateTime.MinValue, DateTime.UtcNow.AddSeconds(-1), batchSize, minItemId)
                             .AddHeader("X-SFAPI-Accept-Enc", "aes")
                             .ExecuteAsync().ConfigureAwait(false);
-                    zoneFilesBatch = zoneFilesBatchRequest.ZoneFiles.ToList();
+                    zoneFilesBatch = zoneFilesBatchResponse.ZoneFiles.ToList();
 
-                    var useAes = ShouldUseAes(zoneFilesBatchRequest);
+                    var useAes = ShouldUseAes(zoneFilesBatchResponse);
                     // The decrypter is chosen again for every batch from that batch's own IsSecure
                     // flag.
                     var queryDecrypter = GetQueryDecrypter(zoneSecret, useAes);
