@@ -40,13 +40,13 @@ namespace MeldaRix.StorageCenter.SzcCli.StorageDiagnostic
             HashSet<string> retentionSet = await FetchAllItemsInRetention(sfClient, accountId, zoneSecret, sdOptions.Period)
                 .ConfigureAwait(false);
 
-            SFItemsSet itemsPathListFromSF = new SFItemsSet(
+            SFItemsSet sfItemsSet = new SFItemsSet(
                 await FetchAllCurrentItems(sfClient, zoneSecret, sdOptions.BatchSize).ConfigureAwait(false),
                 retentionSet);
 
-            Program.Logger.LogInformation($"Total number of items in MeldaRix (Current + Retention period): {itemsPathListFromSF.Count}");
+            Program.Logger.LogInformation($"Total number of items in MeldaRix (Current + Retention period): {sfItemsSet.Count}");
 
-            return itemsPathListFromSF;
+            return sfItemsSet;
         }
 
         private static IQueryDecrypter GetQueryDecrypter(string zoneSecret, bool shouldUseAes)
