@@ -76,7 +76,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
         var relativePath = filePath.Substring(_rootConfigPath.Length).TrimStart(Path.DirectorySeparatorChar);
         // A file directly under the root goes under StorageCenter; a file in a subfolder goes
         // under that subfolder's first name.
-        var schemeName = relativePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : relativePath.Split(Path.DirectorySeparatorChar)[0];
+        var serviceName = relativePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : relativePath.Split(Path.DirectorySeparatorChar)[0];
 
         try
         {
@@ -89,7 +89,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
           // Files with a SchemaVersion property inside any top-level object are not loaded.
           if (!IsJsonHasSchema(parsedValue))
           {
-            var objectWithRelevantName = new JsonObject { { "Json:" + schemeName, parsedValue } };
+            var objectWithRelevantName = new JsonObject { { "Json:" + serviceName, parsedValue } };
 
             configBuilder.AddJsonStream(new MemoryStream(Encoding.ASCII.GetBytes(objectWithRelevantName.ToJsonString())));
           }
@@ -132,7 +132,7 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
         if (!filePath.Contains("log4net", StringComparison.OrdinalIgnoreCase))
         {
           var relativePath = filePath.Substring(_rootConfigPath.Length).TrimStart(Path.DirectorySeparatorChar);
-          var schemeName = relativePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : relativePath.Split(Path.DirectorySeparatorChar)[0];
+          var serviceName = relativePath.Split(Path.DirectorySeparatorChar).Length == 1 ? StorageCenterKey : relativePath.Split(Path.DirectorySeparatorChar)[0];
 
           try
           {
@@ -145,35 +145,35 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
               continue;
             }
 
-            var settings = new Dictionary<string, string>();
+            var appSettings = new Dictionary<string, string>();
 
             foreach (var item in nodes)
             {
               if (item is XmlElement element)
               {
-                var key = "Xml:" + schemeName + ":" + element.GetAttribute("key");
+                var key = "Xml:" + serviceName + ":" + element.GetAttribute("key");
                 var value = element.GetAttribute("value");
 
                 // remove only drops a key added earlier in the same file; any other element name
                 // is ignored.
                 if (element.Name == "remove")
                 {
-                  if (settings.ContainsKey(key))
+                  if (appSettings.ContainsKey(key))
                   {
-                    settings.Remove(key);
+                    appSettings.Remove(key);
                   }
                 }
 
                 if (element.Name == "add")
                 {
-                  settings[key] = value;
+                  appSettings[key] = value;
                 }
               }
             }
 
-            if (settings.Any())
+            if (appSettings.Any())
             {
-              configBuilder.AddInMemoryCollection(settings);
+              configBuilder.AddInMemoryCollection(appSettings);
             }
           }
           catch (Exception error)
