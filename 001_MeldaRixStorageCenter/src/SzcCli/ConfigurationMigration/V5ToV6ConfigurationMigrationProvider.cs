@@ -592,11 +592,11 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
 
             public static string FromMinutesAsTimeSpan( string value )
             {
-                if ( !int.TryParse( value, out var s ) )
+                if ( !int.TryParse( value, out var minutes ) )
                 {
                     return null!;
                 }
-                return TimeSpan.FromMinutes( s ).ToString();
+                return TimeSpan.FromMinutes( minutes ).ToString();
             }
 
             /// <summary>
@@ -605,11 +605,11 @@ namespace MeldaRix.StorageCenter.SzcCli.ConfigurationMigration
             /// </summary>
             public static string FromHoursAsTimeSpan( string value )
             {
-                if ( !int.TryParse( value, out var s ) )
+                if ( !int.TryParse( value, out var hours ) )
                 {
                     return null!;
                 }
-                return TimeSpan.FromHours( s ).ToString();
+                return TimeSpan.FromHours( hours ).ToString();
             }
 
             public static string EnsureFolderEndsWithSlash( string path )
