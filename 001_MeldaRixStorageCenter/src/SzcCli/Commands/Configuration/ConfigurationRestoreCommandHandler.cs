@@ -452,7 +452,7 @@ public class ConfigurationRestoreCommandHandler : AsynchronousCommandLineAction
     /// Returns false only when the POST fails or throws. If no signature is produced, the error is
     /// logged but the method still returns true, so the restore goes on.
     /// </summary>
-    static bool UpdateSZConfigUsingCS(string configServiceUrl, string? passPharse, StorageZoneConfig szcp)
+    static bool UpdateSZConfigUsingCS(string configServiceUrl, string? passphrase, StorageZoneConfig szcp)
     {
         var blnReturn = true;
         var uriSigner = new ConfigServiceUrlSignerFactory().GetConfigServiceUrlSigner(configServiceUrl);
@@ -467,11 +467,11 @@ public class ConfigurationRestoreCommandHandler : AsynchronousCommandLineAction
         var uri = csClient.BaseAddress?.ToString() + "api/StroageZoneConfig/";
         // The hash is computed over the unsigned URI using the passphrase and is then appended as
         // the h query parameter.
-        var toSign = uriSigner.GetHash(uri, passPharse);
+        var hash = uriSigner.GetHash(uri, passphrase);
 
-        if (!string.IsNullOrEmpty(toSign))
+        if (!string.IsNullOrEmpty(hash))
         {
-            var signedPath = $"{uri}?&h={toSign}";
+            var signedPath = $"{uri}?&h={hash}";
 
             try
             {
