@@ -48,7 +48,7 @@ public class ConfigurationBackupRestoreHelpers
 
         // Updates are not rolled back; on failure some fields may already be transformed in the
         // files being written.
-        if (!(bool)result)
+        if (!result)
             CommandHelpers.LogErrorAndExit("Backup re-encryption failed: " + result.FailureMessage, result.Exception);
     }
 }
