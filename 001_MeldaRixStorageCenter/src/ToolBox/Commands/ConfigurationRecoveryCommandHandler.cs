@@ -66,7 +66,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
 
             var cloudStorageUploaderConfig = GetStorageProviderConfig(options);
 
-            var sfConfig = new StorageCenterConfig()
+            var scConfig = new StorageCenterConfig()
             {
                 ZoneID = options.ZoneId
             };
@@ -74,20 +74,20 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
             // given. Otherwise these fields keep their defaults.
             if (!string.IsNullOrEmpty(options.StorageZoneLocation))
             {
-                sfConfig.StorageLocation = options.StorageZoneLocation;
-                sfConfig.StorageTempData = options.StoragePassword;
-                sfConfig.StorageUserName = options.StorageUserName;
+                scConfig.StorageLocation = options.StorageZoneLocation;
+                scConfig.StorageTempData = options.StoragePassword;
+                scConfig.StorageUserName = options.StorageUserName;
             }
-            sfConfig.MeldaRixUrl = options.AccountUrl.TrimEnd('/') + "/rest/";
-            sfConfig.StorageCenterEnabled = "true";
-            sfConfig.CIFSEnabled = "false";
-            sfConfig.SPEnabled = "false";
-            sfConfig.StorageProvider = cloudStorageUploaderConfig.StorageProvider;
+            scConfig.MeldaRixUrl = options.AccountUrl.TrimEnd('/') + "/rest/";
+            scConfig.StorageCenterEnabled = "true";
+            scConfig.CIFSEnabled = "false";
+            scConfig.SPEnabled = "false";
+            scConfig.StorageProvider = cloudStorageUploaderConfig.StorageProvider;
 
             // The config service URL must already exist locally. Its absence is treated as the
             // product not being installed, so recovery stops here.
-            var sfOptions = V6Config.GetWritable<StorageCenterOptions>();
-            var configServiceUrl = sfOptions.Value.ConfigServiceUrl;
+            var writableConfig = V6Config.GetWritable<StorageCenterOptions>();
+            var configServiceUrl = writableConfig.Value.ConfigServiceUrl;
             if (configServiceUrl.HasNoValue())
             {
                 CommandHelpers.LogErrorAndExit("Storage Center not installed.");
@@ -96,8 +96,8 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
             // This machine is marked as the primary config server and pointed at its own config
             // service URL. Both updates must succeed. Because of short-circuiting, the second
             // update is skipped if the first fails.
-            if (!sfOptions.TryUpdate(x => x.SetIsPrimaryConfigServer(true)) ||
-                !sfOptions.TryUpdate(x => x.SetPrimaryConfigServiceUrl(configServiceUrl)))
+            if (!writableConfig.TryUpdate(x => x.SetIsPrimaryConfigServer(true)) ||
+                !writableConfig.TryUpdate(x => x.SetPrimaryConfigServiceUrl(configServiceUrl)))
             {
                 CommandHelpers.LogErrorAndExit("Error saving Primary Zone Controller");
             }
@@ -107,7 +107,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
             {
                 CommandHelpers.LogErrorAndExit("Error saving passphrase");
             }
-            if (!Utils.UpdateSCConfig(sfConfig, options.Passphrase, configServiceUrl, dpapi))
+            if (!Utils.UpdateSCConfig(scConfig, options.Passphrase, configServiceUrl, dpapi))
             {
                 CommandHelpers.LogErrorAndExit("Error saving Config setting");
             }
@@ -117,7 +117,7 @@ namespace MeldaRix.StorageCenter.ToolBox.Commands
             }
             // The zone secret is stored last, protected with DPAPI. Earlier steps are not rolled
             // back if this one fails.
-            if (!sfOptions.TryUpdate(x => x.SetTempData2(dpapi.Protect(zone.Secret))))
+            if (!writableConfig.TryUpdate(x => x.SetTempData2(dpapi.Protect(zone.Secret))))
             {
                 CommandHelpers.LogErrorAndExit("Error saving Zone Secret");
             }
