@@ -352,13 +352,11 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
                 Program.Logger.LogInformation($"Set HttpTimeout to {config.HttpTimeout} milli seconds ({timeout} minutes)");
 
                 config.ProxyConfiguration = MeldaRix.Libraries.StorageCenter.OnPremise.GetProxyObject();
-                var client = new InternalMeldaRixClient(url, config)
+                return new InternalMeldaRixClient(url, config)
                 {
                     // Prepare the authentication object.
                     CustomAuthentication = new ZoneAuthentication(zoneString, zoneSecret)
                 };
-
-                return client;
             }
         }
 
@@ -371,8 +369,7 @@ namespace MeldaRix.StorageCenter.ToolBox.StorageDiagnostic
             var dpapi = CommandHelpers.EnsureDPAPIAccessible(_sdOptions.PsExecPath, "--ps-exec-location");
 
             var configZoneSecret = ConfigurationHelpers.ZoneSecret_TempData2();
-            var zoneSecret = dpapi.UnProtect.Invoke(configZoneSecret);
-            return zoneSecret;
+            return dpapi.UnProtect.Invoke(configZoneSecret);
         }
 
     }
