@@ -120,5 +120,5 @@ public sealed class SharePointSite : IDisposable
     }
 
     private static string SiteFolder([CallerFilePath] string source = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "007_SharePointConnectorUploaders"));
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "SharePointConnector.Uploaders"));
 }
