@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Serves 007's pages on loopback. The site is src/ (markup and web.config) with its assemblies in
+# Serves the SharePoint connector's pages on loopback. The site is src/ (markup and web.config) with its assemblies in
 # src/bin/ (dotnet build src/SharePointConnector.Uploaders.csproj). Mono's FastCGI server
 # (Debian's mono-fastcgi-server4) runs the site and nginx (nginx-light) passes HTTP to it: Debian's
 # xsp4 (mono-xsp4 4.2) does not start on Debian's Mono 6.8, whose Mono.Security lacks the TLS

@@ -1,5 +1,5 @@
 // Stand-in for Brettle.Web.NeatUpload (the NeatUpload upload controls), which no package
-// registry serves: the file input control with the members that 007's pages call, reading the
+// registry serves: the file input control with the members that the SharePoint connector's pages call, reading the
 // file that the request posted under the control's name.
 using System;
 using System.IO;

@@ -2,7 +2,7 @@
 // to which `config restore` posts the zone configuration of an older text backup:
 // POST api/StroageZoneConfig/?&h=<hash> with a StorageZoneConfig JSON object. The hash is the
 // lower-case hex HMAC-SHA256 of the request's path (and query before `h`) under the zone's
-// passphrase (002's ConfigServiceUrlSignerFactory), checked against the "passphrase" of the data
+// passphrase (MeldaRix.Libraries' ConfigServiceUrlSignerFactory), checked against the "passphrase" of the data
 // file's "zoneConfig" section; the last configuration received is kept there too.
 using System.Security.Cryptography;
 using System.Text;

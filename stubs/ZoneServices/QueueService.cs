@@ -1,5 +1,5 @@
 // Stand-in for the zone's queue service, which the code reaches at StorageCenterOptions.QueueServiceUrl
-// (here <server>/queue): 002's QueueApiClient and QueueSvcHelpers send `?op=...&qid=...&fmt=json`
+// (here <server>/queue): MeldaRix.Libraries' QueueApiClient and QueueSvcHelpers send `?op=...&qid=...&fmt=json`
 // and read `{error, value, errorMessage}`. Queues and their items live in the data file's "queues"
 // section: { "<qid>": { "name": "...", "operation": "upload", "items": [ { "id": "...", ... } ] } }.
 // Items are sent and stored as flat string fields (ItemID is kept as id, ItemBlob as DataBlob).

@@ -10,7 +10,7 @@ using System.Text.Json.Nodes;
 namespace Backend.Tests;
 
 /// <summary>
-/// The SharePoint connector's pages (007, built with the tests) served on a free loopback port by
+/// The SharePoint connector's pages (SharePointConnector.Uploaders, built with the tests) served on a free loopback port by
 /// its serve.sh (Mono's FastCGI server behind nginx), with the SharePoint stand-in's site in a
 /// temp folder holding the document library "Docs", and the cloud stand-in's account "acc1" with
 /// the zone "zone1" and the user alice@example.com, who signs in with HTTP Basic.
